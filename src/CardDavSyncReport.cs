@@ -31,12 +31,12 @@ public record CardDavSyncReport(
     /// Absent or null conflicts read as empty, so callers can count and loop over them without a
     /// null check.
     /// </summary>
-    public IReadOnlyList<CardDavConflict> Disagreements => Conflicts ?? System.Array.Empty<CardDavConflict>();
+    public IReadOnlyList<CardDavConflict> Disagreements => (IReadOnlyList<CardDavConflict>?)Conflicts ?? System.Array.Empty<CardDavConflict>();
 
     /// <summary>
     /// The JSON key "failed" fills this list; the Failed flag comes from Error instead.
     /// </summary>
-    public IReadOnlyList<CardDavConflict> NotSyncedYet => Unsent ?? System.Array.Empty<CardDavConflict>();
+    public IReadOnlyList<CardDavConflict> NotSyncedYet => (IReadOnlyList<CardDavConflict>?)Unsent ?? System.Array.Empty<CardDavConflict>();
 
     /// <summary>
     /// An empty error string counts as no failure.

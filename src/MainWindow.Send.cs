@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.UI.Windowing;
-using Nail.WinUI.Ontology;
 using Windows.Graphics;
 using WinRT.Interop;
 

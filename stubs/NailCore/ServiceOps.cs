@@ -1,0 +1,11 @@
+// The stand-in for the mail engine nail_core: the service ops (see ENGINE.md).
+using System.Text.Json.Nodes;
+
+namespace NailCore;
+
+public static partial class Engine
+{
+    static void ServiceOps(Dictionary<string, Func<Call, JsonNode?>> ops)
+    {
+    }
+}
