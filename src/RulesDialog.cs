@@ -216,7 +216,7 @@ sealed class RulesDialog
         // Without server-side filtering the rules run in Nail, and there is nothing more to do.
         if (!sieve.Supported)
             return;
-        StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
+        FlowPanel actions = new() { Gap = 8 };
         actions.Children.Add(Sheet.Action("Put your rules on the server…", "Put your rules on the server", () => sheet.Then(PushAsync)));
         if (sieve.Scripts.Contains(Rules.RulesScript))
         {
