@@ -168,7 +168,7 @@ public static partial class Engine
         {
             var senders = RemoteSenders(call);
             var who = call.Need("sender_email").ToLowerInvariant();
-            if (!senders.Any(sender => (string?)sender == who)) senders.Add(who);
+            if (!senders.Any(sender => (string?)sender == who)) senders.Add((JsonNode)who);
             call.Store.Save();
             return null;
         };
@@ -290,7 +290,7 @@ public static partial class Engine
             if (FindMessage(call.Store, id, folder, uid) is { } message)
             {
                 act((id, folder), message);
-                applied.Add(uid);
+                applied.Add((JsonNode)uid);
             }
             else failed.Add(new JsonObject { ["uid"] = uid, ["kind"] = "invalid", ["error"] = $"There is no message {uid} in {folder}." });
         }
@@ -308,7 +308,7 @@ public static partial class Engine
         }
         var keywords = message["keywords"] as JsonArray ?? (JsonArray)(message["keywords"] = new JsonArray());
         var have = keywords.FirstOrDefault(keyword => (string?)keyword == flag);
-        if (on && have is null) keywords.Add(flag);
+        if (on && have is null) keywords.Add((JsonNode)flag);
         else if (!on && have is not null) keywords.Remove(have);
     }
 

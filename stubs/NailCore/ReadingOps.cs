@@ -181,8 +181,8 @@ public static partial class Engine
                     .ToDictionary(pair => pair[0].ToLowerInvariant(), pair => Uri.UnescapeDataString(pair.Length > 1 ? pair[1] : ""));
                 mailto.Add(new JsonObject { ["to"] = Uri.UnescapeDataString(to), ["subject"] = fields.GetValueOrDefault("subject", ""), ["body"] = fields.GetValueOrDefault("body", "") });
             }
-            else if (url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) http.Add(url);
-            else refused.Add(url);
+            else if (url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) || url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)) http.Add((JsonNode)url);
+            else refused.Add((JsonNode)url);
         }
         var destination = mailto.Count > 0 ? (string)mailto[0]!["to"]! : http.Count > 0 ? Uri.TryCreate((string)http[0]!, UriKind.Absolute, out var uri) ? "@" + uri.Host : "" : null;
         return new JsonObject

@@ -1,0 +1,205 @@
+using System.IO.Compression;
+using System.Text;
+using Xunit;
+
+namespace Nail.WinUI.Tests;
+
+/// <summary>Reading, acting on mail, snooze and the unified mailboxes (jobs 4, 5, 6, 8), and the
+/// sync and waiting the window's list rests on.</summary>
+public class MessageTests : Engine
+{
+    const string Inbox = "INBOX";
+
+    /// <summary>Three messages: a question, its answer with a file and a remote picture, and one
+    /// apart, a day each.</summary>
+    static readonly string[] Three =
+    [
+        Mailbox.Message("Lunch?", messageId: "<q@example.org>", date: "Thu, 01 Jan 2026 10:00:00 +0000"),
+        "From: Bob <bob@example.org>\nTo: ann@example.org\nSubject: Re: Lunch?\nDate: Fri, 02 Jan 2026 10:00:00 +0000\n"
+            + "Message-ID: <a@example.org>\nIn-Reply-To: <q@example.org>\nReferences: <q@example.org>\nMIME-Version: 1.0\n"
+            + "Content-Type: multipart/mixed; boundary=b\n\n--b\nContent-Type: text/html\n\n<p>Yes</p><img src=\"https://pics.example.org/x.png\">\n"
+            + "--b\nContent-Type: text/plain; name=menu.txt\nContent-Disposition: attachment; filename=menu.txt\n\nSoup\n--b--\n",
+        Mailbox.Message("Report", from: "cat@example.org", messageId: "<r@example.org>", date: "Sat, 03 Jan 2026 10:00:00 +0000"),
+    ];
+
+    [Fact]
+    public void An_imported_mailbox_is_listed_threaded_and_read()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three);
+
+        var list = MailCore.CachedMessages(ann.Id, Inbox, 50);
+        Assert.Equal(["Report", "Re: Lunch?", "Lunch?"], list.Select(item => item.Subject));
+        Assert.Equal(["Lunch?"], MailCore.CachedMessages(ann.Id, Inbox, 50, list[1].Uid).Select(item => item.Subject));
+        var conversations = Conversation.FromThreads(MailCore.Threads(ann.Id, Inbox, 50), list);
+        Assert.Equal([1, 2], conversations.Select(conversation => conversation.Messages.Count).Order());
+        MailCore.Sync(ann.Id, Inbox, 1);
+        var older = MailCore.LoadOlder(ann.Id, Inbox, 1);
+        Assert.Equal(("Re: Lunch?", 2, false), (Assert.Single(older.Messages).Subject, older.Loaded, older.ReachedStart));
+        Assert.True(MailCore.LoadOlder(ann.Id, Inbox, 5).ReachedStart);
+
+        var answer = list[1];
+        var body = MailCore.Body(ann.Id, Inbox, answer.Uid, false);
+        Assert.True(body.BlockedRemote);
+        Assert.DoesNotContain("pics.example.org", body.Html);
+        Assert.Equal(["<q@example.org>"], body.References);
+        var menu = Assert.Single(body.VisibleAttachments);
+        Assert.Equal("Soup", Encoding.UTF8.GetString(Convert.FromBase64String(MailCore.Attachment(ann.Id, Inbox, answer.Uid, menu.PartId).DataBase64)).Trim());
+
+        MailCore.RemoteImagesAllow(ann.Id, "Bob@example.org");
+        Assert.Equal(["bob@example.org"], MailCore.RemoteImagesList(ann.Id));
+        Assert.False(MailCore.Body(ann.Id, Inbox, answer.Uid, false).BlockedRemote);
+        MailCore.RemoteImagesRevoke(ann.Id, "bob@example.org");
+        Assert.True(MailCore.PrintHtml(ann.Id, Inbox, answer.Uid, false).BlockedRemote);
+        Assert.Contains("Subject: Re: Lunch?", MailCore.Source(ann.Id, Inbox, answer.Uid).Source);
+        Assert.Equal("network", Assert.Throws<MailCoreException>(() => MailCore.InlineRemoteImages(ann.Id, Inbox, answer.Uid)).Kind);
+    }
+
+    [Fact]
+    public void Exported_mail_reads_back_in_each_format()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three);
+        var uids = MailCore.CachedMessages(ann.Id, Inbox, 50).Select(item => item.Uid).ToList();
+
+        foreach (var (format, folder) in new[] { ("eml", "Sent"), ("mbox", "Archive"), ("maildir", "Junk") })
+        {
+            var exported = MailCore.Export(ann.Id, Inbox, format == "eml" ? uids[..1] : uids, format);
+            var path = Path.Combine(Folder, exported.Filename);
+            File.WriteAllBytes(path, Convert.FromBase64String(exported.DataBase64));
+            if (format == "maildir") ZipFile.ExtractToDirectory(path, path += ".d");
+            var batch = MailCore.MailImport(ann.Id, folder, format, path, false, 0, 100);
+            Assert.Equal(exported.Count, batch.Imported);
+            Assert.Equal(MailCore.CachedMessages(ann.Id, Inbox, 50).Take(batch.Imported).Select(item => item.MessageId),
+                MailCore.CachedMessages(ann.Id, folder, 50).Select(item => item.MessageId));
+        }
+    }
+
+    [Fact]
+    public void Mail_is_flagged_moved_junked_and_deleted_to_trash()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three);
+        var list = MailCore.CachedMessages(ann.Id, Inbox, 50);
+
+        Assert.Null(MailCore.SetFlag(ann.Id, Inbox, list[0].Uid, MailCore.FlaggedFlag, true));
+        var labelled = MailCore.SetFlags(ann.Id, Inbox, [list[0].Uid, 99], "lunch", true);
+        Assert.Equal([list[0].Uid], labelled.Applied);
+        Assert.True(Assert.Single(labelled.Failed).IsStale);
+        var flagged = MailCore.CachedMessages(ann.Id, Inbox, 50)[0];
+        Assert.True(flagged.Starred);
+        Assert.Equal(["lunch"], flagged.Labels);
+        Assert.Equal(3u, MailCore.MarkFolderRead(ann.Id, Inbox).Marked);
+
+        Assert.Null(MailCore.Move(ann.Id, Inbox, "Archive", list[0].Uid));
+        Assert.True(MailCore.JunkMark(ann.Id, Inbox, [list[1].Uid], true).Applied.Count == 1);
+        Assert.True(MailCore.CachedMessages(ann.Id, "Junk", 50)[0].IsJunk);
+        MailCore.DeleteMany(ann.Id, Inbox, [list[2].Uid]);
+        Assert.Empty(MailCore.CachedMessages(ann.Id, Inbox, 50));
+        Assert.Equal(["Report"], MailCore.CachedMessages(ann.Id, "Archive", 50).Select(item => item.Subject));
+
+        var trashed = Assert.Single(MailCore.CachedMessages(ann.Id, "Trash", 50));
+        Assert.Equal("Lunch?", trashed.Subject);
+        MailCore.Delete(ann.Id, "Trash", trashed.Uid);
+        Assert.Empty(MailCore.CachedMessages(ann.Id, "Trash", 50));
+    }
+
+    [Fact]
+    public void Snoozed_mail_waits_in_the_snooze_folder_and_comes_back()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three);
+        var list = MailCore.CachedMessages(ann.Id, Inbox, 50);
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+        Assert.Equal(2, MailCore.Snooze(ann.Id, Inbox, [list[0].Uid, list[1].Uid], now + 3600).Applied.Count);
+        Assert.Contains(MailCore.Folders(ann.Id), folder => folder.Path == Settings.DefaultSnoozeFolder && folder.Total == 2);
+        var sleeping = MailCore.SnoozeList(ann.Id);
+        Assert.All(sleeping, row => Assert.Equal(Inbox, row.Folder));
+
+        var woken = Assert.Single(MailCore.Unsnooze(ann.Id, sleeping[0].Folder, [sleeping[0].Uid]));
+        Assert.Equal((Inbox, "Report", false), (woken.Folder, woken.Title, woken.MovedByHand));
+        MailCore.Snooze(ann.Id, Inbox, [woken.Uid!.Value], now);
+        Assert.Equal(["Report"], MailCore.Sync(ann.Id, Inbox, 50).Woken.Select(message => message.Title));
+        Assert.Equal(["Re: Lunch?"], MailCore.SnoozeList(ann.Id).Select(row => row.Title));
+    }
+
+    [Fact]
+    public void The_unified_inbox_pages_every_account_newest_first()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three[0], Three[2]);
+        Mailbox.Import(bob.Id, Inbox, Three[1]);
+
+        var first = MailCore.CachedAcross("Inbox", 2);
+        Assert.Equal([(ann.Id, "Report"), (bob.Id, "Re: Lunch?")], first.Select(item => (item.AccountId!, item.Subject)));
+        Assert.All(first, item => Assert.True(item.FromAnotherAccount && item.Folder == Inbox));
+        var last = first[^1];
+        var rest = MailCore.CachedAcross("Inbox", 2, last.Uid, last.Timestamp, last.AccountId, last.Folder);
+        Assert.Equal(["Lunch?"], rest.Select(item => item.Subject));
+
+        var lunch = Assert.Single(MailCore.ThreadsAcross("Inbox", 10), thread => thread.MessageCount == 2);
+        Assert.True(lunch.CrossesAccounts);
+        Assert.Equal(2, Conversation.FromThreads([lunch], [.. first, .. rest])[0].Messages.Count);
+    }
+
+    [Fact]
+    public void Sync_counts_new_mail_once_and_a_change_wakes_the_watcher()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three[0]);
+        Assert.Equal(1, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
+        Assert.Equal(0, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
+        Assert.False(MailCore.WaitForChange(ann.Id, Inbox, 50));
+
+        var watcher = Task.Run(() => MailCore.WaitForChange(ann.Id, Inbox, 30000));
+        Thread.Sleep(200);
+        Mailbox.Import(ann.Id, Inbox, Three[2]);
+        Assert.True(watcher.Wait(10000) && watcher.Result);
+        var cancelled = Task.Run(() => MailCore.WaitForChange(ann.Id, Inbox, 30000));
+        Thread.Sleep(200);
+        MailCore.WaitCancel(ann.Id);
+        Assert.True(cancelled.Wait(10000) && !cancelled.Result);
+    }
+
+    [Fact]
+    public void A_message_tells_of_its_invitation_unsubscribe_and_receipt()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox,
+            "From: Cat <cat@example.org>\nTo: ann@example.org\nSubject: Planning\nDate: Sat, 03 Jan 2026 10:00:00 +0000\n"
+            + "Message-ID: <p@example.org>\nList-Unsubscribe: <mailto:leave@lists.example.net?subject=stop>, <https://lists.example.net/leave>\n"
+            + "Disposition-Notification-To: cat@example.org\nMIME-Version: 1.0\nContent-Type: multipart/mixed; boundary=b\n\n"
+            + "--b\nContent-Type: text/plain\n\nSee you.\n--b\nContent-Type: text/calendar; method=REQUEST\n\n"
+            + "BEGIN:VCALENDAR\nMETHOD:REQUEST\nBEGIN:VEVENT\nUID:e1\nSUMMARY:Planning\nDTSTART:20260105T100000Z\n"
+            + "ORGANIZER;CN=Cat:mailto:cat@example.org\nATTENDEE;PARTSTAT=NEEDS-ACTION:mailto:ann@example.org\nEND:VEVENT\nEND:VCALENDAR\n--b--\n");
+        var uid = MailCore.CachedMessages(ann.Id, Inbox, 50)[0].Uid;
+
+        var body = MailCore.Body(ann.Id, Inbox, uid, false);
+        Assert.Equal(("Planning", true, "NEEDS-ACTION"), (body.Invitation!.Summary, body.Invitation.CanAnswer, body.Invitation.YourPartstat));
+        var ics = MailCore.Attachment(ann.Id, Inbox, uid, body.Invitation.PartId);
+        Assert.StartsWith("BEGIN:VCALENDAR", Encoding.UTF8.GetString(Convert.FromBase64String(ics.DataBase64)));
+        Assert.Equal(("leave@lists.example.net", true), (body.Unsubscribe!.Destination, body.Unsubscribe.GoesElsewhere));
+        Assert.Equal("A receipt would go to cat@example.org.", body.ReceiptRequested!.Explained);
+    }
+
+    [Fact]
+    public void Unknown_messages_and_places_are_refused_as_invalid()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three[0]);
+        var uid = MailCore.CachedMessages(ann.Id, Inbox, 50)[0].Uid;
+        Action[] wrong =
+        [
+            () => MailCore.Body(ann.Id, Inbox, 99, false),
+            () => MailCore.CachedMessages(ann.Id, "Nowhere", 50),
+            () => MailCore.CachedMessages("nobody", Inbox, 50),
+            () => MailCore.Move(ann.Id, Inbox, "Nowhere", uid),
+            () => MailCore.Attachment(ann.Id, Inbox, uid, 9),
+            () => MailCore.Export(ann.Id, Inbox, [uid, uid], "eml"),
+        ];
+        Assert.All(wrong, call => Assert.Equal("invalid", Assert.Throws<MailCoreException>(call).Kind));
+        Assert.Single(MailCore.CachedMessages(ann.Id, Inbox, 50));
+    }
+}
