@@ -361,6 +361,8 @@ internal static class MailCore
     internal static IdentityRecord IdentityUpdate(string accountId, IdentityRecord identity) => Required<IdentityRecord>(new Request("identity_update") { AccountId = accountId, Identity = identity });
     internal static bool IdentityRemove(string accountId, string identityId) => Invoke<bool?>(new Request("identity_remove") { AccountId = accountId, IdentityId = identityId }) ?? false;
     internal static List<ContactSuggestion> ContactsSuggest(string accountId, string prefix, uint limit) => Required<List<ContactSuggestion>>(new Request("contacts_suggest") { AccountId = accountId, Prefix = prefix, Limit = limit });
+    internal static DraftSecurity AccountSecurityDefaultGet(string accountId) => Required<DraftSecurity>(new Request("account_security_default_get") { AccountId = accountId });
+    internal static void AccountSecurityDefaultSet(string accountId, DraftSecurity security) => InvokeVoid(new Request("account_security_default_set") { AccountId = accountId, Security = security });
     /// <summary>
     /// Returns null when the key has no value, since it goes through Invoke.
     /// </summary>

@@ -207,4 +207,7 @@ internal sealed record Request(string Op)
 
     [JsonPropertyName("automatic")]
     public bool? Automatic { get; init; }
+
+    [JsonPropertyName("security")]
+    public DraftSecurity? Security { get; init; }
 }
