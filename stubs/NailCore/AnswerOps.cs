@@ -33,7 +33,7 @@ public static partial class Engine
                 ["data_base64"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(reply)), ["is_inline"] = false,
             };
             var id = (string)message["message_id"]!;
-            var draft = Draft([Person(organiser)], [], $"{word}: {Field("SUMMARY")}", $"{(string)account["email"]!} has {word.ToLowerInvariant()} this invitation.\n{call.Text("comment")}", [ics], id, [id]);
+            var draft = Draft([Person(organiser)], [], $"{word}: {Field("SUMMARY")}", $"{(string)account["email"]!} has {word.ToLowerInvariant()} this invitation.\n{call.Text("comment")}", [ics], id, [(JsonNode)id]);
             return Answered(true, organiser, (long)Queue(call.Store, (string)account["id"]!, "send", draft, Call.Now)["id"]!);
         };
         ops["unsubscribe"] = call =>
@@ -68,7 +68,7 @@ public static partial class Engine
             if (because is not null) return answer;
             var id = (string)message["message_id"]!;
             var subject = (string)message["subject"]!;
-            var draft = Draft([Person(to)], [], "Read: " + subject, $"Your message to {(string)account["email"]!} with the subject \"{subject}\" was read on {DateTimeOffset.UtcNow:ddd d MMM yyyy HH:mm} UTC.", [], id, [id]);
+            var draft = Draft([Person(to)], [], "Read: " + subject, $"Your message to {(string)account["email"]!} with the subject \"{subject}\" was read on {DateTimeOffset.UtcNow:ddd d MMM yyyy HH:mm} UTC.", [], id, [(JsonNode)id]);
             answer["queued_id"] = (long)Queue(call.Store, (string)account["id"]!, "send", draft, Call.Now)["id"]!;
             return answer;
         };

@@ -1,0 +1,154 @@
+using Xunit;
+
+namespace Nail.WinUI.Tests;
+
+public class WritingTests : Engine
+{
+    static DraftRecord To(string subject, params string[] emails) => DraftRecord.Empty() with
+    {
+        To = [.. emails.Select(email => new RecipientRecord(email, ""))], Subject = subject, Text = "Hello.",
+    };
+
+    static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+
+    static (uint Total, uint Unread) Counts(string accountId, string path) =>
+        MailCore.Folders(accountId).Single(folder => folder.Path == path) is var folder ? (folder.Total, folder.Unread) : default;
+
+    [Fact]
+    public void A_reply_is_drafted_from_an_imported_message()
+    {
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(bob.Id, "INBOX", Mailbox.Message("Lunch", messageId: "<lunch@example.org>", to: "bob@example.org, carol@example.org", body: "Noon?"));
+
+        var reply = MailCore.ReplyDraft(bob.Id, "INBOX", 1, false);
+        Assert.Equal("ann@example.org", reply.To.Single().Email);
+        Assert.Equal("Re: Lunch", reply.Subject);
+        Assert.Equal("<lunch@example.org>", reply.InReplyTo);
+        Assert.Contains("> Noon?", reply.Text);
+        // Reply all adds the other recipients, never the account's own address.
+        Assert.Equal(["ann@example.org", "carol@example.org"], MailCore.ReplyDraft(bob.Id, "INBOX", 1, true).To.Select(person => person.Email));
+        Assert.Equal("Fwd: Lunch", MailCore.ForwardDraft(bob.Id, "INBOX", 1).Subject);
+    }
+
+    [Fact]
+    public void A_send_is_queued_cancelled_and_restored()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var queued = MailCore.Send(ann.Id, To("Plans", "bob@example.org"));
+        Assert.True(queued.IsQueued);
+        Assert.True(queued.UndoWindow > TimeSpan.Zero);
+        Assert.True(MailCore.OutboxList(ann.Id).Single().IsUndoable);
+
+        Assert.True(MailCore.OutboxCancel(ann.Id, queued.Id));
+        Assert.Empty(MailCore.OutboxList(ann.Id));
+        var restored = MailCore.OutboxRestore(ann.Id, queued.Id);
+        Assert.Equal("Plans", restored.Draft.Subject);
+        Assert.Equal(restored.DraftId, MailCore.DraftList(ann.Id).Single().DraftId);
+        Assert.Null(MailCore.OutboxRestore(ann.Id, queued.Id));
+    }
+
+    [Fact]
+    public void A_flushed_send_lands_in_Sent_and_in_the_other_account_INBOX()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        MailCore.Send(ann.Id, To("Plans", "bob@example.org"), Now);
+
+        var report = MailCore.FlushActions(ann.Id);
+        Assert.Equal((1, 1, 0), (report.Attempted, report.Completed, report.Pending));
+        Assert.Equal((1u, 0u), Counts(ann.Id, "Sent"));
+        Assert.Equal((1u, 1u), Counts(bob.Id, "INBOX"));
+        Assert.Empty(MailCore.OutboxList(ann.Id));
+    }
+
+    [Fact]
+    public void A_draft_is_saved_listed_loaded_and_deleted()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var first = MailCore.DraftSave(ann.Id, null!, To("Plans"));
+        MailCore.DraftSave(ann.Id, first.DraftId, To("Plans for Friday"));
+        Assert.Equal("Plans for Friday", MailCore.DraftList(ann.Id).Single().Subject);
+        Assert.Equal("Hello.", MailCore.DraftLoad(ann.Id, first.DraftId).Draft.Text);
+
+        // Filed on the server's Drafts mailbox, a second save replaces the first.
+        Assert.False(MailCore.SaveDraft(ann.Id, To("Plans")).Replaced);
+        Assert.True(MailCore.SaveDraft(ann.Id, To("Plans")).Replaced);
+        Assert.Equal(1u, Counts(ann.Id, "Drafts").Total);
+
+        MailCore.DraftDelete(ann.Id, first.DraftId);
+        Assert.Empty(MailCore.DraftList(ann.Id));
+        Assert.Null(MailCore.DraftLoad(ann.Id, first.DraftId));
+    }
+
+    [Fact]
+    public void The_draft_check_finds_bad_addresses_and_a_missing_attachment()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var report = MailCore.DraftCheck(ann.Id, To("", "bob@example.org", "not an address") with { Text = "The file is attached." });
+        Assert.Equal(2, report.Recipients);
+        Assert.Equal(["not an address"], report.InvalidRecipients);
+        Assert.True(report.MissingAttachment && report.EmptySubject && !report.OverLimit);
+    }
+
+    [Fact]
+    public void A_send_without_a_recipient_or_with_an_invalid_one_is_refused()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Assert.Equal("send", Assert.Throws<MailCoreException>(() => MailCore.Send(ann.Id, To("Plans"))).Kind);
+        Assert.Equal("send", Assert.Throws<MailCoreException>(() => MailCore.Send(ann.Id, To("Plans", "bob@"))).Kind);
+        Assert.Empty(MailCore.OutboxList(ann.Id));
+    }
+
+    [Fact]
+    public void Identities_are_added_updated_and_removed()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var own = MailCore.IdentityList(ann.Id).Single();
+        Assert.True(own.Email == "ann@example.org" && own.IsDefault);
+
+        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { IsDefault = true });
+        MailCore.IdentityUpdate(ann.Id, work with { DisplayName = "Ann at work" });
+        Assert.Equal(["ann <ann@example.org>", "Ann at work <ann@work.example.org>"], MailCore.IdentityList(ann.Id).Select(one => one.Display));
+        Assert.Equal(work.Id, MailCore.IdentityList(ann.Id).Single(one => one.IsDefault).Id);
+
+        Assert.True(MailCore.IdentityRemove(ann.Id, work.Id));
+        Assert.True(MailCore.IdentityList(ann.Id).Single().IsDefault);
+    }
+
+    [Fact]
+    public void An_invitation_is_answered_to_its_organiser()
+    {
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(bob.Id, "INBOX", "From: ann@example.org\nTo: bob@example.org\nSubject: Review\nMessage-ID: <review@example.org>\n"
+            + "Content-Type: text/calendar; method=REQUEST\n\nBEGIN:VCALENDAR\nMETHOD:REQUEST\nBEGIN:VEVENT\nUID:review-1\n"
+            + "SUMMARY:Review\nORGANIZER;CN=Ann:mailto:ann@example.org\nEND:VEVENT\nEND:VCALENDAR\n");
+
+        Assert.False(MailCore.InvitationRespond(bob.Id, "INBOX", 1, MailCore.Tentative, "", false).Sent);
+        var answer = MailCore.InvitationRespond(bob.Id, "INBOX", 1, MailCore.Accepted, "See you", true);
+        Assert.True(answer.Sent);
+        Assert.Equal("ann@example.org", answer.To);
+        Assert.Equal("Accepted: Review", MailCore.OutboxList(bob.Id).Single(entry => entry.Id == answer.QueuedId).Subject);
+    }
+
+    [Fact]
+    public void Unsubscribe_and_read_receipts_queue_their_mail()
+    {
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(bob.Id, "INBOX",
+            "From: news@example.org\nSubject: News\nList-Unsubscribe: <https://example.org/u>, <mailto:leave@example.org?subject=stop>\n\nNews.\n",
+            "From: news@example.org\nSubject: More news\nList-Unsubscribe: <https://example.org/u>\n\nNews.\n",
+            "From: ann@example.org\nSubject: Read me\nDisposition-Notification-To: ann@example.org\n\nHi.\n",
+            "From: ann@example.org\nSubject: Plain\n\nHi.\n");
+
+        var byMail = MailCore.Unsubscribe(bob.Id, "INBOX", 1);
+        Assert.True(byMail.Method == "mailto" && byMail.Done);
+        Assert.Equal("stop", MailCore.OutboxList(bob.Id).Single(entry => entry.Id == byMail.QueuedId).Subject);
+        Assert.Equal("https://example.org/u", MailCore.Unsubscribe(bob.Id, "INBOX", 2).OpenUrl);
+        Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.Unsubscribe(bob.Id, "INBOX", 4)).Kind);
+
+        Assert.NotNull(MailCore.ReceiptSend(bob.Id, "INBOX", 3).QueuedId);
+        MailCore.SetSetting(MailCore.ReadReceiptsKey, MailCore.ReceiptsNever);
+        var automatic = MailCore.ReceiptSend(bob.Id, "INBOX", 3, true);
+        Assert.True(automatic.Suppressed && automatic.QueuedId is null);
+    }
+}
