@@ -28,6 +28,7 @@ public class WritingTests : Engine
         // Reply all adds the other recipients, never the account's own address.
         Assert.Equal(["ann@example.org", "carol@example.org"], MailCore.ReplyDraft(bob.Id, "INBOX", 1, true).To.Select(person => person.Email));
         Assert.Equal("Fwd: Lunch", MailCore.ForwardDraft(bob.Id, "INBOX", 1).Subject);
+        Assert.Equal("carol@example.org", MailCore.ContactsSuggest(bob.Id, "car", 5).Single().Email);
     }
 
     [Fact]
