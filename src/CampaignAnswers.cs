@@ -73,6 +73,9 @@ record ReceiptAnswer(
     public bool NeedsAPerson => Suppressed && SuppressedBecause == "off_domain";
 }
 
+/// <summary>What became of a read receipt, as SendReceiptAsync reads it off the answer.</summary>
+internal enum ReceiptOutcome { NeedsAPerson, Suppressed, Sent, Failed }
+
 /// <summary>
 /// The source a mail arrived as, whether it was truncated, and
 /// its size in bytes.

@@ -43,6 +43,9 @@ internal record QuotaReport(
             ? Math.Clamp((double)u / l, 0, 1)
             : null;
 
+    // Something to draw: at least one side with both numbers and a limit.
+    public bool WorthShowing => Fullness is not null || MessageFullness is not null;
+
     // Whichever limit a send would hit first.
     public bool NearlyFull =>
         Fullness is >= 0.9 || MessageFullness is >= 0.9;
