@@ -185,7 +185,7 @@ internal sealed class ComposeEditor
           }
           function flush() {
             const s = sig(), own = s && s.innerHTML == ours, all = document.body.innerHTML;
-            const text = own ? document.body.innerText.replace(s.innerText, '') : document.body.innerText;
+            const text = (own ? document.body.innerText.replace(s.innerText, '') : document.body.innerText).replace(/\n{3,}/g, '\n\n');
             const blank = !text.trim() && !document.body.querySelector('img');
             return { html: blank ? '' : own ? all.replace(s.outerHTML, '') : all, text: text, markup: all, signature: signature() };
           }
