@@ -1,15 +1,50 @@
 using System;
 using System.IO;
+using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.XamlTypeInfo;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Windows.AppNotifications;
 
 /// The platform entry, a normal windowed application | RequestedTheme is set before any window exists.
 namespace Nail.WinUI;
 
-public partial class App : Application
+public partial class App : Application, IXamlMetadataProvider
 {
     static MainWindow window;
+    /// The types the WinUI controls describe | a code-only app has no generated provider of its own
+    readonly XamlControlsXamlMetaDataProvider controls = new();
+
+    /// One instance at a time | a second start hands its activation to the first and ends.
+    [STAThread]
+    static void Main(string[] args)
+    {
+        WinRT.ComWrappersSupport.InitializeComWrappers();
+        AppInstance running = AppInstance.FindOrRegisterForKey("nail");
+        if (!running.IsCurrent)
+        {
+            AppActivationArguments activation = AppInstance.GetCurrent().GetActivatedEventArgs();
+            // Awaited on a pool thread | the STA thread only waits for the hand-over.
+            Task.Run(() => running.RedirectActivationToAsync(activation).AsTask()).Wait();
+            return;
+        }
+        running.Activated += (_, activation) => Reactivated(activation);
+        Application.Start(_ =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
+            new App();
+        });
+    }
+
+    /// The WinUI control styles | what App.xaml would have merged; the code reads them as application resources
+    void InitializeComponent() => Resources.MergedDictionaries.Add(new XamlControlsResources());
+
+    public IXamlType GetXamlType(Type type) => controls.GetXamlType(type);
+    public IXamlType GetXamlType(string fullName) => controls.GetXamlType(fullName);
+    public XmlnsDefinition[] GetXmlnsDefinitions() => controls.GetXmlnsDefinitions();
+
     public App()
     {
         InitializeComponent();
