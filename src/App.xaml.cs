@@ -14,8 +14,9 @@ namespace Nail.WinUI;
 public partial class App : Application, IXamlMetadataProvider
 {
     static MainWindow window;
-    /// The types the WinUI controls describe | a code-only app has no generated provider of its own
-    readonly XamlControlsXamlMetaDataProvider controls = new();
+    /// The types the WinUI controls describe | a code-only app has no generated provider of its own;
+    /// made on first use, once the application exists
+    XamlControlsXamlMetaDataProvider controls;
 
     /// One instance at a time | a second start hands its activation to the first and ends.
     [STAThread]
@@ -41,9 +42,9 @@ public partial class App : Application, IXamlMetadataProvider
     /// The WinUI control styles | what App.xaml would have merged; the code reads them as application resources
     void InitializeComponent() => Resources.MergedDictionaries.Add(new XamlControlsResources());
 
-    public IXamlType GetXamlType(Type type) => controls.GetXamlType(type);
-    public IXamlType GetXamlType(string fullName) => controls.GetXamlType(fullName);
-    public XmlnsDefinition[] GetXmlnsDefinitions() => controls.GetXmlnsDefinitions();
+    public IXamlType GetXamlType(Type type) => (controls ??= new()).GetXamlType(type);
+    public IXamlType GetXamlType(string fullName) => (controls ??= new()).GetXamlType(fullName);
+    public XmlnsDefinition[] GetXmlnsDefinitions() => (controls ??= new()).GetXmlnsDefinitions();
 
     public App()
     {
