@@ -84,15 +84,18 @@ public static partial class Engine
             var folder = call.Need("folder");
             string Look() => string.Concat(MailIn(call.Store, id, folder).OfType<JsonObject>().Select(message => Item(message).ToJsonString()));
             var before = Look();
+            // Mail that arrived since the folder's last sync is a change even when it came before this call.
+            var mark = Mark(call.Store, id, folder);
+            bool Arrived() => MailIn(call.Store, id, folder).OfType<JsonObject>().Any(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0));
             var key = call.Store.File + "\n" + id;
             var cancelled = Cancels.GetValueOrDefault(key);
             var until = Environment.TickCount64 + (call.Number("timeout_ms") ?? 0);
-            var changed = false;
+            var changed = Arrived();
             // Monitor.Wait lets go of the store's lock while it waits; Save and wait_cancel wake it.
             while (!changed && Cancels.GetValueOrDefault(key) == cancelled && until - Environment.TickCount64 is > 0 and var left)
             {
                 Monitor.Wait(call.Store.Gate, (int)Math.Min(left, int.MaxValue));
-                changed = Look() != before;
+                changed = Look() != before || Arrived();
             }
             return new JsonObject { ["changed"] = changed };
         };

@@ -157,6 +157,7 @@ public class MessageTests : Engine
         Thread.Sleep(200);
         Mailbox.Import(ann.Id, Inbox, Three[2]);
         Assert.True(watcher.Wait(10000) && watcher.Result);
+        Assert.Equal(1, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
         var cancelled = Task.Run(() => MailCore.WaitForChange(ann.Id, Inbox, 30000));
         Thread.Sleep(200);
         MailCore.WaitCancel(ann.Id);
