@@ -278,7 +278,7 @@ internal sealed class CloudDialog
     {
         CloudSyncReport? report = null;
         bool worked = await RunAsync(
-            () => (work(), MailCore.CloudStatus())!,
+            () => (work(), MailCore.CloudStatus(false))!,
             answer => { report = answer.Item1; status = answer.Item2; });
         if (worked && report is not null)
         {
@@ -322,7 +322,7 @@ internal sealed class CloudDialog
         // The code and the fresh status come from one background run and are applied together. Any
         // failure leaves both untouched. A non-null code switches Draw to the code screen and
         // locks the dialog open.
-        bool shown = await RunAsync(() => (ask().Code, MailCore.CloudStatus())!, answer => { code = answer.Item1; status = answer.Item2; });
+        bool shown = await RunAsync(() => (ask().Code, MailCore.CloudStatus(false))!, answer => { code = answer.Item1; status = answer.Item2; });
 
         // Turning sync on failed while it is still off here: offer to join with an existing code instead.
         if (!shown && alreadySetUp && status is { Sync.Enabled: false })
@@ -334,10 +334,10 @@ internal sealed class CloudDialog
         }
     }
 
-    private Task StopAsync() => RunAsync(() => { MailCore.CloudSyncStop(); return MailCore.CloudStatus()!; }, next => status = next);
+    private Task StopAsync() => RunAsync(() => { MailCore.CloudSyncStop(); return MailCore.CloudStatus(false)!; }, next => status = next);
 
     private Task SignOutAsync() => RunAsync(
-        () => { MailCore.CloudSignOut(); return MailCore.CloudStatus()!; },
+        () => { MailCore.CloudSignOut(); return MailCore.CloudStatus(false)!; },
         next => { status = next; joining = false; });
 
     // The code is shown once. It is the key everything was encrypted with, and the service

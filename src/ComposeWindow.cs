@@ -11,6 +11,7 @@ using Windows.Graphics;
 using Windows.Storage.Pickers;
 using Windows.Storage.Streams;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace Nail.WinUI;
 

@@ -229,100 +229,12 @@ public sealed partial class MainWindow
         updateTimer.Start();
     }
 
-    /// <summary>
-    /// Ask the core whether a newer version is available. Silent mode does
-    /// nothing unless there is one.
-    /// </summary>
-    private async Task CheckForUpdatesAsync(bool silent)
-    {
-        UpdateCheck result;
-        try
-        {
-            result = await Task.Run(() => MailCore.UpdateCheck(UpdatePackage));
-        }
-        catch (MailException failure)
-        {
-            if (!silent) await Notice(failure.Message, false);
-            return;
-        }
-
-        // A background check with nothing newer only clears the menu marker and never opens a
-        // dialog.
-        if (silent && !UpdateWords.Newer(result))
-        {
-            ShowUpdatesOnMenu(false, null);
-            return;
-        }
-
-        // The menu shows the remote version when the core reports one, otherwise the installed
-        // one.
-        ShowUpdatesOnMenu(UpdateWords.Newer(result), result.Remote ?? result.Local);
-        if (!UpdateWords.Newer(result))
-        {
-            if (!silent)
-                await Answer("Nail is up to date.", UpdateWords.Version(result.Local));
-            return;
-        }
-
-        string heading = silent ? "A new version of Nail is available" : "Update Nail";
-        Grid? background = await new NailDialog(heading, buttonLabel: null).ShowBusyAsync(ProposeUpdateAsync);
-        // Anything other than an UpdateFile in the returned grid's Tag ends the flow without
-        // asking the user.
-        UpdateFile? file = background?.Tag as UpdateFile;
-        if (file == null) return;
-
-        UpdateWords.Choice choice = await Decide(UpdateWords.Heading(file),
-                                                 UpdateWords.Prompt(file),
-                                                 UpdateWords.Later,
-                                                 UpdateWords.InstallAndRestart);
-        if (choice == UpdateWords.Choice.InstallAndRestart) await InstallUpdateAsync(file);
-    }
-
     private static TextBlock Prose(string text) => new()
     {
         Text = text,
         TextWrapping = TextWrapping.Wrap,
         MaxWidth = 420
     };
-
-    private async Task InstallUpdateAsync(UpdateFile file)
-    {
-        // Installing may exit the app, which would lose an open message, so it is refused up
-        // front.
-        if (composing.Count > 0)
-        {
-            await Answer("Close the message first, then install.", "Nail has not changed.");
-            return;
-        }
-
-        UpdateResult result;
-        try
-        {
-            result = await Task.Run(() => MailCore.UpdateDownload(file.Name, file.Length, file.Sha256));
-        }
-        catch (MailException failure)
-        {
-            await Notice(failure.Message, false);
-            return;
-        }
-
-        UpdateLaunch instructions;
-        try
-        {
-            instructions = await Task.Run(() =>
-                MailCore.UpdateInstructions(result.Staged, Nail.AppIdentity.ProcessId,
-                                            UpdatePackage, Environment.ProcessPath));
-        }
-        catch (MailException failure)
-        {
-            await Notice(failure.Message, false);
-            return;
-        }
-        try { MailCore.UpdateLaunch(instructions); }
-        catch (Exception failure) { await Notice(failure.Message, false); return; }
-        // The app exits only when the instructions ask for it; otherwise it keeps running.
-        if (instructions.Exit == ExitPolicy.Exit) global::Microsoft.UI.Xaml.Application.Current.Exit();
-    }
 
     private async Task ShowSettingsAsync()
     {
@@ -547,7 +459,7 @@ public sealed partial class MainWindow
     {
         List<string> senders;
         // A failed read shows the same as having no senders.
-        try { senders = await Task.Run(() => MailCore.RemoteSenders(owner.Id)); }
+        try { senders = await Task.Run(() => MailCore.RemoteImagesList(owner.Id)); }
         catch (Exception) { senders = new List<string>(); }
 
         StackPanel panel = new StackPanel { Spacing = 6 };
@@ -578,7 +490,7 @@ public sealed partial class MainWindow
                 revoke.IsEnabled = false;
                 try
                 {
-                    await Task.Run(() => MailCore.RemoteSenderRemove(owner.Id, address));
+                    await Task.Run(() => MailCore.RemoteImagesRevoke(owner.Id, address));
                     // The row is removed only after the core has dropped the sender. On failure it
                     // stays and the error is shown.
                     panel.Children.Remove(row);

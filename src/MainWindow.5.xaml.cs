@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.Security.Cryptography;
-using Nail.Core;
 using Microsoft.UI;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Microsoft.UI.Input;
@@ -44,6 +43,4 @@ public sealed partial class MainWindow : Window
     static readonly TimeSpan WatchSettle = TimeSpan.FromSeconds(1);
     static readonly TimeSpan OutboxTick = TimeSpan.FromSeconds(1);
     static readonly TimeSpan PrintTimeout = TimeSpan.FromSeconds(20);
-
-    sealed partial record UndoStep(string AccountId, string From, string To, List<string> MessageIds);
 }

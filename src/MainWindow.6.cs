@@ -195,7 +195,7 @@ namespace Nail.WinUI
                 var directory = Path.Combine(Path.GetTempPath(), "Nail-update");
                 // Run off the UI thread so the window and the progress bar keep responding during
                 // the download.
-                downloaded = (await Task.Run(() => DownloadUpdate(file, directory))).Path;
+                downloaded = (await Task.Run(() => MailCore.UpdateDownload(file, directory))).Path;
             }
             finally
             {

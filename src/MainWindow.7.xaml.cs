@@ -66,7 +66,7 @@ public sealed partial class MainWindow
         try
         {
             // The server call runs off the UI thread.
-            var created = await Task.Run(() => client.CreateFolder(owner, typed, under));
+            var created = await Task.Run(() => MailCore.MailboxCreate(owner.Id, typed, under));
             Say(string.Empty);
             await ReloadFoldersAsync(owner);
             Announce($"{typed} created, and subscribed to. Your server calls it {created.Path}.");
@@ -115,7 +115,7 @@ public sealed partial class MainWindow
         // same value.
         var package = UpdatePackage;
         UpdateOffer offer;
-        try { offer = await Task.Run(() => new SparkleUpdater().Check(package)); }
+        try { offer = await Task.Run(() => MailCore.UpdateCheck(AppVersion, package)); }
         catch (Exception) when (silent) { return; }
         if (!offer.Available)
         {

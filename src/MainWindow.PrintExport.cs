@@ -98,7 +98,7 @@ public sealed partial class MainWindow
         {
             // Runs off the UI thread. The finally clears the status line even when the export
             // throws, and the error still reaches the caller.
-            exported = await Task.Run(() => Core.ExportMessageFile(owner.Id, mailbox.Path, uids, format));
+            exported = await Task.Run(() => MailCore.Export(owner.Id, mailbox.Path, uids, format));
         }
         finally
         {

@@ -16,10 +16,10 @@ public sealed partial class MainWindow
     /// Fetches an attachment from the Core and saves it where the person picks,
     /// starting in Downloads.
     /// </summary>
-    private async Task SaveAttachmentAsync(AccountRecord selectedAccount, FolderRecord selectedFolder, uint uid, AttachmentInfo attachment)
+    internal async Task SaveAttachmentAsync(AccountRecord selectedAccount, FolderRecord selectedFolder, uint uid, AttachmentInfo attachment)
     {
         // Fetched before the picker opens, so a failed fetch never shows the save dialog.
-        AttachmentData data = await Task.Run(() => Core.GetAttachmentData(selectedAccount.Id, selectedFolder.Path, uid, attachment.Id));
+        AttachmentData data = await Task.Run(() => MailCore.Attachment(selectedAccount.Id, selectedFolder.Path, uid, attachment.PartId));
 
         var picker = new FileSavePicker { SuggestedStartLocation = PickerLocationId.Downloads };
         InitializeWithWindow.Initialize(picker, Handle);
@@ -101,7 +101,7 @@ public sealed partial class MainWindow
 
         try
         {
-            await Task.Run(() => Core.SaveSearch(wanted));
+            await Task.Run(() => MailCore.SearchSave(wanted));
         }
         catch (MailCoreException error)
         {

@@ -118,7 +118,7 @@ public sealed partial class MainWindow
 
     void SelectEverything()
     {
-        if (listShown != ListPane.Conversations || conversations.Count == 0)
+        if (listShown != ListPane.Mail || conversations.Count == 0)
             return;
         MessageList.SelectAll();
         UpdateBulkCommands();
@@ -314,7 +314,7 @@ public sealed partial class MainWindow
     {
         // One message shows its own commands in the reading pane; the band is
         // for collecting things together.
-        var collecting = listShown == ListPane.Conversations &&
+        var collecting = listShown == ListPane.Mail &&
             MessageList.SelectedItems.Count > 1;
         var visibility = collecting ? Visibility.Visible : Visibility.Collapsed;
         BulkReadButton.Visibility = visibility;
@@ -595,7 +595,7 @@ public sealed partial class MainWindow
     void PrintShortcut(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
     {
         args.Handled = true;
-        _ = Guarded(PrintAsync);
+        _ = Guarded(() => PrintAsync(false));
     }
 
     void SelectAllShortcut(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
