@@ -756,7 +756,7 @@ public sealed partial class MainWindow : Window
         }
         var issued = listGeneration;
         var role = Unified.RoleOf(slot);
-        // A unified list is read whole from the cache, so there is no older page to fetch.
+        // No older page is asked for until the first is in; one short of the limit is all there is.
         canLoadOlder = false;
         reachedStart = true;
         try
@@ -767,6 +767,8 @@ public sealed partial class MainWindow : Window
                 return;
             }
             messages = items;
+            reachedStart = items.Count < settings.MessageLimit;
+            canLoadOlder = !reachedStart;
             RebuildConversations();
             await RegroupUnifiedAsync(issued, role);
         }

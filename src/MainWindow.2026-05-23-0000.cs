@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
         chosen.Open();
     }
 
-    async Task ReplyAcrossAsync(bool all)
+    async Task ReplyAsync(bool all)
     {
         if (Selected() is not { } message || HomeOf(message) is not (var owner, var inFolder)) return;
         try

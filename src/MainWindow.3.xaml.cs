@@ -262,6 +262,7 @@ public sealed partial class MainWindow
             accountsPane.Children.Add(NameSection(current));
             accountsPane.Children.Add(StorageSection(current));
             accountsPane.Children.Add(await SignInSectionAsync(current));
+            accountsPane.Children.Add(ScreenButton(sheet, "Remove this account…", "Remove this account from Nail", RemoveAccountAsync));
         }
         else accountsPane.Children.Add(NoAccountNote());
         accountsPane.Children.Add(ScreenButton(sheet, "Add Account…",

@@ -263,7 +263,7 @@ public sealed partial class MainWindow : Window
             {
                 // The import is stored in afterSettings rather than started here, and the settings
                 // sheet is hidden.
-                afterSettings = () => ImportMailAsync(wanted);
+                afterSettings = () => MenuImport(wanted);
                 sheet?.Hide();
             };
             formats.Children.Add(button);

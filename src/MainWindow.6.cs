@@ -224,7 +224,7 @@ namespace Nail.WinUI
             Application.Current.Exit();
         }
 
-        static async void OpenLink(string uri)
+        internal static async void OpenExternally(string uri)
         {
             // Only absolute http, https and mailto links are launched. Anything else, such as file
             // paths or other schemes, is dropped silently.

@@ -24,7 +24,7 @@ namespace Nail.WinUI;
 
 public sealed partial class MainWindow
 {
-    private async Task PickFolderAsync(string? parent)
+    private async Task AskNewFolderAsync(string? parent)
     {
         // The account is captured once so the create call and the reload use the same account even
         // if the selection changes while awaiting.

@@ -28,7 +28,7 @@ public sealed partial class MainWindow
     /// Lays the given page out in a hidden web view the size of a letter page, with
     /// scripts turned off, and opens the system's print dialog on it.
     /// </summary>
-    private async Task PrintHtmlAsync(string html)
+    private async Task PrintDocumentAsync(string html)
     {
         // A hidden view the size of the print page. The wait for it to load is
         // bounded, so a page that never finishes does not hold the print up forever.
@@ -80,7 +80,7 @@ public sealed partial class MainWindow
     /// Writes the selected messages out as a file: a single message as .eml, a selection of
     /// more than one as .mbox.
     /// </summary>
-    private async Task ExportMessageAsync(IReadOnlyList<MailItem> chosen)
+    private async Task SaveMailAsync(IReadOnlyList<MailItem> chosen)
     {
         if (account is not { } owner || folder is not { } mailbox || chosen.Count == 0)
         {

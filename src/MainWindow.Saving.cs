@@ -45,7 +45,7 @@ public sealed partial class MainWindow
     /// <summary>
     /// Keeps the current search in the sidebar under a name the person chooses.
     /// </summary>
-    private async Task KeepSearchAsync()
+    private async Task SaveSearchAsync()
     {
         // An empty search has nothing to keep, so no dialog is shown.
         if (filter.Length == 0)
