@@ -236,8 +236,8 @@ public sealed partial class MainWindow
     // MARK: The Outbox
 
     /// <summary>
-    /// Reads what waits to go out for the open account. A refusal is told once; while something
-    /// is held, the Outbox is read again every second until it has gone.
+    /// Reads what waits to go out for the open account. A refusal is told once; while a send is
+    /// held for its undo, the Outbox is read again every second, and it goes once the hold is over.
     /// </summary>
     async Task RefreshOutboxAsync()
     {
@@ -262,8 +262,13 @@ public sealed partial class MainWindow
         if (refused.Count > 0 && refused.Count != refusedShown)
             Problem(InfoBarSeverity.Warning, refused.Count == 1 ? $"“{refused[0].Title}” was refused" : $"{refused.Count} things in the Outbox were refused", refused[0].Detail);
         refusedShown = refused.Count;
+        // A send later is not counted down; the undo window is.
+        var held = found.Exists(item => item.IsUndoable && !item.IsScheduled);
         outboxTick ??= NewOutboxTimer();
-        if (found.Exists(item => item.NotBefore > DateTimeOffset.UtcNow.ToUnixTimeSeconds()))
+        // When the last hold runs out, what it held goes.
+        if (!held && outboxTick.IsRunning)
+            _ = FlushOutboxAsync();
+        if (held)
             outboxTick.Start();
         else
             outboxTick.Stop();
