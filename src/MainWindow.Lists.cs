@@ -44,10 +44,14 @@ public sealed partial class MainWindow
         if (open is null)
         {
             StopWatching();
+            listGeneration++;
             account = null;
             folder = null;
             folders = [];
             messages = [];
+            FolderTitle.Text = string.Empty;
+            ClearReader();
+            ShowPane(ListPane.Mail);
             RebuildConversations();
             ShowFolders();
             return;
@@ -61,6 +65,11 @@ public sealed partial class MainWindow
         }
         account = null;
         await ShowMailboxAsync(open, null);
+        if (noticed is { } clicked)
+        {
+            noticed = null;
+            OpenFromNotice(clicked);
+        }
     }
 
     /// <summary>Opens one of an account's mailboxes, or its inbox, reading its mailboxes first when the account changes.</summary>
@@ -151,7 +160,7 @@ public sealed partial class MainWindow
                 }
             }
             DrawSavedSearches();
-            Folders.SelectedItem = Rows(Folders.MenuItems).FirstOrDefault(row => row.Tag switch
+            Folders.SelectedItem = SidebarRows(Folders.MenuItems).FirstOrDefault(row => row.Tag switch
             {
                 ListPane pane => listShown == pane,
                 UnifiedFolder slot => listShown == ListPane.Mail && unified?.Role == slot.Role,
@@ -188,13 +197,13 @@ public sealed partial class MainWindow
         return row;
     }
 
-    static IEnumerable<NavigationViewItem> Rows(IList<object> items) =>
-        items.OfType<NavigationViewItem>().SelectMany(row => Rows(row.MenuItems).Prepend(row));
+    static IEnumerable<NavigationViewItem> SidebarRows(IList<object> items) =>
+        items.OfType<NavigationViewItem>().SelectMany(row => SidebarRows(row.MenuItems).Prepend(row));
 
     /// <summary>What was opened or closed by hand stays so when the sidebar is drawn again.</summary>
     void KeepExpanded(IList<object> items)
     {
-        foreach (var row in Rows(items).Where(row => row.MenuItems.Count > 0))
+        foreach (var row in SidebarRows(items).Where(row => row.MenuItems.Count > 0))
         {
             var key = row.Tag switch
             {

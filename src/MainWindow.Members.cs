@@ -54,6 +54,7 @@ public sealed partial class MainWindow
     (CancellationTokenSource Stop, string AccountId)? watch;
     /// <summary>The bar problems and results are told in, beside the undo bar.</summary>
     InfoBar? told;
+    IDictionary<string, string>? noticed;
 
     const uint ImportBatchSize = 200;
     /// <summary>A profile is accounts and settings; a file past this is something else.</summary>
@@ -343,8 +344,8 @@ public sealed partial class MainWindow
         };
         if (await ShowDialogAsync(Dialog($"Remove {owner.Name}?", sure, "Remove")) != ContentDialogResult.Primary)
             return;
-        await Task.Run(() => MailCore.RemoveAccount(owner.Id));
         StopWatching();
+        await Task.Run(() => MailCore.RemoveAccount(owner.Id));
         account = null;
         folder = null;
         folders = [];
@@ -365,6 +366,12 @@ public sealed partial class MainWindow
     internal void OpenFromNotice(IDictionary<string, string> arguments)
     {
         BringForward();
+        // A notice that started Nail comes before the accounts; it is opened once they are in.
+        if (accounts.Count == 0)
+        {
+            noticed = arguments;
+            return;
+        }
         if (!arguments.TryGetValue("account", out var id) || accounts.Find(entry => entry.Id == id) is not { } owner)
             return;
         arguments.TryGetValue("folder", out var path);
