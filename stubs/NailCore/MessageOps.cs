@@ -197,11 +197,11 @@ public static partial class Engine
         return Newest(MailIn(call.Store, (string)account["id"]!, folder).OfType<JsonObject>().Select(message => new Row(account, folder, message)));
     }
 
-    /// <summary>Every account's folder of that role, newest first.</summary>
+    /// <summary>Every account's folder of that role (the app asks in lower case), newest first.</summary>
     static List<Row> Across(Store store, string role) => Newest(
         from account in Accounts(store).OfType<JsonObject>()
         from box in MailboxesOf(store, (string)account["id"]!).OfType<JsonObject>()
-        where (string?)box["role"] == role
+        where string.Equals((string?)box["role"], role, StringComparison.OrdinalIgnoreCase)
         from message in MailIn(store, (string)account["id"]!, (string)box["path"]!).OfType<JsonObject>()
         select new Row(account, (string)box["path"]!, message));
 

@@ -132,14 +132,16 @@ public class MessageTests : Engine
         Mailbox.Import(ann.Id, Inbox, Three[0], Three[2]);
         Mailbox.Import(bob.Id, Inbox, Three[1]);
 
-        var first = MailCore.CachedAcross("Inbox", 2);
+        // The role as the window asks for it: the unified row's, through Unified.RoleOf.
+        var inbox = Unified.RoleOf(MailCore.UnifiedFolders()[0]);
+        var first = MailCore.CachedAcross(inbox, 2);
         Assert.Equal([(ann.Id, "Report"), (bob.Id, "Re: Lunch?")], first.Select(item => (item.AccountId!, item.Subject)));
         Assert.All(first, item => Assert.True(item.FromAnotherAccount && item.Folder == Inbox));
         var last = first[^1];
-        var rest = MailCore.CachedAcross("Inbox", 2, last.Uid, last.Timestamp, last.AccountId, last.Folder);
+        var rest = MailCore.CachedAcross(inbox, 2, last.Uid, last.Timestamp, last.AccountId, last.Folder);
         Assert.Equal(["Lunch?"], rest.Select(item => item.Subject));
 
-        var lunch = Assert.Single(MailCore.ThreadsAcross("Inbox", 10), thread => thread.MessageCount == 2);
+        var lunch = Assert.Single(MailCore.ThreadsAcross(inbox, 10), thread => thread.MessageCount == 2);
         Assert.True(lunch.CrossesAccounts);
         Assert.Equal(2, Conversation.FromThreads([lunch], [.. first, .. rest])[0].Messages.Count);
     }
