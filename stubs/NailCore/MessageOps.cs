@@ -134,7 +134,8 @@ public static partial class Engine
             var unread = MailIn(call.Store, (string)AccountOf(call)["id"]!, call.Need("folder")).OfType<JsonObject>().Where(message => !(bool)message["seen"]!).ToList();
             foreach (var message in unread) message["seen"] = true;
             call.Store.Save();
-            return new JsonObject { ["marked"] = unread.Count, ["queued"] = new JsonObject { ["queued"] = false, ["id"] = 0, ["not_before"] = 0 } };
+            // No queued entry: the app reads one as the server being out of reach.
+            return new JsonObject { ["marked"] = unread.Count, ["queued"] = null };
         };
         ops["snooze"] = call =>
         {

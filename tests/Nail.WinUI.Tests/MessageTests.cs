@@ -89,7 +89,8 @@ public class MessageTests : Engine
         var flagged = MailCore.CachedMessages(ann.Id, Inbox, 50)[0];
         Assert.True(flagged.Starred);
         Assert.Equal(["lunch"], flagged.Labels);
-        Assert.Equal(3u, MailCore.MarkFolderRead(ann.Id, Inbox).Marked);
+        var read = MailCore.MarkFolderRead(ann.Id, Inbox);
+        Assert.True(read.Marked == 3 && read.Queued is null);
 
         Assert.Null(MailCore.Move(ann.Id, Inbox, "Archive", list[0].Uid));
         Assert.True(MailCore.JunkMark(ann.Id, Inbox, [list[1].Uid], true).Applied.Count == 1);
