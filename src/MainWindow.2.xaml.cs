@@ -418,9 +418,9 @@ public sealed partial class MainWindow : Window
             markReadDelay?.Cancel();
             return;
         }
-        // Unified folders and searches have no single open account or folder, so their rows open
-        // through a separate path.
-        if (unified is not null || openSearch is not null)
+        // Unified folders, searches and hits from other mailboxes have no single open account or
+        // folder, so their rows open through a separate path.
+        if (AcrossAccounts(selectedConversation.Messages))
         {
             // Reselecting the conversation already shown keeps its panes and any pending mark-read
             // timer.
