@@ -518,6 +518,10 @@ public sealed partial class MainWindow
         };
         messages = messages.ConvertAll(Flagged);
         hits = hits?.ConvertAll(Flagged);
+        // The reader shows the change too, and its commands act on the message as it now is.
+        foreach (var pane in panes.Where(pane => places.Contains(pane.Item.Place)))
+            pane.Refresh(Flagged(pane.Item));
+        openMessage = focused?.Item ?? openMessage;
         RebuildConversations();
     }
 
