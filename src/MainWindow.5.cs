@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
 
     async Task ShowSourceAsync(MailItem item)
     {
-        if (account is not { } owner || folder is not { } mailbox)
+        if (HomeOf(item) is not (var owner, var mailbox))
         {
             Warn("Open a message first.");
             return;
@@ -183,8 +183,7 @@ public sealed partial class MainWindow : Window
     /// printed at all, what is already on screen is printed instead rather than nothing at all.</summary>
     async Task PrintAsync(bool allowRemote)
     {
-        if (account is not { } owner || folder is not { } mailbox ||
-            Selected() is not { } item)
+        if (Selected() is not { } item || HomeOf(item) is not (var owner, var mailbox))
         {
             Warn("Open a message before printing.");
             return;

@@ -82,7 +82,9 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task SaveMailAsync(IReadOnlyList<MailItem> chosen)
     {
-        if (account is not { } owner || folder is not { } mailbox || chosen.Count == 0)
+        // Every message saved together comes from the one mailbox they share.
+        if (chosen.Count == 0 || chosen.Any(item => (item.AccountId, item.Folder) != (chosen[0].AccountId, chosen[0].Folder))
+            || HomeOf(chosen[0]) is not (var owner, var mailbox))
         {
             Warn("Select a message first.");
             return;
