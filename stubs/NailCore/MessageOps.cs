@@ -201,7 +201,7 @@ public static partial class Engine
     static List<Row> Across(Store store, string role) => Newest(
         from account in Accounts(store).OfType<JsonObject>()
         from box in MailboxesOf(store, (string)account["id"]!).OfType<JsonObject>()
-        where (string?)box["role"] == role
+        where string.Equals((string?)box["role"], role, StringComparison.OrdinalIgnoreCase)
         from message in MailIn(store, (string)account["id"]!, (string)box["path"]!).OfType<JsonObject>()
         select new Row(account, (string)box["path"]!, message));
 

@@ -4,7 +4,7 @@ namespace Nail.WinUI.Tests;
 
 /// <summary>The rules the rule editor and the rules dialog rest on: what makes a rule whole, the
 /// order rules run in, and what a run over a mailbox is said to have done.</summary>
-public class RuleTests : Engine
+public class RuleEditingTests : Engine
 {
     static readonly RuleRecord Whole = new("Reports")
     {
