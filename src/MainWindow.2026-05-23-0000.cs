@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
 
         ReaderEmpty.Visibility = Visibility.Collapsed;
         ReaderContent.Visibility = Visibility.Visible;
-        JunkButton.Label = "Junk";
+        JunkButton.Label = InJunk ? "Not junk" : "Junk";
         Subject.Text = conversation.Subject;
         ToolTipService.SetToolTip(Subject, conversation.Subject);
 
