@@ -513,7 +513,7 @@ internal sealed class MessagePane
         bodyHost.Height = HeightFor(body);
 
         var document = string.IsNullOrWhiteSpace(body.Html)
-            ? $"<pre>{Escape(body.Text)}</pre>"
+            ? $"<pre>{Escape(body.Text ?? string.Empty)}</pre>"
             : body.Html;
 
         // Before first paint: once the pixels are up, a picture that arrives
