@@ -745,6 +745,7 @@ public sealed partial class MainWindow : Window
         labelFilter = null;
         ShowLabelFilter();
         searchScope = "all";
+        BuildSearchTools();
         SearchBox.PlaceholderText = "Search everything";
         _ = OpenUnifiedAsync();
     }

@@ -455,6 +455,7 @@ public sealed partial class MainWindow : Window
         SearchBox.Text = search.Query;
         filter = search.Query;
         searchScope = search.Scope;
+        BuildSearchTools();
 
         int issued = listGeneration;
         try

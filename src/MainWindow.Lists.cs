@@ -104,6 +104,7 @@ public sealed partial class MainWindow
         labelFilter = null;
         ShowLabelFilter();
         searchScope = "folder";
+        BuildSearchTools();
         SearchBox.PlaceholderText = "Search " + (box?.Name ?? owner.Name);
         ShowPane(ListPane.Mail);
         RebuildConversations();
