@@ -205,7 +205,7 @@ public static partial class Engine
         {
             var members = group["members"] as JsonArray ?? (JsonArray)(group["members"] = new JsonArray());
             Remove(members, id);
-            if (wanted.Contains((string?)group["id"])) members.Add(id);
+            if (wanted.Contains((string?)group["id"])) members.Add((JsonNode)id);
         }
     }
 

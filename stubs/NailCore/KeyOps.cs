@@ -95,7 +95,7 @@ public static partial class Engine
                 if (item is PgpSecretKeyRing secret)
                 {
                     var key = secret.GetSecretKey();
-                    if (key.KeyEncryptionAlgorithm != SymmetricKeyAlgorithmTag.Null && !Opens(key, call.Text("passphrase")))
+                    if (!Opens(key, call.Text("passphrase") ?? ""))
                         throw new Fail("auth", call.Text("passphrase") is null ? "The secret key in that file is protected by a passphrase." : "That passphrase does not open the secret key.");
                     using var encoded = new MemoryStream();
                     foreach (var half in secret.GetPublicKeys()) half.Encode(encoded);
@@ -160,7 +160,7 @@ public static partial class Engine
             JsonArray found = [], missing = [];
             foreach (var email in call.Texts("emails"))
             {
-                if (KeyFor(ring, email) is not { } keys) { missing.Add(email); continue; }
+                if (KeyFor(ring, email) is not { } keys) { missing.Add((JsonNode)email); continue; }
                 var key = KeyOut(call.Store, ring, keys);
                 found.Add(new JsonObject
                 {
@@ -202,23 +202,23 @@ public static partial class Engine
     }
 
     static PgpKeyRingGenerator Generator(PgpKeyPair master, string name, string passphrase, PgpSignatureSubpacketGenerator flags, SecureRandom random) =>
-        new(PgpSignature.PositiveCertification, master, name, passphrase == "" ? SymmetricKeyAlgorithmTag.Null : SymmetricKeyAlgorithmTag.Aes256,
+        new(PgpSignature.PositiveCertification, master, name, SymmetricKeyAlgorithmTag.Aes256,
             HashAlgorithmTag.Sha256, passphrase.ToCharArray(), true, flags.Generate(), null, random);
 
     static JsonObject KeyMeta(Store store) => store.Object("keys");
 
     static string Hex(PgpPublicKey key) => Convert.ToHexString(key.GetFingerprint());
 
-    static bool Opens(PgpSecretKey key, string? passphrase)
+    static bool Opens(PgpSecretKey key, string passphrase)
     {
-        try { return passphrase is not null && key.ExtractPrivateKey(passphrase.ToCharArray()) is not null; }
+        try { return key.ExtractPrivateKey(passphrase.ToCharArray()) is not null; }
         catch (PgpException) { return false; }
     }
 
-    /// <summary>The passphrase of the secret key's ring when it is unprotected or unlocked; null while locked.</summary>
+    /// <summary>The passphrase of the secret key's ring when it is empty or unlocked; null while locked.</summary>
     internal static string? Passphrase(Store store, Keyring ring, PgpSecretKey key)
     {
-        if (key.KeyEncryptionAlgorithm == SymmetricKeyAlgorithmTag.Null) return "";
+        if (Opens(key, "")) return "";
         var fingerprint = Hex(ring.SecretKeyRingBundle.GetSecretKeyRing(key.KeyId).GetPublicKey());
         return Unlocked.GetValueOrDefault(store.File)?.GetValueOrDefault(fingerprint) ?? (string?)KeyMeta(store)[fingerprint]?["remembered"];
     }

@@ -98,7 +98,7 @@ public static partial class Engine
             {
                 if (Conditions(rule).Any(condition => NeedsPlaintext.Contains((string?)condition["field"])) && Encrypted(message))
                 {
-                    unreadable.Add((string?)rule["name"]);
+                    unreadable.Add(rule["name"]?.DeepClone());
                     continue;
                 }
                 var conditions = Conditions(rule).ToList();
@@ -109,7 +109,7 @@ public static partial class Engine
                 string? error = null;
                 foreach (var action in (rule["actions"] as JsonArray ?? []).OfType<JsonObject>())
                 {
-                    try { done.Add(Act(store, account, folder, message, action, ref to, ref stop)); }
+                    try { done.Add((JsonNode)Act(store, account, folder, message, action, ref to, ref stop)); }
                     catch (Fail fail) { error = fail.Message; }
                 }
                 hits.Add(new JsonObject { ["rule_id"] = rule["id"]?.DeepClone(), ["rule_name"] = rule["name"]?.DeepClone(), ["actions"] = done, ["error"] = error });
@@ -223,11 +223,11 @@ public static partial class Engine
                 var flag = (string?)action["flag"] ?? "";
                 var keywords = (JsonArray)message["keywords"]!;
                 Remove(keywords, flag);
-                if (on) keywords.Add(flag);
+                if (on) keywords.Add((JsonNode)flag);
                 return $"set_flag:{flag}{off}";
             case "move_to_junk":
                 Remove((JsonArray)message["keywords"]!, "$Junk");
-                ((JsonArray)message["keywords"]!).Add("$Junk");
+                ((JsonArray)message["keywords"]!).Add((JsonNode)"$Junk");
                 to = RolePath(store, accountId, "Junk");
                 return type;
             case "delete":
@@ -251,11 +251,7 @@ public static partial class Engine
     }
 
     /// <summary>An outgoing DraftRecord about a message, for the forward and reply actions.</summary>
-    static JsonObject Draft(JsonArray to, string subject, string text, JsonObject message) => new()
-    {
-        ["to"] = to, ["cc"] = new JsonArray(), ["bcc"] = new JsonArray(),
-        ["subject"] = subject, ["text"] = text, ["html"] = null, ["attachments"] = new JsonArray(),
-        ["in_reply_to"] = message["message_id"]?.DeepClone(),
-        ["references"] = new JsonArray([.. $"{message["references"]} {message["message_id"]}".Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => (JsonNode)id)]),
-    };
+    static JsonObject Draft(JsonArray to, string subject, string text, JsonObject message) =>
+        Draft(to, [], subject, text, [], (string?)message["message_id"],
+            [.. $"{message["references"]} {message["message_id"]}".Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => (JsonNode)id)]);
 }

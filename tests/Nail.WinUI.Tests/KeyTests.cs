@@ -1,0 +1,66 @@
+using Xunit;
+
+namespace Nail.WinUI.Tests;
+
+public class KeyTests : Engine
+{
+    [Fact]
+    public void A_key_is_generated_exported_deleted_and_imported_back()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        var made = MailCore.KeyGenerate(account.Id, account.Email, "Ann", "ed25519", 365, "a long passphrase");
+        Assert.Equal((true, "ed25519", "Ann", false), (made.IsOwn, made.Algorithm, made.Who, made.Unlocked));
+
+        var export = MailCore.KeyExport(made.Fingerprint, false, "");
+        Assert.StartsWith("-----BEGIN PGP PUBLIC KEY BLOCK-----", export.Armored);
+        Assert.True(MailCore.KeyDelete(made.Fingerprint));
+        Assert.Empty(MailCore.KeyList());
+
+        var report = MailCore.KeyImport(export.DataBase64, "", null);
+        Assert.Equal("One key imported.", report.Describe());
+        Assert.Equal((made.Fingerprint, false), (report.Imported.Single().Fingerprint, report.Imported.Single().HasSecret));
+    }
+
+    [Fact]
+    public void A_wrong_passphrase_is_refused_as_locked()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        var key = MailCore.KeyGenerate(account.Id, account.Email, null, "ed25519", null, "a long passphrase");
+        Assert.Equal("locked", Assert.Throws<MailCoreException>(() => MailCore.KeyPassphraseUnlock(key.Fingerprint, "wrong", false)).Kind);
+
+        MailCore.KeyPassphraseUnlock(key.Fingerprint, "a long passphrase", false);
+        Assert.True(MailCore.KeyList(account.Id).Single().Unlocked);
+        MailCore.KeyPassphraseLock(key.Fingerprint);
+        Assert.True(MailCore.KeyList(account.Id).Single().CanUnlock);
+    }
+
+    [Fact]
+    public void A_secret_key_file_is_refused_without_its_passphrase()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        var key = MailCore.KeyGenerate(account.Id, account.Email, null, "ed25519", null, "");
+        var export = MailCore.KeyExport(key.Fingerprint, true, "file passphrase");
+        MailCore.KeyDelete(key.Fingerprint);
+
+        var refused = Assert.Throws<MailCoreException>(() => MailCore.KeyImport(export.DataBase64, "", account.Id));
+        Assert.Equal(Security.KeyTrouble.WrongPassphrase, Security.Diagnose(refused.Kind, refused.Message));
+        Assert.Equal(Security.KeyTrouble.NotAKeyFile, Security.Diagnose("invalid", Assert.Throws<MailCoreException>(() => MailCore.KeyImport("aGVsbG8=", "", account.Id)).Message));
+        Assert.Equal(1, MailCore.KeyImport(export.DataBase64, "file passphrase", account.Id).SecretKeys);
+        Assert.True(Security.Signing(MailCore.KeyList(account.Id), account.Id, 0).Single().HasSecret);
+    }
+
+    [Fact]
+    public void A_message_cannot_be_encrypted_to_a_recipient_without_a_key()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        MailCore.KeyGenerate(account.Id, account.Email, null, "ed25519", null, "");
+        var keys = MailCore.KeyForRecipients(["ann@example.org", "eve@example.org"]);
+        Assert.Equal(["eve@example.org"], keys.Missing);
+        Assert.Equal("ann@example.org", keys.Found.Single().Email);
+
+        var draft = DraftRecord.Empty() with { To = [new RecipientRecord("eve@example.org", "Eve")], Subject = "Hi", Text = "Hello.", Security = new DraftSecurity(false, true, Security.OpenPgp) };
+        MailCore.Send(account.Id, draft, 0);
+        Assert.Equal(1, MailCore.FlushActions(account.Id).Failed);
+        Assert.Contains("eve@example.org", MailCore.OutboxList(account.Id).Single().LastError);
+    }
+}
