@@ -22,6 +22,25 @@ public class KeyTests : Engine
     }
 
     [Fact]
+    public void A_signed_and_encrypted_message_is_sent_and_read_back_verified_and_decrypted()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        var key = MailCore.KeyGenerate(ann.Id, ann.Email, "Ann", "ed25519", null, "a long passphrase");
+        MailCore.KeyGenerate(bob.Id, bob.Email, "Bob", "ed25519", null, "");
+        MailCore.KeyPassphraseUnlock(key.Fingerprint, "a long passphrase", false);
+
+        var draft = DraftRecord.Empty() with { To = [new RecipientRecord(bob.Email, "Bob")], Subject = "Plans", Text = "Meet at noon.", Security = new DraftSecurity(true, true, Security.OpenPgp) };
+        MailCore.Send(ann.Id, draft, 0);
+        Assert.Equal(1, MailCore.FlushActions(ann.Id).Completed);
+
+        var body = MailCore.Body(bob.Id, "INBOX", 1, false);
+        Assert.Equal("Encrypted and signed", Security.Summary(body.Security));
+        Assert.Equal((Security.ValidSignature, "Ann <ann@example.org>"), (body.Security!.Signature.Status, body.Security.Signature.Signer!.Display));
+        Assert.Contains("Meet at noon.", body.Text);
+    }
+
+    [Fact]
     public void A_wrong_passphrase_is_refused_as_locked()
     {
         var account = Mailbox.Account("ann@example.org");
