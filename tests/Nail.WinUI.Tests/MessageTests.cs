@@ -151,8 +151,11 @@ public class MessageTests : Engine
     public void Sync_counts_new_mail_once_and_a_change_wakes_the_watcher()
     {
         var ann = Mailbox.Account("ann@example.org");
+        MailCore.RuleAdd(ann.Id, new RuleRecord("Lunch") { Conditions = [new("subject", "contains", "lunch")], Actions = [new ActionRecord("star")] });
         Mailbox.Import(ann.Id, Inbox, Three[0]);
-        Assert.Equal(1, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
+        // What the rules did on the new mail comes with the sync, for the window to tell.
+        var synced = MailCore.Sync(ann.Id, Inbox, 50);
+        Assert.Equal((1, 1), (synced.NewMessages, synced.Rules?.Matched));
         Assert.Equal(0, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
         Assert.False(MailCore.WaitForChange(ann.Id, Inbox, 50));
 
