@@ -369,6 +369,8 @@ public sealed partial class MainWindow : Window
             syncingAll = false;
         }
         await UpdateBadgeAsync();
+        if (unified is not null)
+            await OpenUnifiedAsync();
     }
 
     private void AnnounceNewMail(AccountRecord entry, FolderRecord inbox, SyncReport report, bool onScreen)

@@ -521,7 +521,8 @@ public sealed partial class MainWindow
         // A sync shows the whole mailbox again, so an active filter or search is cleared first.
         if (filter.Length > 0 || hits is not null)
             ClearSearch();
-        _ = SyncAsync();
+        // The unified mailboxes are every account's: each inbox is synced, then the list read again.
+        _ = unified is null ? SyncAsync() : SyncAllInboxesAsync();
     }
 
     /// <summary>Sends whatever this device wrote while the server was out of reach.</summary>
