@@ -63,7 +63,7 @@ public static partial class Engine
             var fresh = MailIn(call.Store, id, folder).OfType<JsonObject>()
                 .Where(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0)).ToList();
             mark["synced"] = call.Store.Root["arrived"]?.DeepClone();
-            if (fresh.Count > 0) RunIncoming(call.Store, id, folder, fresh);
+            var rules = fresh.Count > 0 ? RunIncoming(call.Store, id, folder, fresh) : null;
             var rows = RowsIn(call, folder);
             var shown = rows.Take(Limit(call)).ToList();
             if (shown.Count > 0) mark["held_from"] = Math.Min((long?)mark["held_from"] ?? long.MaxValue, shown.Min(row => row.Uid));
@@ -76,6 +76,7 @@ public static partial class Engine
                 ["rebuilt"] = false,
                 ["messages"] = Items(shown, false),
                 ["unsnoozed"] = woken,
+                ["rules"] = rules,
             };
         };
         ops["wait_for_change"] = call =>

@@ -159,9 +159,9 @@ public class MessageTests : Engine
         Assert.True(watcher.Wait(10000) && watcher.Result);
         Assert.Equal(1, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
         var cancelled = Task.Run(() => MailCore.WaitForChange(ann.Id, Inbox, 30000));
-        Thread.Sleep(200);
-        MailCore.WaitCancel(ann.Id);
-        Assert.True(cancelled.Wait(10000) && !cancelled.Result);
+        // Cancelled until it ends: a cancel that comes before the call waits has nothing to wake.
+        while (!cancelled.Wait(100)) MailCore.WaitCancel(ann.Id);
+        Assert.False(cancelled.Result);
     }
 
     [Fact]

@@ -26,6 +26,18 @@ public class RuleTests : Engine
     }
 
     [Fact]
+    public void A_rule_on_new_mail_files_it_when_sync_brings_it_in()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        MailCore.RuleAdd(account.Id, FromNews());
+        Mailbox.Import(account.Id, "INBOX", Mailbox.Message("Weekly", from: "News <news@list.org>"));
+
+        var report = MailCore.Sync(account.Id, "INBOX", 50);
+        Assert.Equal(1, report.Rules!.FiledAway);
+        Assert.Empty(MailCore.CachedMessages(account.Id, "INBOX", 50));
+    }
+
+    [Fact]
     public void A_rule_matching_any_condition_acts_where_one_matching_all_does_not()
     {
         var account = Mailbox.Account("ann@example.org");
