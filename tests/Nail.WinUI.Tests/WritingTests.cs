@@ -107,8 +107,10 @@ public class WritingTests : Engine
         var own = MailCore.IdentityList(ann.Id).Single();
         Assert.True(own.Email == "ann@example.org" && own.IsDefault);
 
-        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { IsDefault = true });
-        MailCore.IdentityUpdate(ann.Id, work with { DisplayName = "Ann at work" });
+        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { IsDefault = true, SignatureText = "Ann" });
+        // The section sends an emptied signature as null, which takes it away.
+        MailCore.IdentityUpdate(ann.Id, work with { DisplayName = "Ann at work", SignatureText = null! });
+        Assert.Null(MailCore.IdentityList(ann.Id).Single(one => one.Id == work.Id).SignatureText);
         Assert.Equal(["ann <ann@example.org>", "Ann at work <ann@work.example.org>"], MailCore.IdentityList(ann.Id).Select(one => one.Display));
         Assert.Equal(work.Id, MailCore.IdentityList(ann.Id).Single(one => one.IsDefault).Id);
 
