@@ -355,7 +355,16 @@ public static partial class Engine
             if (reference is { Length: > 0 }) mime.References.Add(reference.Trim('<', '>'));
         if ((string?)draft["priority"] is "high" or "low") mime.Importance = (string?)draft["priority"] == "high" ? MessageImportance.High : MessageImportance.Low;
         if ((bool?)draft["request_receipt"] == true) mime.Headers[HeaderId.DispositionNotificationTo] = email;
-        var body = new BodyBuilder { TextBody = (string?)draft["text"] is { Length: > 0 } text ? text : null, HtmlBody = (string?)draft["html"] };
+        if (mime.ReplyTo.Count == 0 && MailboxAddress.TryParse((string?)identity?["reply_to"] ?? "", out var replies)) mime.ReplyTo.Add(replies);
+        // The compose window leaves its own signature out of the body: it goes under the text, and
+        // into the HTML above the quote, unless the text already holds it.
+        var (signature, markup) = Signature(account, identity);
+        var text = (string?)draft["text"] is { Length: > 0 } written ? written : null;
+        if (text is not null && signature is not null && !text.ReplaceLineEndings("\n").Contains("-- \n" + signature)) text = text.TrimEnd() + "\n\n-- \n" + signature + "\n";
+        var html = (string?)draft["html"];
+        if (html is { Length: > 0 } && markup is not null)
+            html = html.Insert(html.IndexOf("<blockquote", StringComparison.OrdinalIgnoreCase) is >= 0 and var quote ? quote : html.Length, $"<div class=\"nail-signature\">--&nbsp;<br>{markup}</div>");
+        var body = new BodyBuilder { TextBody = text, HtmlBody = html };
         foreach (var file in (draft["attachments"] as JsonArray ?? []).OfType<JsonObject>())
         {
             var data = Convert.FromBase64String((string?)file["data_base64"] ?? "");
@@ -366,6 +375,17 @@ public static partial class Engine
         }
         mime.Body = body.ToMessageBody();
         return mime;
+    }
+
+    /// <summary>The identity's signature as text and as HTML, as the compose window words it: its own,
+    /// or the account's for the default identity; null where there is none.</summary>
+    static (string? Text, string? Html) Signature(JsonObject account, JsonObject? identity)
+    {
+        static string? Kept(JsonNode? value) => (string?)value is { } text && text.Trim().Length > 0 ? text.ReplaceLineEndings("\n").TrimEnd() : null;
+        var borrowed = (bool?)identity?["is_default"] == true ? Kept(account["signature"]) : null;
+        var text = Kept(identity?["signature_text"]) ?? (identity?["signature_html"] is null ? borrowed : null);
+        var html = Kept(identity?["signature_html"])?.Trim() ?? ((Kept(identity?["signature_text"]) ?? borrowed) is { } plain ? System.Net.WebUtility.HtmlEncode(plain).Replace("\n", "<br>") : null);
+        return (text, html);
     }
 
     /// <summary>Sends a draft: sealed when its security asks, filed in Sent, and delivered to every

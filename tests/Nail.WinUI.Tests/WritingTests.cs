@@ -119,6 +119,23 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void A_sent_message_carries_its_identity_signature_once_and_its_reply_address()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { SignatureText = "Ann, at work", ReplyTo = "desk@work.example.org" });
+        // Formatted text leaves the compose window without the signature its editor shows; plain
+        // text carries it already.
+        MailCore.Send(ann.Id, To("Formatted", "bob@example.org") with { Text = "", Html = "<p>Hello.</p>", IdentityId = work.Id }, Now);
+        MailCore.Send(ann.Id, To("Plain", "bob@example.org") with { Text = "Hello.\n\n-- \nAnn, at work\n", IdentityId = work.Id }, Now);
+        MailCore.FlushActions(ann.Id);
+
+        var formatted = MailCore.Body(ann.Id, "Sent", 1, false);
+        Assert.Contains("Ann, at work", formatted.Html);
+        Assert.Equal("desk@work.example.org", formatted.ReplyTo.Single().Email);
+        Assert.Equal(2, MailCore.Body(ann.Id, "Sent", 2, false).Text!.Split("Ann, at work").Length);
+    }
+
+    [Fact]
     public void An_invitation_is_answered_to_its_organiser()
     {
         var bob = Mailbox.Account("bob@example.org");
