@@ -159,6 +159,8 @@ internal sealed class RuleEditor(RuleRecord? existing, IReadOnlyList<FolderRecor
     /// </summary>
     private void Rebuild()
     {
+        // The old views let go of the row controls first: an element has one parent at a time.
+        foreach (var old in conditions.Children.Concat(actions.Children).OfType<Panel>()) old.Children.Clear();
         conditions.Children.Clear();
         foreach (var row in conditionRows) conditions.Children.Add(row.View(() =>
         {
