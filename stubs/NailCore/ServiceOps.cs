@@ -185,7 +185,8 @@ public static partial class Engine
         ["state"] = store.Root["cloud"] is null ? "signed_out" : "subscription_required",
         ["url"] = (string?)store.Root["cloud"]?["url"] ?? "",
         ["email"] = (string?)store.Root["cloud"]?["email"],
-        ["plan"] = null,
+        // No plan: empty rather than null, as the dialog reads its length.
+        ["plan"] = "",
         ["subscription"] = store.Root["cloud"] is null ? null : new JsonObject { ["required"] = true, ["active"] = false, ["complimentary"] = false, ["paid_until"] = null },
         ["account_url"] = null,
         ["sync"] = new JsonObject { ["enabled"] = false, ["version"] = 0, ["synced_at"] = null },

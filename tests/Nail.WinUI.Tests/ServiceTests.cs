@@ -44,6 +44,8 @@ public class ServiceTests : Engine
         var status = MailCore.CloudSignIn("https://cloud.example.org", "ann@example.org", "secret", "1.0");
         Assert.Equal(CloudWords.SubscriptionRequired, status.State);
         Assert.True(status.Subscription is { Required: true, Active: false } && !status.Serving);
+        // The dialog draws a signed-in account with its plan's length.
+        Assert.NotNull(status.Plan);
         Assert.Equal("quota", Assert.Throws<MailCoreException>(() => MailCore.CloudSync()).Kind);
         Assert.Equal("quota", Assert.Throws<MailCoreException>(() => MailCore.CloudSyncStart()).Kind);
         MailCore.CloudSignOut();
