@@ -70,6 +70,7 @@ public static partial class Engine
         {
             var account = AccountOf(call);
             var draft = DraftOf(call);
+            var groups = Expand(call.Store, draft);
             var people = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToList();
             using var size = new MemoryStream();
             Compose(call.Store, account, draft).WriteTo(size);
@@ -87,12 +88,17 @@ public static partial class Engine
                 ["empty_subject"] = string.IsNullOrWhiteSpace((string?)draft["subject"]),
                 ["empty_body"] = string.IsNullOrWhiteSpace(words),
                 ["attachments"] = attachments,
+                ["group_expansions"] = groups,
+                // Encrypting asks for a key for every recipient: those without one are named.
+                ["missing_keys"] = (bool?)draft["security"]?["encrypt"] == true ? Ops["key_for_recipients"](new Call(call.Store, new JsonObject
+                    { ["emails"] = new JsonArray([.. people.Select(email => (JsonNode)email)]) }))!["missing"]!.DeepClone() : null,
             };
         };
         ops["send"] = call =>
         {
             var account = AccountOf(call);
             var draft = DraftOf(call);
+            Expand(call.Store, draft);
             var people = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToList();
             if (people.Count == 0) throw new Fail("send", "The message has no recipient.");
             if (people.FirstOrDefault(email => !Valid(email)) is { } wrong) throw new Fail("send", $"\"{wrong}\" is not an email address.");
@@ -276,6 +282,34 @@ public static partial class Engine
 
     static IEnumerable<JsonObject> Recipients(JsonObject draft) =>
         new[] { "to", "cc", "bcc" }.SelectMany(field => draft[field] as JsonArray ?? []).OfType<JsonObject>();
+
+    /// <summary>Puts each contact group a recipient field names (the group's name written where an
+    /// address goes) in as its members' addresses; returns the groups so expanded (GroupExpansion).</summary>
+    static JsonArray Expand(Store store, JsonObject draft)
+    {
+        var expanded = new JsonArray();
+        foreach (var field in new[] { "to", "cc", "bcc" })
+            foreach (var named in (draft[field] as JsonArray ?? []).OfType<JsonObject>().ToList())
+            {
+                if (store.Array("contact_groups").OfType<JsonObject>().FirstOrDefault(group => (bool?)group["deleted"] != true
+                    && string.Equals(((string?)group["name"])?.Trim(), ((string?)named["email"])?.Trim(), StringComparison.OrdinalIgnoreCase)) is not { } group) continue;
+                var members = (group["members"] as JsonArray ?? []).Select(id => store.Array("contacts").OfType<JsonObject>().FirstOrDefault(contact => (string?)contact["id"] == (string?)id))
+                    .Select(contact => (contact?["emails"] as JsonArray ?? []).OfType<JsonObject>().OrderByDescending(email => (bool?)email["primary"] == true)
+                        .Select(email => Person((string?)email["address"] ?? "", (string?)contact!["display_name"] ?? "")).FirstOrDefault()).OfType<JsonObject>().ToList();
+                var list = (JsonArray)draft[field]!;
+                var at = list.IndexOf(named);
+                list.Remove(named);
+                // In the group's place, each once.
+                var seen = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToHashSet(StringComparer.OrdinalIgnoreCase);
+                foreach (var member in members.Where(member => seen.Add((string)member["email"]!))) list.Insert(at++, member.DeepClone());
+                expanded.Add(new JsonObject
+                {
+                    ["field"] = field, ["group_id"] = (string?)group["id"], ["name"] = (string?)group["name"], ["members"] = members.Count,
+                    ["addresses"] = new JsonArray([.. members.Select(person => (JsonNode)(string)person["email"]!)]),
+                });
+            }
+        return expanded;
+    }
 
     /// <summary>Whether the text is one plain address with a dotted domain.</summary>
     static bool Valid(string email) =>
