@@ -92,6 +92,24 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void A_group_is_written_to_as_its_members_and_the_check_names_who_has_no_key()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = MailCore.ContactAdd(new ContactRecord { DisplayName = "Bob", Emails = [new ContactEmail("bob@example.org")] });
+        MailCore.ContactGroupAdd(new ContactGroupRecord("Friends") { Members = [bob.Id] });
+        MailCore.KeyGenerate(ann.Id, ann.Email, null, "ed25519", null, "");
+
+        var draft = To("Plans", "Friends", "ann@example.org") with { Security = new DraftSecurity(false, true, Security.OpenPgp) };
+        var report = MailCore.DraftCheck(ann.Id, draft);
+        Assert.Equal("Friends: bob@example.org", $"{report.Expansions.Single().Name}: {string.Join(", ", report.Expansions.Single().Addresses)}");
+        Assert.Empty(report.InvalidRecipients);
+        // The compose window's encryption warning: nobody but Bob lacks a key.
+        Assert.Equal(["bob@example.org"], report.Unencryptable);
+        MailCore.Send(ann.Id, draft with { Security = null });
+        Assert.Equal(["bob@example.org", "ann@example.org"], MailCore.OutboxList(ann.Id).Single().To);
+    }
+
+    [Fact]
     public void A_send_without_a_recipient_or_with_an_invalid_one_is_refused()
     {
         var ann = Mailbox.Account("ann@example.org");
