@@ -70,6 +70,7 @@ public static partial class Engine
         {
             var account = AccountOf(call);
             var draft = DraftOf(call);
+            var groups = Expand(call.Store, draft);
             var people = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToList();
             using var size = new MemoryStream();
             Compose(call.Store, account, draft).WriteTo(size);
@@ -87,12 +88,17 @@ public static partial class Engine
                 ["empty_subject"] = string.IsNullOrWhiteSpace((string?)draft["subject"]),
                 ["empty_body"] = string.IsNullOrWhiteSpace(words),
                 ["attachments"] = attachments,
+                ["group_expansions"] = groups,
+                // Encrypting asks for a key for every recipient: those without one are named.
+                ["missing_keys"] = (bool?)draft["security"]?["encrypt"] == true ? Ops["key_for_recipients"](new Call(call.Store, new JsonObject
+                    { ["emails"] = new JsonArray([.. people.Select(email => (JsonNode)email)]) }))!["missing"]!.DeepClone() : null,
             };
         };
         ops["send"] = call =>
         {
             var account = AccountOf(call);
             var draft = DraftOf(call);
+            Expand(call.Store, draft);
             var people = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToList();
             if (people.Count == 0) throw new Fail("send", "The message has no recipient.");
             if (people.FirstOrDefault(email => !Valid(email)) is { } wrong) throw new Fail("send", $"\"{wrong}\" is not an email address.");
@@ -197,6 +203,8 @@ public static partial class Engine
             var changed = call.Object("identity") ?? throw new Fail("invalid", "The request has no identity.");
             var identity = IdentitiesOf(call.Store, account).OfType<JsonObject>().FirstOrDefault(one => (string?)one["id"] == (string?)changed["id"])
                 ?? throw new Fail("invalid", $"There is no identity {changed["id"]}.");
+            // The identity sent is the whole of it: a field it leaves out (null in the app) is cleared.
+            foreach (var field in identity.Select(pair => pair.Key).Where(field => field is not ("id" or "account_id")).ToList()) identity.Remove(field);
             foreach (var (field, value) in changed.ToList()) if (field is not ("id" or "account_id")) identity[field] = value?.DeepClone();
             return KeepIdentity(call.Store, account, identity);
         };
@@ -274,6 +282,34 @@ public static partial class Engine
 
     static IEnumerable<JsonObject> Recipients(JsonObject draft) =>
         new[] { "to", "cc", "bcc" }.SelectMany(field => draft[field] as JsonArray ?? []).OfType<JsonObject>();
+
+    /// <summary>Puts each contact group a recipient field names (the group's name written where an
+    /// address goes) in as its members' addresses; returns the groups so expanded (GroupExpansion).</summary>
+    static JsonArray Expand(Store store, JsonObject draft)
+    {
+        var expanded = new JsonArray();
+        foreach (var field in new[] { "to", "cc", "bcc" })
+            foreach (var named in (draft[field] as JsonArray ?? []).OfType<JsonObject>().ToList())
+            {
+                if (store.Array("contact_groups").OfType<JsonObject>().FirstOrDefault(group => (bool?)group["deleted"] != true
+                    && string.Equals(((string?)group["name"])?.Trim(), ((string?)named["email"])?.Trim(), StringComparison.OrdinalIgnoreCase)) is not { } group) continue;
+                var members = (group["members"] as JsonArray ?? []).Select(id => store.Array("contacts").OfType<JsonObject>().FirstOrDefault(contact => (string?)contact["id"] == (string?)id))
+                    .Select(contact => (contact?["emails"] as JsonArray ?? []).OfType<JsonObject>().OrderByDescending(email => (bool?)email["primary"] == true)
+                        .Select(email => Person((string?)email["address"] ?? "", (string?)contact!["display_name"] ?? "")).FirstOrDefault()).OfType<JsonObject>().ToList();
+                var list = (JsonArray)draft[field]!;
+                var at = list.IndexOf(named);
+                list.Remove(named);
+                // In the group's place, each once.
+                var seen = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToHashSet(StringComparer.OrdinalIgnoreCase);
+                foreach (var member in members.Where(member => seen.Add((string)member["email"]!))) list.Insert(at++, member.DeepClone());
+                expanded.Add(new JsonObject
+                {
+                    ["field"] = field, ["group_id"] = (string?)group["id"], ["name"] = (string?)group["name"], ["members"] = members.Count,
+                    ["addresses"] = new JsonArray([.. members.Select(person => (JsonNode)(string)person["email"]!)]),
+                });
+            }
+        return expanded;
+    }
 
     /// <summary>Whether the text is one plain address with a dotted domain.</summary>
     static bool Valid(string email) =>
@@ -353,7 +389,16 @@ public static partial class Engine
             if (reference is { Length: > 0 }) mime.References.Add(reference.Trim('<', '>'));
         if ((string?)draft["priority"] is "high" or "low") mime.Importance = (string?)draft["priority"] == "high" ? MessageImportance.High : MessageImportance.Low;
         if ((bool?)draft["request_receipt"] == true) mime.Headers[HeaderId.DispositionNotificationTo] = email;
-        var body = new BodyBuilder { TextBody = (string?)draft["text"] is { Length: > 0 } text ? text : null, HtmlBody = (string?)draft["html"] };
+        if (mime.ReplyTo.Count == 0 && MailboxAddress.TryParse((string?)identity?["reply_to"] ?? "", out var replies)) mime.ReplyTo.Add(replies);
+        // The compose window leaves its own signature out of the body: it goes under the text, and
+        // into the HTML above the quote, unless the text already holds it.
+        var (signature, markup) = Signature(account, identity);
+        var text = (string?)draft["text"] is { Length: > 0 } written ? written : null;
+        if (text is not null && signature is not null && !text.ReplaceLineEndings("\n").Contains("-- \n" + signature)) text = text.TrimEnd() + "\n\n-- \n" + signature + "\n";
+        var html = (string?)draft["html"];
+        if (html is { Length: > 0 } && markup is not null)
+            html = html.Insert(html.IndexOf("<blockquote", StringComparison.OrdinalIgnoreCase) is >= 0 and var quote ? quote : html.Length, $"<div class=\"nail-signature\">--&nbsp;<br>{markup}</div>");
+        var body = new BodyBuilder { TextBody = text, HtmlBody = html };
         foreach (var file in (draft["attachments"] as JsonArray ?? []).OfType<JsonObject>())
         {
             var data = Convert.FromBase64String((string?)file["data_base64"] ?? "");
@@ -364,6 +409,17 @@ public static partial class Engine
         }
         mime.Body = body.ToMessageBody();
         return mime;
+    }
+
+    /// <summary>The identity's signature as text and as HTML, as the compose window words it: its own,
+    /// or the account's for the default identity; null where there is none.</summary>
+    static (string? Text, string? Html) Signature(JsonObject account, JsonObject? identity)
+    {
+        static string? Kept(JsonNode? value) => (string?)value is { } text && text.Trim().Length > 0 ? text.ReplaceLineEndings("\n").TrimEnd() : null;
+        var borrowed = (bool?)identity?["is_default"] == true ? Kept(account["signature"]) : null;
+        var text = Kept(identity?["signature_text"]) ?? (identity?["signature_html"] is null ? borrowed : null);
+        var html = Kept(identity?["signature_html"])?.Trim() ?? ((Kept(identity?["signature_text"]) ?? borrowed) is { } plain ? System.Net.WebUtility.HtmlEncode(plain).Replace("\n", "<br>") : null);
+        return (text, html);
     }
 
     /// <summary>Sends a draft: sealed when its security asks, filed in Sent, and delivered to every
