@@ -63,7 +63,7 @@ public static partial class Engine
             var fresh = MailIn(call.Store, id, folder).OfType<JsonObject>()
                 .Where(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0)).ToList();
             mark["synced"] = call.Store.Root["arrived"]?.DeepClone();
-            var rules = RunIncoming(call.Store, id, folder, fresh);
+            var rules = fresh.Count > 0 ? RunIncoming(call.Store, id, folder, fresh) : null;
             var rows = RowsIn(call, folder);
             var shown = rows.Take(Limit(call)).ToList();
             if (shown.Count > 0) mark["held_from"] = Math.Min((long?)mark["held_from"] ?? long.MaxValue, shown.Min(row => row.Uid));
@@ -199,7 +199,7 @@ public static partial class Engine
         return Newest(MailIn(call.Store, (string)account["id"]!, folder).OfType<JsonObject>().Select(message => new Row(account, folder, message)));
     }
 
-    /// <summary>Every account's folder of that role (the app asks in lower case), newest first.</summary>
+    /// <summary>Every account's folder of that role, newest first.</summary>
     static List<Row> Across(Store store, string role) => Newest(
         from account in Accounts(store).OfType<JsonObject>()
         from box in MailboxesOf(store, (string)account["id"]!).OfType<JsonObject>()

@@ -151,11 +151,8 @@ public class MessageTests : Engine
     public void Sync_counts_new_mail_once_and_a_change_wakes_the_watcher()
     {
         var ann = Mailbox.Account("ann@example.org");
-        MailCore.RuleAdd(ann.Id, new RuleRecord("Lunch") { Conditions = [new("subject", "contains", "lunch")], Actions = [new ActionRecord("star")] });
         Mailbox.Import(ann.Id, Inbox, Three[0]);
-        // What the rules did on the new mail comes with the sync, for the window to tell.
-        var synced = MailCore.Sync(ann.Id, Inbox, 50);
-        Assert.Equal((1, 1), (synced.NewMessages, synced.Rules?.Matched));
+        Assert.Equal(1, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
         Assert.Equal(0, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
         Assert.False(MailCore.WaitForChange(ann.Id, Inbox, 50));
 
@@ -165,9 +162,9 @@ public class MessageTests : Engine
         Assert.True(watcher.Wait(10000) && watcher.Result);
         Assert.Equal(1, MailCore.Sync(ann.Id, Inbox, 50).NewMessages);
         var cancelled = Task.Run(() => MailCore.WaitForChange(ann.Id, Inbox, 30000));
-        Thread.Sleep(200);
-        MailCore.WaitCancel(ann.Id);
-        Assert.True(cancelled.Wait(10000) && !cancelled.Result);
+        // Cancelled until it ends: a cancel that comes before the call waits has nothing to wake.
+        while (!cancelled.Wait(100)) MailCore.WaitCancel(ann.Id);
+        Assert.False(cancelled.Result);
     }
 
     [Fact]

@@ -92,6 +92,24 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void A_group_is_written_to_as_its_members_and_the_check_names_who_has_no_key()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = MailCore.ContactAdd(new ContactRecord { DisplayName = "Bob", Emails = [new ContactEmail("bob@example.org")] });
+        MailCore.ContactGroupAdd(new ContactGroupRecord("Friends") { Members = [bob.Id] });
+        MailCore.KeyGenerate(ann.Id, ann.Email, null, "ed25519", null, "");
+
+        var draft = To("Plans", "Friends", "ann@example.org") with { Security = new DraftSecurity(false, true, Security.OpenPgp) };
+        var report = MailCore.DraftCheck(ann.Id, draft);
+        Assert.Equal("Friends: bob@example.org", $"{report.Expansions.Single().Name}: {string.Join(", ", report.Expansions.Single().Addresses)}");
+        Assert.Empty(report.InvalidRecipients);
+        // The compose window's encryption warning: nobody but Bob lacks a key.
+        Assert.Equal(["bob@example.org"], report.Unencryptable);
+        MailCore.Send(ann.Id, draft with { Security = null });
+        Assert.Equal(["bob@example.org", "ann@example.org"], MailCore.OutboxList(ann.Id).Single().To);
+    }
+
+    [Fact]
     public void A_send_without_a_recipient_or_with_an_invalid_one_is_refused()
     {
         var ann = Mailbox.Account("ann@example.org");
@@ -107,13 +125,32 @@ public class WritingTests : Engine
         var own = MailCore.IdentityList(ann.Id).Single();
         Assert.True(own.Email == "ann@example.org" && own.IsDefault);
 
-        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { IsDefault = true });
-        MailCore.IdentityUpdate(ann.Id, work with { DisplayName = "Ann at work" });
+        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { IsDefault = true, SignatureText = "Ann" });
+        // The section sends an emptied signature as null, which takes it away.
+        MailCore.IdentityUpdate(ann.Id, work with { DisplayName = "Ann at work", SignatureText = null! });
+        Assert.Null(MailCore.IdentityList(ann.Id).Single(one => one.Id == work.Id).SignatureText);
         Assert.Equal(["ann <ann@example.org>", "Ann at work <ann@work.example.org>"], MailCore.IdentityList(ann.Id).Select(one => one.Display));
         Assert.Equal(work.Id, MailCore.IdentityList(ann.Id).Single(one => one.IsDefault).Id);
 
         Assert.True(MailCore.IdentityRemove(ann.Id, work.Id));
         Assert.True(MailCore.IdentityList(ann.Id).Single().IsDefault);
+    }
+
+    [Fact]
+    public void A_sent_message_carries_its_identity_signature_once_and_its_reply_address()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { SignatureText = "Ann, at work", ReplyTo = "desk@work.example.org" });
+        // Formatted text leaves the compose window without the signature its editor shows; plain
+        // text carries it already.
+        MailCore.Send(ann.Id, To("Formatted", "bob@example.org") with { Text = "", Html = "<p>Hello.</p>", IdentityId = work.Id }, Now);
+        MailCore.Send(ann.Id, To("Plain", "bob@example.org") with { Text = "Hello.\n\n-- \nAnn, at work\n", IdentityId = work.Id }, Now);
+        MailCore.FlushActions(ann.Id);
+
+        var formatted = MailCore.Body(ann.Id, "Sent", 1, false);
+        Assert.Contains("Ann, at work", formatted.Html);
+        Assert.Equal("desk@work.example.org", formatted.ReplyTo.Single().Email);
+        Assert.Equal(2, MailCore.Body(ann.Id, "Sent", 2, false).Text!.Split("Ann, at work").Length);
     }
 
     [Fact]
