@@ -276,11 +276,19 @@ public sealed partial class MainWindow
         }
         var window = new ComposeWindow(this, owner, draft, draftId, message, inFolder);
         composing.Add(window);
+        // Sent, discarded or closed: the list holds only the windows still open.
+        window.Closed += (_, _) => composing.Remove(window);
         window.Activate();
     }
 
     internal void ComposeSent(string accountId, Queued queued, string draftId, MailItem? replyingTo, FolderRecord? replyingIn, long? sendAt)
     {
+        // The message replied to is marked answered, here and in the engine.
+        if (replyingTo is { } original && replyingIn is { } place)
+        {
+            ApplyFlagLocally(original, MailCore.AnsweredFlag, true);
+            _ = Guarded(() => Task.Run(() => MailCore.SetFlag(accountId, place.Path, original.Uid, MailCore.AnsweredFlag, true)));
+        }
         if (sendAt is { } at)
         {
             // Held until then: the Outbox gives it back, so the kept draft is not needed.
