@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: the account ops (see ENGINE.md). There is no server:
+// The stand-in for the mail engine nail_core: the account ops. There is no server:
 // an account's mailboxes are the ones in the store, made by add_account and mailbox_create.
 using System.Text.Json.Nodes;
 

@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: the answers a message asks for (see ENGINE.md): an
+// The stand-in for the mail engine nail_core: the answers a message asks for: an
 // invitation's reply to its organiser, an unsubscribe by mail, a read receipt. Each one that is
 // sent is queued in the outbox (Queue) and goes with the next flush_actions.
 using System.Text.Json.Nodes;

@@ -1,5 +1,5 @@
 // The stand-in for the mail engine nail_core: the contact ops, contact groups, CardDAV address
-// books and saved searches (see ENGINE.md).
+// books and saved searches.
 //
 // Store layout:
 //   contacts: [ContactRecord fields]          (groups is worked out from the groups' members)

@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core (see shared ENGINE notes in the README): the two
+// The stand-in for the mail engine nail_core: the two
 // exports MailCore declares, nail_core_invoke and nail_core_free_string.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;

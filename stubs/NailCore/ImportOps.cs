@@ -1,5 +1,5 @@
 // The stand-in for the mail engine nail_core: mail_import, the way mail enters the store from a
-// file (see ENGINE.md). The upload flag changes nothing here: the store is the only server.
+// file. The upload flag changes nothing here: the store is the only server.
 using System.Text.Json.Nodes;
 using MimeKit;
 

@@ -1,5 +1,5 @@
 // The stand-in for the mail engine nail_core: the key ops, and PGP/MIME on send and on reading
-// (see ENGINE.md). The keys are real OpenPGP keys (BouncyCastle) in MimeKit's GnuPG keyring
+// The keys are real OpenPGP keys (BouncyCastle) in MimeKit's GnuPG keyring
 // files, in a folder beside the store; the store keeps what the keyring does not say.
 //
 // Store layout:

@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: the message ops (see ENGINE.md): listing, threads,
+// The stand-in for the mail engine nail_core: the message ops: listing, threads,
 // sync and waiting for a change, acting on messages, snooze. There is no server: what a folder
 // holds is what the store holds.
 //

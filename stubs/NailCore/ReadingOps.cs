@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: reading a stored message (see ENGINE.md): its body
+// The stand-in for the mail engine nail_core: reading a stored message: its body
 // with the invitation, unsubscribe and receipt it carries, its parts, its source, its export and
 // its printable page. Remote images are never fetched: nothing here opens a socket.
 using System.Globalization;

@@ -1,5 +1,5 @@
 // The stand-in for the mail engine nail_core: the rule ops, and the rules that run on new mail
-// (see ENGINE.md). Sieve and the vacation reply are in SieveOps.cs.
+// Sieve and the vacation reply are in SieveOps.cs.
 //
 // Store layout:
 //   rules: {account_id: [RuleRecord fields]}   (in the order they run)

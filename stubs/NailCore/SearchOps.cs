@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: search over the stored messages (see ENGINE.md),
+// The stand-in for the mail engine nail_core: search over the stored messages,
 // with the terms the app's search box offers (Find.cs): free words, "quoted phrases",
 // field:value, -negation, OR, AND, NOT and brackets. A query it cannot read is invalid, with the
 // character it stopped at as "(position N)", counted from zero.

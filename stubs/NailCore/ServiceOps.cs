@@ -1,5 +1,5 @@
 // The stand-in for the mail engine nail_core: the profile, the account's signing and encryption
-// defaults, and the services that are not here (see ENGINE.md). Nail Cloud is a sign-in and billing
+// defaults, and the services that are not here. Nail Cloud is a sign-in and billing
 // service: the stand-in signs in without checking and always answers unpaid; nothing makes it paid.
 // The update server is not here either: the version asked about is the latest.
 //

@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: Sieve and the vacation reply (see ENGINE.md). There
+// The stand-in for the mail engine nail_core: Sieve and the vacation reply. There
 // is no ManageSieve server here, so the scripts are only held in the store.
 //
 // Store layout:

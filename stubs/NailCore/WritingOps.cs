@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: writing and sending (see ENGINE.md). There is no SMTP
+// The stand-in for the mail engine nail_core: writing and sending. There is no SMTP
 // server: a due send is written with MimeKit, filed in the account's Sent mailbox and delivered
 // into the INBOX of every stored account it is addressed to.
 //
