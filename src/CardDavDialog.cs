@@ -17,6 +17,8 @@ sealed class CardDavDialog
     readonly InfoBar note = new() { IsClosable = true, IsOpen = false };
     readonly ProgressBar working = new() { IsIndeterminate = true, Visibility = Visibility.Collapsed };
     List<CardDavCollection> books = [];
+    // The actions that open another dialog hide this one while they run (see Sheet).
+    readonly Sheet sheet = new();
     Microsoft.UI.Xaml.XamlRoot? root;
 
     internal CardDavDialog(MainWindow owner) => this.owner = owner;
@@ -25,9 +27,8 @@ sealed class CardDavDialog
     {
         root = xamlRoot;
         Button find = new() { Content = "Add an address book…" };
-        // The returned task is discarded, so the click handler returns at once while discovery
-        // runs.
-        find.Click += (_, _) => DiscoverAsync();
+        // This dialog hides while discovery runs, and comes back once it is done.
+        find.Click += (_, _) => sheet.Then(DiscoverAsync);
         StackPanel content = new() { Spacing = 10, MinWidth = 540 };
         content.Children.Add(find);
         content.Children.Add(working);
@@ -44,7 +45,7 @@ sealed class CardDavDialog
         await ReloadAsync();
         // The rows are filled before the dialog opens, and this await returns only once the user
         // closes it.
-        await dialog.ShowAsync();
+        await sheet.ShowAsync(dialog);
     }
 
     async Task ReloadAsync()
@@ -113,7 +114,7 @@ sealed class CardDavDialog
         sync.Click += (_, _) => SyncAsync(book);
         actions.Children.Add(sync);
         Button remove = new() { Content = "Remove" };
-        remove.Click += (_, _) => RemoveAsync(book);
+        remove.Click += (_, _) => sheet.Then(() => RemoveAsync(book));
         actions.Children.Add(remove);
         Grid.SetColumn(actions, 1);
         grid.Children.Add(actions);
@@ -281,10 +282,10 @@ sealed class CardDavDialog
             : report.NotSyncedYet.Count > 0 ? "Synced, but not everything went up"
             : "Synced",
             report.Describe());
-        // Conflicts are shown only after the summary, and the list is reloaded afterwards so each
-        // row's state reflects the sync.
+        // Conflicts are shown only after the summary, in this dialog's place, and the list is
+        // reloaded so each row's state reflects the sync.
         if (report.Disagreements.Count > 0 && root is not null)
-            await ShowConflictsAsync(root, report);
+            sheet.Then(() => ShowConflictsAsync(sheet.Root, report));
         await ReloadAsync();
     }
 

@@ -46,6 +46,8 @@ internal sealed class KeyManagerDialog
     };
     readonly ProgressBar working = new() { IsIndeterminate = true, Visibility = Visibility.Collapsed };
     List<KeyInfo> keys = [];
+    // The actions that open another dialog hide this one while they run (see Sheet).
+    readonly Sheet sheet = new();
     /// <summary>
     /// Set by ShowAsync. The actions that open dialogs or prompts return early while it is null.
     /// </summary>
@@ -91,7 +93,7 @@ internal sealed class KeyManagerDialog
 
         // The list is filled before the dialog opens, and ShowAsync then waits until it is closed.
         await ReloadAsync();
-        await dialog.ShowAsync();
+        await sheet.ShowAsync(dialog);
     }
 
     FrameworkElement Toolbar()
@@ -99,12 +101,12 @@ internal sealed class KeyManagerDialog
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
 
         var import = new Button { Content = "Import a key file…" };
-        import.Click += (_, _) => _ = ImportAsync();
+        import.Click += (_, _) => sheet.Then(ImportAsync);
         AutomationProperties.SetName(import, "Import a key file");
         bar.Children.Add(import);
 
         var generate = new Button { Content = "Make a key…" };
-        generate.Click += (_, _) => _ = GenerateAsync();
+        generate.Click += (_, _) => sheet.Then(GenerateAsync);
         AutomationProperties.SetName(generate, "Make a key for one of your addresses");
         bar.Children.Add(generate);
 
@@ -187,7 +189,7 @@ internal sealed class KeyManagerDialog
         if (key.CanUnlock)
         {
             var unlock = new Button { Content = "Unlock…" };
-            unlock.Click += (_, _) => _ = UnlockAsync(key);
+            unlock.Click += (_, _) => sheet.Then(() => UnlockAsync(key));
             row.Children.Add(unlock);
         }
         else if (key.Unlocked && key.HasSecret && key.Protocol != "smime")
@@ -204,12 +206,12 @@ internal sealed class KeyManagerDialog
         if (key.HasSecret && key.Protocol != "smime")
         {
             var exportSecret = new Button { Content = "Export secret key…" };
-            exportSecret.Click += (_, _) => _ = ExportAsync(key, secret: true);
+            exportSecret.Click += (_, _) => sheet.Then(() => ExportAsync(key, secret: true));
             row.Children.Add(exportSecret);
         }
 
         var delete = new Button { Content = "Delete…" };
-        delete.Click += (_, _) => _ = DeleteAsync(key);
+        delete.Click += (_, _) => sheet.Then(() => DeleteAsync(key));
         row.Children.Add(delete);
 
         return row;

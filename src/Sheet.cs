@@ -9,13 +9,14 @@ namespace Nail.WinUI;
 /// What the contacts and rules dialogs share: one dialog with a note and a progress bar, and
 /// the way they open the editors. WinUI shows one ContentDialog at a time, so a button that
 /// opens another leaves its work in next and hides this one, as the settings sheet does; the
-/// work runs once it is hidden, and the dialog comes back when it is done.
+/// work runs once it is hidden, and the dialog comes back when it is done. The keys and
+/// address-book dialogs show their own dialog through it the same way.
 /// </summary>
 sealed class Sheet
 {
     internal readonly InfoBar Note = new() { IsClosable = true, IsOpen = false };
     internal readonly ProgressBar Working = new() { IsIndeterminate = true, Visibility = Visibility.Collapsed };
-    readonly ContentDialog dialog = new() { CloseButtonText = "Done" };
+    ContentDialog dialog = new() { CloseButtonText = "Done" };
     Func<Task>? next;
 
     internal XamlRoot Root => dialog.XamlRoot;
@@ -29,6 +30,13 @@ sealed class Sheet
         dialog.Content = new ScrollViewer { Content = content, MaxHeight = 620 };
         // Rows carry their buttons beside them, which the default 548 squeezes, as in the settings sheet.
         dialog.Resources["ContentDialogMaxWidth"] = 760.0;
+        await ShowAsync(dialog);
+    }
+
+    /// <summary>Shows a dialog of the caller's own the same way.</summary>
+    internal async Task ShowAsync(ContentDialog shown)
+    {
+        dialog = shown;
         for (;;)
         {
             next = null;
