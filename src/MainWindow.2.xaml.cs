@@ -369,6 +369,8 @@ public sealed partial class MainWindow : Window
             syncingAll = false;
         }
         await UpdateBadgeAsync();
+        if (unified is not null)
+            await OpenUnifiedAsync();
     }
 
     private void AnnounceNewMail(AccountRecord entry, FolderRecord inbox, SyncReport report, bool onScreen)
@@ -418,9 +420,9 @@ public sealed partial class MainWindow : Window
             markReadDelay?.Cancel();
             return;
         }
-        // Unified folders and searches have no single open account or folder, so their rows open
-        // through a separate path.
-        if (unified is not null || openSearch is not null)
+        // Unified folders, searches and hits from other mailboxes have no single open account or
+        // folder, so their rows open through a separate path.
+        if (AcrossAccounts(selectedConversation.Messages))
         {
             // Reselecting the conversation already shown keeps its panes and any pending mark-read
             // timer.
@@ -745,6 +747,7 @@ public sealed partial class MainWindow : Window
         labelFilter = null;
         ShowLabelFilter();
         searchScope = "all";
+        BuildSearchTools();
         SearchBox.PlaceholderText = "Search everything";
         _ = OpenUnifiedAsync();
     }

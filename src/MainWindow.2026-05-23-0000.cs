@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
 
         ReaderEmpty.Visibility = Visibility.Collapsed;
         ReaderContent.Visibility = Visibility.Visible;
-        JunkButton.Label = "Junk";
+        JunkButton.Label = InJunk ? "Not junk" : "Junk";
         Subject.Text = conversation.Subject;
         ToolTipService.SetToolTip(Subject, conversation.Subject);
 
@@ -455,6 +455,7 @@ public sealed partial class MainWindow : Window
         SearchBox.Text = search.Query;
         filter = search.Query;
         searchScope = search.Scope;
+        BuildSearchTools();
 
         int issued = listGeneration;
         try

@@ -104,6 +104,7 @@ public sealed partial class MainWindow
         labelFilter = null;
         ShowLabelFilter();
         searchScope = "folder";
+        BuildSearchTools();
         SearchBox.PlaceholderText = "Search " + (box?.Name ?? owner.Name);
         ShowPane(ListPane.Mail);
         RebuildConversations();
@@ -518,6 +519,10 @@ public sealed partial class MainWindow
         };
         messages = messages.ConvertAll(Flagged);
         hits = hits?.ConvertAll(Flagged);
+        // The reader shows the change too, and its commands act on the message as it now is.
+        foreach (var pane in panes.Where(pane => places.Contains(pane.Item.Place)))
+            pane.Refresh(Flagged(pane.Item));
+        openMessage = focused?.Item ?? openMessage;
         RebuildConversations();
     }
 
