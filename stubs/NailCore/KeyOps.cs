@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: the key ops, and PGP/MIME on send and on reading
+// The stand-in for the mail engine nail_core: the key ops, and PGP/MIME on send and on reading.
 // The keys are real OpenPGP keys (BouncyCastle) in MimeKit's GnuPG keyring
 // files, in a folder beside the store; the store keeps what the keyring does not say.
 //

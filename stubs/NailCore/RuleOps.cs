@@ -1,4 +1,4 @@
-// The stand-in for the mail engine nail_core: the rule ops, and the rules that run on new mail
+// The stand-in for the mail engine nail_core: the rule ops, and the rules that run on new mail.
 // Sieve and the vacation reply are in SieveOps.cs.
 //
 // Store layout:
