@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
         // count refresh must name the same account and folder.
         var selectedAccount = account;
         var selectedFolder = folder;
-        if (selectedAccount is null || selectedFolder is null || chosen.Count == 0) return;
+        if (chosen.Count == 0 || !AcrossAccounts(chosen) && (selectedAccount is null || selectedFolder is null)) return;
         if (when <= DateTime.Now) { Warn("That time has already passed."); return; }
 
         var uids = chosen.Select(item => item.Uid).ToList();
@@ -40,6 +40,14 @@ public sealed partial class MainWindow : Window
         // brings back whatever did not move.
         RemoveLocally(chosen);
 
+        // Rows from other mailboxes (a search, a unified list) are snoozed from where each one is.
+        if (AcrossAccounts(chosen))
+        {
+            var (applied, queued, failed) = await AcrossAsync(chosen, (id, path, group) => MailCore.Snooze(id, path, group, until));
+            Announce(Counted("snoozed", applied, queued, failed));
+            await OpenUnifiedAsync();
+            return;
+        }
         BulkReport report;
         try {
             report = await Task.Run(() => MailCore.Snooze(selectedAccount.Id, selectedFolder.Path, uids, until));

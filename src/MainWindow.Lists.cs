@@ -483,6 +483,15 @@ public sealed partial class MainWindow
     /// <summary>Moves messages out of the open mailbox, with the undo a delete has.</summary>
     async Task MoveAsync(IReadOnlyList<MailItem> chosen, string to, string label)
     {
+        // Rows from other mailboxes (a search, a unified list) move from where each one is.
+        if (AcrossAccounts(chosen))
+        {
+            RemoveLocally(chosen);
+            var (applied, queued, failed) = await AcrossAsync(chosen, (id, path, group) => MailCore.MoveMany(id, path, to, group));
+            Announce(Counted(char.ToLowerInvariant(label[0]) + label[1..], applied, queued, failed));
+            await OpenUnifiedAsync();
+            return;
+        }
         if (chosen.Count == 0 || account is not { } owner || folder is not { } from)
             return;
         var uids = chosen.Select(item => item.Uid).ToList();
