@@ -97,7 +97,7 @@ public static partial class Engine
             string from = call.Need("from"), to = call.Need("to");
             MailboxOf(call.Store, id, from);
             if (FindMailbox(call.Store, id, to) is not null) throw new Fail("invalid", $"There is already a mailbox {to}.");
-            var mail = (JsonObject)MailIn(call.Store, id, from).Parent!;
+            var mail = call.Store.Object("mail", id);
             foreach (var box in Family(call.Store, id, from))
             {
                 var path = (string)box["path"]!;
@@ -115,7 +115,7 @@ public static partial class Engine
             var path = call.Need("path");
             if ((string?)MailboxOf(call.Store, id, path)["role"] is { Length: > 0 } role)
                 throw new Fail("invalid", $"{path} is the account's {role} mailbox and cannot be deleted.");
-            var mail = (JsonObject)MailIn(call.Store, id, path).Parent!;
+            var mail = call.Store.Object("mail", id);
             foreach (var box in Family(call.Store, id, path))
             {
                 MailboxesOf(call.Store, id).Remove(box);

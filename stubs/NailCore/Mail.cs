@@ -35,8 +35,7 @@ public static partial class Engine
         return copy;
     }
 
-    public static JsonArray MailboxesOf(Store store, string accountId) =>
-        store.Object("mailboxes")[accountId] as JsonArray ?? (JsonArray)(store.Object("mailboxes")[accountId] = new JsonArray());
+    public static JsonArray MailboxesOf(Store store, string accountId) => store.Array("mailboxes", accountId);
 
     public static JsonObject? FindMailbox(Store store, string accountId, string path) =>
         MailboxesOf(store, accountId).OfType<JsonObject>().FirstOrDefault(box => (string?)box["path"] == path);
@@ -53,7 +52,7 @@ public static partial class Engine
     public static JsonArray MailIn(Store store, string accountId, string path)
     {
         MailboxOf(store, accountId, path);
-        var byPath = store.Object("mail")[accountId] as JsonObject ?? (JsonObject)(store.Object("mail")[accountId] = new JsonObject());
+        var byPath = store.Object("mail", accountId);
         return byPath[path] as JsonArray ?? (JsonArray)(byPath[path] = new JsonArray());
     }
 

@@ -223,7 +223,7 @@ public static partial class Engine
 
     static JsonObject Mark(Store store, string accountId, string folder)
     {
-        var marks = store.Object("synced")[accountId] as JsonObject ?? (JsonObject)(store.Object("synced")[accountId] = new JsonObject());
+        var marks = store.Object("synced", accountId);
         return marks[folder] as JsonObject ?? (JsonObject)(marks[folder] = new JsonObject());
     }
 
@@ -340,8 +340,7 @@ public static partial class Engine
         else MoveTo(store, accountId, folder, message, trash);
     }
 
-    static JsonArray Snoozed(Store store, string accountId) =>
-        store.Object("snoozed")[accountId] as JsonArray ?? (JsonArray)(store.Object("snoozed")[accountId] = new JsonArray());
+    static JsonArray Snoozed(Store store, string accountId) => store.Array("snoozed", accountId);
 
     /// <summary>Brings the account's snoozed messages that match back where they came from
     /// (WokenMessage); one no longer in the snooze folder was moved by hand and stays put.</summary>
@@ -366,9 +365,5 @@ public static partial class Engine
         return woken;
     }
 
-    static JsonArray RemoteSenders(Call call)
-    {
-        var id = (string)AccountOf(call)["id"]!;
-        return call.Store.Object("remote_images")[id] as JsonArray ?? (JsonArray)(call.Store.Object("remote_images")[id] = new JsonArray());
-    }
+    static JsonArray RemoteSenders(Call call) => call.Store.Array("remote_images", (string)AccountOf(call)["id"]!);
 }

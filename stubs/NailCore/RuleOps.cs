@@ -71,11 +71,7 @@ public static partial class Engine
     }
 
     /// <summary>The account's rules, in the order they run.</summary>
-    static JsonArray RulesOf(Call call)
-    {
-        var id = (string)AccountOf(call)["id"]!;
-        return call.Store.Object("rules")[id] as JsonArray ?? (JsonArray)(call.Store.Object("rules")[id] = new JsonArray());
-    }
+    static JsonArray RulesOf(Call call) => call.Store.Array("rules", (string)AccountOf(call)["id"]!);
 
     static bool RunsOn(JsonObject rule, string when) => (rule["applies_to"] as JsonArray)?.Any(entry => (string?)entry == when) ?? true;
 

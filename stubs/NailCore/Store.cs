@@ -53,6 +53,12 @@ public sealed class Store
     /// <summary>The array under name, made when missing.</summary>
     public JsonArray Array(string name) => Root[name] as JsonArray ?? (JsonArray)(Root[name] = new JsonArray());
 
+    /// <summary>The object under key (an account's id) in the object under name, made when missing.</summary>
+    public JsonObject Object(string name, string key) => Object(name)[key] as JsonObject ?? (JsonObject)(Object(name)[key] = new JsonObject());
+
+    /// <summary>The array under key (an account's id) in the object under name, made when missing.</summary>
+    public JsonArray Array(string name, string key) => Object(name)[key] as JsonArray ?? (JsonArray)(Object(name)[key] = new JsonArray());
+
     /// <summary>A new id, counted in the store so it never repeats.</summary>
     public string NewId(string prefix)
     {

@@ -327,8 +327,7 @@ public static partial class Engine
     static string Prefixed(string prefix, string subject) =>
         subject.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? subject : prefix + " " + subject;
 
-    static JsonArray OutboxOf(Store store, string accountId) =>
-        store.Object("outbox")[accountId] as JsonArray ?? (JsonArray)(store.Object("outbox")[accountId] = new JsonArray());
+    static JsonArray OutboxOf(Store store, string accountId) => store.Array("outbox", accountId);
 
     /// <summary>Neither cancelled nor failed: flush_actions still carries it out.</summary>
     static bool Waiting(JsonObject entry) => (bool?)entry["cancelled"] != true && (bool?)entry["failed"] != true;
@@ -336,8 +335,7 @@ public static partial class Engine
     static JsonObject? EntryOf(Call call) =>
         OutboxOf(call.Store, (string)AccountOf(call)["id"]!).OfType<JsonObject>().FirstOrDefault(entry => (long)entry["id"]! == call.Number("id"));
 
-    static JsonArray DraftsOf(Store store, string accountId) =>
-        store.Object("drafts")[accountId] as JsonArray ?? (JsonArray)(store.Object("drafts")[accountId] = new JsonArray());
+    static JsonArray DraftsOf(Store store, string accountId) => store.Array("drafts", accountId);
 
     static JsonObject? FindDraft(Call call) =>
         DraftsOf(call.Store, (string)AccountOf(call)["id"]!).OfType<JsonObject>().FirstOrDefault(stored => (string?)stored["draft_id"] == call.Text("draft_id"));
