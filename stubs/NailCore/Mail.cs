@@ -69,9 +69,6 @@ public static partial class Engine
     /// <summary>Files a parsed message in a mailbox under its next uid and returns it.</summary>
     public static JsonObject File(Store store, string accountId, string path, MimeMessage mime, bool seen = false)
     {
-        var mailbox = MailboxOf(store, accountId, path);
-        var uid = (long?)mailbox["next_uid"] ?? 1;
-        mailbox["next_uid"] = uid + 1;
         var arrived = ((long?)store.Root["arrived"] ?? 0) + 1;
         store.Root["arrived"] = arrived;
         var from = mime.From.Mailboxes.FirstOrDefault();
@@ -98,7 +95,6 @@ public static partial class Engine
         mime.WriteTo(raw);
         var message = new JsonObject
         {
-            ["uid"] = uid,
             ["message_id"] = mime.MessageId is { Length: > 0 } id ? "<" + id + ">" : "",
             ["sender"] = from is null ? "" : string.IsNullOrEmpty(from.Name) ? from.Address : from.Name,
             ["sender_email"] = from?.Address ?? "",
@@ -122,6 +118,16 @@ public static partial class Engine
             ["raw"] = Convert.ToBase64String(raw.ToArray()),
             ["arrived"] = arrived,
         };
+        return Refile(store, accountId, path, message);
+    }
+
+    /// <summary>Files a stored message (or its copy) in a mailbox under that mailbox's next uid.</summary>
+    public static JsonObject Refile(Store store, string accountId, string path, JsonObject message)
+    {
+        var mailbox = MailboxOf(store, accountId, path);
+        var uid = (long?)mailbox["next_uid"] ?? 1;
+        mailbox["next_uid"] = uid + 1;
+        message["uid"] = uid;
         MailIn(store, accountId, path).Add(message);
         return message;
     }

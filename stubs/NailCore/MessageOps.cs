@@ -322,14 +322,11 @@ public static partial class Engine
     public static JsonObject MoveTo(Store store, string accountId, string from, JsonObject message, string to)
     {
         if (from == to) return message;
-        var target = MailboxOf(store, accountId, to);
+        // A missing target fails before the message leaves its mailbox.
+        MailboxOf(store, accountId, to);
         MailIn(store, accountId, from).Remove(message);
-        var uid = (long?)target["next_uid"] ?? 1;
-        target["next_uid"] = uid + 1;
-        message["uid"] = uid;
         message.Remove("arrived");
-        MailIn(store, accountId, to).Add(message);
-        return message;
+        return Refile(store, accountId, to, message);
     }
 
     /// <summary>Deletes a stored message: to Trash, or gone when it is already there.</summary>

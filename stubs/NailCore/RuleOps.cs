@@ -131,15 +131,6 @@ public static partial class Engine
         return new JsonObject { ["folder"] = folder, ["evaluated"] = messages.Count, ["matched"] = matched, ["filed_away"] = filed, ["messages"] = outcomes };
     }
 
-    /// <summary>Files a message (or its copy) in another mailbox under that mailbox's next uid.</summary>
-    static void Refile(Store store, string accountId, string path, JsonObject message)
-    {
-        var mailbox = MailboxOf(store, accountId, path);
-        message["uid"] = (long?)mailbox["next_uid"] ?? 1;
-        mailbox["next_uid"] = (long)message["uid"]! + 1;
-        MailIn(store, accountId, path).Add(message);
-    }
-
     static bool Encrypted(JsonObject message) => Mime(message).Body is MultipartEncrypted;
 
     /// <summary>Whether one condition of a rule holds for the message (the fields and operators of Rules.2.cs).</summary>
