@@ -136,7 +136,7 @@ public static partial class Engine
             var mail = MailboxesOf(call.Store, id).OfType<JsonObject>().SelectMany(box => MailIn(call.Store, id, (string)box["path"]!)).ToList();
             return new JsonObject
             {
-                ["root"] = "", ["usage_bytes"] = mail.Sum(message => (long)Convert.FromBase64String((string)message!["raw"]!).Length),
+                ["root"] = "", ["usage_bytes"] = mail.Sum(message => (long)Raw((JsonObject)message!).Length),
                 ["usage_messages"] = mail.Count, ["supported"] = false,
             };
         };

@@ -135,9 +135,11 @@ public static partial class Engine
     public static JsonArray People(InternetAddressList list) =>
         [.. list.Mailboxes.Select(person => (JsonNode)new JsonObject { ["email"] = person.Address, ["name"] = person.Name ?? "" })];
 
+    /// <summary>The stored message's source.</summary>
+    public static byte[] Raw(JsonObject message) => Convert.FromBase64String((string)message["raw"]!);
+
     /// <summary>The stored message parsed again from its source.</summary>
-    public static MimeMessage Mime(JsonObject message) =>
-        MimeMessage.Load(new MemoryStream(Convert.FromBase64String((string)message["raw"]!)));
+    public static MimeMessage Mime(JsonObject message) => MimeMessage.Load(new MemoryStream(Raw(message)));
 
     static readonly string[] ItemFields =
         ["uid", "message_id", "sender", "sender_email", "subject", "timestamp", "seen", "starred", "answered", "has_attachments", "in_reply_to", "references", "keywords"];

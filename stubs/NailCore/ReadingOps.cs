@@ -69,7 +69,7 @@ public static partial class Engine
         };
         ops["message_source"] = call =>
         {
-            var raw = Convert.FromBase64String((string)MessageOf(call)["raw"]!);
+            var raw = Raw(MessageOf(call));
             return new JsonObject { ["source"] = Encoding.UTF8.GetString(raw), ["truncated"] = false, ["bytes"] = raw.Length };
         };
         ops["message_export"] = call =>
@@ -84,13 +84,13 @@ public static partial class Engine
             switch (format)
             {
                 case "eml" when messages.Count == 1:
-                    data.Write(Convert.FromBase64String((string)messages[0]["raw"]!));
+                    data.Write(Raw(messages[0]));
                     return Exported(data, name + ".eml", 1, "message/rfc822");
                 case "mbox":
                     foreach (var message in messages)
                     {
                         // mboxrd: a "From " line of the message is quoted with one more ">".
-                        var text = Regex.Replace(Encoding.Latin1.GetString(Convert.FromBase64String((string)message["raw"]!)), "^(>*From )", ">$1", RegexOptions.Multiline);
+                        var text = Regex.Replace(Encoding.Latin1.GetString(Raw(message)), "^(>*From )", ">$1", RegexOptions.Multiline);
                         var date = DateTimeOffset.FromUnixTimeSeconds((long)message["timestamp"]!).UtcDateTime;
                         var sender = (string?)message["sender_email"] is { Length: > 0 } email ? email : "MAILER-DAEMON";
                         data.Write(Encoding.Latin1.GetBytes($"From {sender} {date.ToString("ddd MMM d HH:mm:ss yyyy", CultureInfo.InvariantCulture)}\n{text.TrimEnd('\r', '\n')}\n\n"));
@@ -102,7 +102,7 @@ public static partial class Engine
                         {
                             var flags = ((bool)message["starred"]! ? "F" : "") + ((bool)message["answered"]! ? "R" : "") + ((bool)message["seen"]! ? "S" : "");
                             using var entry = zip.CreateEntry($"cur/{message["timestamp"]}.{message["uid"]}.nail:2,{flags}").Open();
-                            entry.Write(Convert.FromBase64String((string)message["raw"]!));
+                            entry.Write(Raw(message));
                         }
                     return Exported(data, name + ".zip", messages.Count, "application/zip");
                 default:

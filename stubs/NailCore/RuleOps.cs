@@ -150,7 +150,7 @@ public static partial class Engine
         if (yes is { } flag) return flag == (op == "is" ? value != "false" : value == "false");
         if (field == "size")
         {
-            var size = Convert.FromBase64String((string)message["raw"]!).Length;
+            var size = Raw(message).Length;
             return long.TryParse(value, out var bytes) && (op == "greater_than" ? size > bytes : op == "less_than" && size < bytes);
         }
         IEnumerable<JsonNode?> To(string list) => message[list] as JsonArray ?? [];

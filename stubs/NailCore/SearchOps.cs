@@ -168,7 +168,7 @@ public static partial class Engine
         static string Body(Row row) => (string?)row.Message["text"] ?? Regex.Replace((string?)row.Message["html"] ?? "", "<[^>]*>", " ");
         static string Files(Row row) => string.Join(" ", (row.Message["attachments"] as JsonArray ?? []).Select(part => (string?)part?["filename"]));
         static IEnumerable<string> Keywords(Row row) => (row.Message["keywords"] as JsonArray ?? []).Select(keyword => (string)keyword!);
-        static long Bytes(Row row) => Convert.FromBase64String((string)row.Message["raw"]!).Length;
+        static long Bytes(Row row) => Raw(row.Message).Length;
 
         /// <summary>The start of a day, Unix seconds (UTC): 2025-01-05, today, yesterday, or so long
         /// ago: 7d, 2w, 3m, 1y.</summary>
