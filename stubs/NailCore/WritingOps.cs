@@ -424,9 +424,7 @@ public static partial class Engine
     /// stored account whose address it is written to.</summary>
     static void Deliver(Store store, JsonObject account, JsonObject draft)
     {
-        var mime = Compose(store, account, draft);
-        if (draft["security"] is JsonObject security && ((bool?)security["sign"] == true || (bool?)security["encrypt"] == true))
-            mime = Seal(store, account, draft, mime);
+        var mime = Seal(store, account, draft, Compose(store, account, draft));
         var id = (string)account["id"]!;
         File(store, id, RolePath(store, id, "Sent"), mime, seen: true);
         mime.Bcc.Clear();
