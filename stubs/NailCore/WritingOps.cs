@@ -51,15 +51,11 @@ public static partial class Engine
             var attachments = new JsonArray();
             if (call.Flag("include_attachments") != false)
                 foreach (var part in Mime(message).Attachments.OfType<MimePart>())
-                {
-                    using var data = new MemoryStream();
-                    part.Content?.DecodeTo(data);
                     attachments.Add(new JsonObject
                     {
                         ["filename"] = part.FileName ?? "attachment", ["mime_type"] = part.ContentType.MimeType,
-                        ["data_base64"] = Convert.ToBase64String(data.ToArray()), ["content_id"] = part.ContentId, ["is_inline"] = false,
+                        ["data_base64"] = Decoded(part), ["content_id"] = part.ContentId, ["is_inline"] = false,
                     });
-                }
             var to = string.Join(", ", (message["to"] as JsonArray ?? []).Select(person => (string?)person?["email"]));
             var subject = (string)message["subject"]!;
             var header = $"\n\n---------- Forwarded message ----------\nFrom: {(string)message["sender"]!} <{(string)message["sender_email"]!}>\n"
