@@ -60,7 +60,7 @@ public static partial class Engine
             var message = MessageOf(call);
             var to = MailboxAddress.TryParse((string?)message["receipt_to"] ?? "", out var box) ? box.Address
                 : throw new Fail("invalid", "The message asks for no read receipt.");
-            var offDomain = !string.Equals(to.Split('@')[^1], ((string)message["sender_email"]!).Split('@')[^1], StringComparison.OrdinalIgnoreCase);
+            var offDomain = OffDomain(to, message);
             // Sent without a person asking only when the setting allows it and it goes to the sender's own domain.
             var because = call.Flag("automatic") != true ? null
                 : (string?)call.Store.Object("settings")["read_receipts"] == "never" ? "never" : offDomain ? "off_domain" : null;
