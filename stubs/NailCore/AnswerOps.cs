@@ -39,19 +39,18 @@ public static partial class Engine
         ops["unsubscribe"] = call =>
         {
             var account = AccountOf(call);
-            var links = Regex.Matches((string?)MessageOf(call)["list_unsubscribe"] ?? "", "<([^>]+)>").Select(link => link.Groups[1].Value.Trim()).ToList();
-            if (links.FirstOrDefault(link => link.StartsWith("mailto:", StringComparison.OrdinalIgnoreCase)) is { } mailto)
+            var message = MessageOf(call);
+            var links = UnsubscribeOf(Mime(message), message);
+            if (links?["mailto"]!.AsArray().FirstOrDefault() is JsonObject mailto)
             {
-                var parts = mailto[7..].Split('?', 2);
-                var asked = (parts.Length > 1 ? parts[1] : "").Split('&').Select(pair => pair.Split('=', 2)).Where(pair => pair.Length == 2)
-                    .ToDictionary(pair => pair[0].ToLowerInvariant(), pair => Uri.UnescapeDataString(pair[1]));
-                var draft = Draft([Person(Uri.UnescapeDataString(parts[0]))], [], asked.GetValueOrDefault("subject", "unsubscribe"), asked.GetValueOrDefault("body", "unsubscribe"), [], null, []);
+                string Asked(string field) => (string)mailto[field]! is { Length: > 0 } text ? text : "unsubscribe";
+                var draft = Draft([Person((string)mailto["to"]!)], [], Asked("subject"), Asked("body"), [], null, []);
                 var entry = Queue(call.Store, (string)account["id"]!, "send", draft, Call.Now);
                 return new JsonObject { ["method"] = "mailto", ["done"] = true, ["queued_id"] = (long)entry["id"]!, ["open_url"] = "" };
             }
             // A web page is not fetched from here: the app opens it.
-            if (links.FirstOrDefault(link => link.StartsWith("http", StringComparison.OrdinalIgnoreCase)) is { } page)
-                return new JsonObject { ["method"] = "browser", ["done"] = false, ["queued_id"] = null, ["open_url"] = page };
+            if (links?["http"]!.AsArray().FirstOrDefault() is { } page)
+                return new JsonObject { ["method"] = "browser", ["done"] = false, ["queued_id"] = null, ["open_url"] = (string)page! };
             throw new Fail("invalid", "The message has no List-Unsubscribe address.");
         };
         ops["receipt_send"] = call =>
