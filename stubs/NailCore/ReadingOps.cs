@@ -23,7 +23,7 @@ public static partial class Engine
             var account = AccountOf(call);
             var message = MessageOf(call);
             var security = Unseal(call.Store, Mime(message), out var mime);
-            var (html, blocked) = Shown(call, account, message, mime.HtmlBody);
+            var (html, blocked) = Shown(call, message, mime.HtmlBody);
             return new JsonObject
             {
                 ["html"] = html,
@@ -111,10 +111,9 @@ public static partial class Engine
         };
         ops["print_html"] = call =>
         {
-            var account = AccountOf(call);
             var message = MessageOf(call);
             Unseal(call.Store, Mime(message), out var mime);
-            var (html, blocked) = Shown(call, account, message, mime.HtmlBody);
+            var (html, blocked) = Shown(call, message, mime.HtmlBody);
             var content = html is { Length: > 0 }
                 ? Regex.Match(html, "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase) is { Success: true } inner ? inner.Groups[1].Value : html
                 : $"<pre style=\"white-space: pre-wrap\">{WebUtility.HtmlEncode(mime.TextBody)}</pre>";
@@ -132,10 +131,10 @@ public static partial class Engine
 
     /// <summary>The HTML as shown: remote images left out unless the request allows them or the
     /// sender is on the account's remote-images list.</summary>
-    static (string? Html, bool Blocked) Shown(Call call, JsonObject account, JsonObject message, string? html)
+    static (string? Html, bool Blocked) Shown(Call call, JsonObject message, string? html)
     {
         var allowed = call.Flag("allow_remote") == true
-            || (call.Store.Object("remote_images")[(string)account["id"]!] as JsonArray ?? []).Any(sender => (string?)sender == ((string?)message["sender_email"])?.ToLowerInvariant());
+            || RemoteSenders(call).Any(sender => (string?)sender == ((string?)message["sender_email"])?.ToLowerInvariant());
         if (allowed || html is null || !RemoteImage.IsMatch(html)) return (html, false);
         return (RemoteImage.Replace(html, ""), true);
     }
