@@ -56,14 +56,15 @@ public static partial class Engine
             : Threads(RowsIn(call, call.Need("folder")).Take(Limit(call)), false);
         ops["sync"] = call =>
         {
-            var id = (string)AccountOf(call)["id"]!;
+            var account = AccountOf(call);
+            var id = (string)account["id"]!;
             var folder = call.Need("folder");
             var woken = Wake(call.Store, id, entry => (long)entry["until"]! <= Call.Now);
             var mark = Mark(call.Store, id, folder);
             var fresh = MailIn(call.Store, id, folder).OfType<JsonObject>()
                 .Where(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0)).ToList();
             mark["synced"] = call.Store.Root["arrived"]?.DeepClone();
-            var rules = fresh.Count > 0 ? RunIncoming(call.Store, id, folder, fresh) : null;
+            var rules = RunIncoming(call.Store, account, folder, fresh);
             var rows = RowsIn(call, folder);
             var shown = rows.Take(Limit(call)).ToList();
             if (shown.Count > 0) mark["held_from"] = Math.Min((long?)mark["held_from"] ?? long.MaxValue, shown.Min(row => row.Uid));

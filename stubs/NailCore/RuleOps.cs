@@ -63,11 +63,11 @@ public static partial class Engine
 
     /// <summary>Runs the account's enabled rules that apply to incoming mail on messages that just
     /// arrived in a folder (sync calls it); the RuleRunReport, or null when no rule runs on new mail.</summary>
-    public static JsonObject? RunIncoming(Store store, string accountId, string folder, List<JsonObject> messages)
+    public static JsonObject? RunIncoming(Store store, JsonObject account, string folder, List<JsonObject> messages)
     {
-        var rules = (store.Object("rules")[accountId] as JsonArray ?? []).OfType<JsonObject>()
+        var rules = store.Array("rules", (string)account["id"]!).OfType<JsonObject>()
             .Where(rule => (bool?)rule["enabled"] != false && RunsOn(rule, "incoming")).ToList();
-        return rules.Count == 0 || messages.Count == 0 ? null : Run(store, Accounts(store).OfType<JsonObject>().First(account => (string?)account["id"] == accountId), folder, rules, messages);
+        return rules.Count == 0 || messages.Count == 0 ? null : Run(store, account, folder, rules, messages);
     }
 
     /// <summary>The account's rules, in the order they run.</summary>
