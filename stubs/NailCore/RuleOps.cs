@@ -50,10 +50,8 @@ public static partial class Engine
         {
             var account = AccountOf(call);
             var folder = call.Need("folder");
-            var ids = call.Texts("rule_ids");
             var uids = call.Numbers("uids");
-            var rules = RulesOf(call).OfType<JsonObject>()
-                .Where(rule => call["rule_ids"] is JsonArray ? ids.Contains((string?)rule["id"] ?? "") : (bool?)rule["enabled"] != false && RunsOn(rule, "manual")).ToList();
+            var rules = Chosen(call, "manual");
             var messages = MailIn(call.Store, (string)account["id"]!, folder).OfType<JsonObject>()
                 .Where(message => call["uids"] is not JsonArray || uids.Contains((long)message["uid"]!)).ToList();
             return Run(call.Store, account, folder, rules, messages);
@@ -65,15 +63,23 @@ public static partial class Engine
     /// arrived in a folder (sync calls it); the RuleRunReport, or null when no rule runs on new mail.</summary>
     public static JsonObject? RunIncoming(Store store, JsonObject account, string folder, List<JsonObject> messages)
     {
-        var rules = store.Array("rules", (string)account["id"]!).OfType<JsonObject>()
-            .Where(rule => (bool?)rule["enabled"] != false && RunsOn(rule, "incoming")).ToList();
+        var rules = store.Array("rules", (string)account["id"]!).OfType<JsonObject>().Where(rule => RunsOn(rule, "incoming")).ToList();
         return rules.Count == 0 || messages.Count == 0 ? null : Run(store, account, folder, rules, messages);
     }
 
     /// <summary>The account's rules, in the order they run.</summary>
     static JsonArray RulesOf(Call call) => call.Store.Array("rules", (string)AccountOf(call)["id"]!);
 
-    static bool RunsOn(JsonObject rule, string when) => (rule["applies_to"] as JsonArray)?.Any(entry => (string?)entry == when) ?? true;
+    /// <summary>Whether the rule is enabled and applies then ("incoming" or "manual").</summary>
+    static bool RunsOn(JsonObject rule, string when) =>
+        (bool?)rule["enabled"] != false && ((rule["applies_to"] as JsonArray)?.Any(entry => (string?)entry == when) ?? true);
+
+    /// <summary>The rules the request names in rule_ids; without that list, those that run then.</summary>
+    static List<JsonObject> Chosen(Call call, string when)
+    {
+        var ids = call.Texts("rule_ids");
+        return [.. RulesOf(call).OfType<JsonObject>().Where(rule => call["rule_ids"] is JsonArray ? ids.Contains((string?)rule["id"] ?? "") : RunsOn(rule, when))];
+    }
 
     static readonly string[] NeedsPlaintext = ["body", "has_attachment", "attachment_name", "attachment_type"];
 

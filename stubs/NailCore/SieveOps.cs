@@ -46,9 +46,7 @@ public static partial class Engine
         };
         ops["sieve_from_rules"] = call =>
         {
-            var ids = call.Texts("rule_ids");
-            var rules = RulesOf(call).OfType<JsonObject>()
-                .Where(rule => call["rule_ids"] is JsonArray ? ids.Contains((string?)rule["id"] ?? "") : (bool?)rule["enabled"] != false && RunsOn(rule, "incoming"));
+            var rules = Chosen(call, "incoming");
             var needs = new SortedSet<string>(StringComparer.Ordinal);
             var script = new List<string>();
             var refused = new JsonArray();
