@@ -214,13 +214,10 @@ public static partial class Engine
                 return type + off;
             case "set_flag":
                 var flag = (string?)action["flag"] ?? "";
-                var keywords = (JsonArray)message["keywords"]!;
-                Remove(keywords, flag);
-                if (on) keywords.Add((JsonNode)flag);
+                SetFlag(message, flag, on);
                 return $"set_flag:{flag}{off}";
             case "move_to_junk":
-                Remove((JsonArray)message["keywords"]!, "$Junk");
-                ((JsonArray)message["keywords"]!).Add((JsonNode)"$Junk");
+                SetFlag(message, "$Junk", true);
                 to = RolePath(store, accountId, "Junk");
                 return type;
             case "delete":
