@@ -226,11 +226,10 @@ public static partial class Engine
                 return type;
             case "forward":
                 var address = (string?)action["to"] ?? "";
-                Queue(store, accountId, "send", Draft([new JsonObject { ["email"] = address, ["name"] = "" }], "Fwd: " + (string?)message["subject"], (string?)message["text"] ?? "", message), Call.Now);
+                Queue(store, accountId, "send", Draft([Person(address)], "Fwd: " + (string?)message["subject"], (string?)message["text"] ?? "", message), Call.Now);
                 return "forward:" + address;
             case "reply":
-                var back = message["reply_to"] is JsonArray { Count: > 0 } replyTo ? replyTo.DeepClone().AsArray() : [new JsonObject { ["email"] = message["sender_email"]?.DeepClone(), ["name"] = message["sender"]?.DeepClone() }];
-                Queue(store, accountId, "send", Draft(back, (string?)action["subject"] is { Length: > 0 } subject ? subject : "Re: " + (string?)message["subject"], (string?)action["body"] ?? "", message), Call.Now);
+                Queue(store, accountId, "send", Draft(AnswerTo(message), (string?)action["subject"] is { Length: > 0 } subject ? subject : "Re: " + (string?)message["subject"], (string?)action["body"] ?? "", message), Call.Now);
                 return type;
             case "stop":
                 stop = true;

@@ -32,8 +32,7 @@ public static partial class Engine
             var to = new JsonArray();
             var cc = new JsonArray();
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { (string)account["email"]! };
-            var sender = message["reply_to"] is JsonArray { Count: > 0 } replyTo ? replyTo : [Person((string)message["sender_email"]!, (string)message["sender"]!)];
-            Join(to, sender, seen);
+            Join(to, AnswerTo(message), seen);
             if (call.Flag("all") == true)
             {
                 Join(to, message["to"], seen);
@@ -273,6 +272,10 @@ public static partial class Engine
     };
 
     public static JsonObject Person(string email, string name = "") => new() { ["email"] = email, ["name"] = name };
+
+    /// <summary>Who an answer to the message goes to: its Reply-To, or else its sender.</summary>
+    static JsonArray AnswerTo(JsonObject message) => message["reply_to"] is JsonArray { Count: > 0 } replyTo
+        ? (JsonArray)replyTo.DeepClone() : [Person((string)message["sender_email"]!, (string)message["sender"]!)];
 
     static JsonObject DraftOf(Call call) => call.Object("draft") ?? throw new Fail("invalid", "The request has no draft.");
 
