@@ -5,6 +5,7 @@
 //   rules: {account_id: [RuleRecord fields]}   (in the order they run)
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using MimeKit;
 using MimeKit.Cryptography;
 
 namespace NailCore;
@@ -96,15 +97,17 @@ public static partial class Engine
         {
             JsonArray hits = [], unreadable = [];
             string? to = null;
+            // The source is parsed once, when a rule first asks about it.
+            var mime = new Lazy<MimeMessage>(() => Mime(message));
             foreach (var rule in rules)
             {
-                if (Conditions(rule).Any(condition => NeedsPlaintext.Contains((string?)condition["field"])) && Encrypted(message))
+                var conditions = Conditions(rule).ToList();
+                if (conditions.Any(condition => NeedsPlaintext.Contains((string?)condition["field"])) && mime.Value.Body is MultipartEncrypted)
                 {
                     unreadable.Add(rule["name"]?.DeepClone());
                     continue;
                 }
-                var conditions = Conditions(rule).ToList();
-                if (conditions.Count > 0 && ((string?)rule["match"] == "any" ? !conditions.Any(c => Holds(store, c, message)) : !conditions.All(c => Holds(store, c, message))))
+                if (conditions.Count > 0 && ((string?)rule["match"] == "any" ? !conditions.Any(c => Holds(store, c, message, mime)) : !conditions.All(c => Holds(store, c, message, mime))))
                     continue;
                 var stop = (bool?)rule["stop"] == true;
                 var done = new JsonArray();
@@ -137,10 +140,8 @@ public static partial class Engine
         return new JsonObject { ["folder"] = folder, ["evaluated"] = messages.Count, ["matched"] = matched, ["filed_away"] = filed, ["messages"] = outcomes };
     }
 
-    static bool Encrypted(JsonObject message) => Mime(message).Body is MultipartEncrypted;
-
     /// <summary>Whether one condition of a rule holds for the message (the fields and operators of Rules.2.cs).</summary>
-    static bool Holds(Store store, JsonObject condition, JsonObject message)
+    static bool Holds(Store store, JsonObject condition, JsonObject message, Lazy<MimeMessage> mime)
     {
         var field = (string?)condition["field"];
         var op = (string?)condition["operator"] ?? "contains";
@@ -150,7 +151,7 @@ public static partial class Engine
         {
             "has_attachment" => (bool?)message["has_attachments"] == true,
             "sender_in_address_book" => Contacts(store).Any(contact => Emails(contact).Contains(sender, StringComparer.OrdinalIgnoreCase)),
-            "is_encrypted" => Encrypted(message),
+            "is_encrypted" => mime.Value.Body is MultipartEncrypted,
             _ => null,
         };
         if (yes is { } flag) return flag == (op == "is" ? value != "false" : value == "false");
@@ -167,8 +168,8 @@ public static partial class Engine
             "recipient" => Said(To("to").Concat(To("cc"))),
             "subject" => [(string?)message["subject"]],
             "body" => [(string?)message["text"] ?? (string?)message["html"]],
-            "header" => Mime(message).Headers.Where(header => header.Field.Equals((string?)condition["header"], StringComparison.OrdinalIgnoreCase)).Select(header => header.Value),
-            "list_id" => [Mime(message).Headers["List-Id"]],
+            "header" => mime.Value.Headers.Where(header => header.Field.Equals((string?)condition["header"], StringComparison.OrdinalIgnoreCase)).Select(header => header.Value),
+            "list_id" => [mime.Value.Headers["List-Id"]],
             "attachment_name" => (message["attachments"] as JsonArray ?? []).Select(part => (string?)part?["filename"]),
             "attachment_type" => (message["attachments"] as JsonArray ?? []).Select(part => (string?)part?["mime_type"]),
             _ => throw new Fail("invalid", $"A rule asks about {field}, which is not a field rules know."),
