@@ -55,7 +55,9 @@ public static partial class Engine
             var rules = Chosen(call, "manual");
             var messages = MailIn(call.Store, (string)account["id"]!, folder).OfType<JsonObject>()
                 .Where(message => call["uids"] is not JsonArray || uids.Contains((long)message["uid"]!)).ToList();
-            return Run(call.Store, account, folder, rules, messages);
+            var report = Run(call.Store, account, folder, rules, messages);
+            call.Store.Save();
+            return report;
         };
         SieveOps(ops);
     }
@@ -87,7 +89,7 @@ public static partial class Engine
     static IEnumerable<JsonObject> Conditions(JsonObject rule) => (rule["conditions"] as JsonArray ?? []).OfType<JsonObject>();
 
     /// <summary>Evaluates the rules on the messages of a folder and carries out the actions of those
-    /// that match: RuleRunReport.</summary>
+    /// that match: RuleRunReport. The op that runs it (rule_run, sync) saves the store.</summary>
     static JsonObject Run(Store store, JsonObject account, string folder, List<JsonObject> rules, List<JsonObject> messages)
     {
         var accountId = (string)account["id"]!;
@@ -136,7 +138,6 @@ public static partial class Engine
                 ["unreadable"] = unreadable.Count > 0 ? unreadable : null,
             });
         }
-        if (matched > 0) store.Save();
         return new JsonObject { ["folder"] = folder, ["evaluated"] = messages.Count, ["matched"] = matched, ["filed_away"] = filed, ["messages"] = outcomes };
     }
 
