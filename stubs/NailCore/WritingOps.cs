@@ -196,8 +196,7 @@ public static partial class Engine
         {
             var account = AccountOf(call);
             var changed = call.Object("identity") ?? throw new Fail("invalid", "The request has no identity.");
-            var identity = IdentitiesOf(call.Store, account).OfType<JsonObject>().FirstOrDefault(one => (string?)one["id"] == (string?)changed["id"])
-                ?? throw new Fail("invalid", $"There is no identity {changed["id"]}.");
+            var identity = ById(IdentitiesOf(call.Store, account), (string?)changed["id"] ?? "", "identity");
             // The identity sent is the whole of it: a field it leaves out (null in the app) is cleared.
             foreach (var field in identity.Select(pair => pair.Key).Where(field => field is not ("id" or "account_id")).ToList()) identity.Remove(field);
             foreach (var (field, value) in changed.ToList()) if (field is not ("id" or "account_id")) identity[field] = value?.DeepClone();
