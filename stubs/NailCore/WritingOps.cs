@@ -217,8 +217,8 @@ public static partial class Engine
             bool Fits(string? email, string? name) => (email ?? "").StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
                 || (name ?? "").Split(' ').Any(word => word.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
             var found = new List<JsonObject>();
-            foreach (var contact in (call.Store.Root["contacts"] as JsonArray ?? []).OfType<JsonObject>())
-                foreach (var email in (contact["emails"] as JsonArray ?? []).Select(one => (string?)one?["address"]))
+            foreach (var contact in Contacts(call.Store))
+                foreach (var email in Emails(contact))
                     if (Fits(email, (string?)contact["display_name"]) && !found.Any(one => Same(one, email)))
                         found.Add(new JsonObject
                         {
@@ -289,9 +289,9 @@ public static partial class Engine
         foreach (var field in new[] { "to", "cc", "bcc" })
             foreach (var named in (draft[field] as JsonArray ?? []).OfType<JsonObject>().ToList())
             {
-                if (store.Array("contact_groups").OfType<JsonObject>().FirstOrDefault(group => (bool?)group["deleted"] != true
+                if (Groups(store).FirstOrDefault(group => (bool?)group["deleted"] != true
                     && string.Equals(((string?)group["name"])?.Trim(), ((string?)named["email"])?.Trim(), StringComparison.OrdinalIgnoreCase)) is not { } group) continue;
-                var members = (group["members"] as JsonArray ?? []).Select(id => store.Array("contacts").OfType<JsonObject>().FirstOrDefault(contact => (string?)contact["id"] == (string?)id))
+                var members = (group["members"] as JsonArray ?? []).Select(id => Contacts(store).FirstOrDefault(contact => (string?)contact["id"] == (string?)id))
                     .Select(contact => (contact?["emails"] as JsonArray ?? []).OfType<JsonObject>().OrderByDescending(email => (bool?)email["primary"] == true)
                         .Select(email => Person((string?)email["address"] ?? "", (string?)contact!["display_name"] ?? "")).FirstOrDefault()).OfType<JsonObject>().ToList();
                 var list = (JsonArray)draft[field]!;
