@@ -345,11 +345,7 @@ public sealed partial class MainWindow
     {
         if (account is not { } owner)
             return;
-        var sure = new TextBlock
-        {
-            Text = $"{owner.Email} is removed from Nail, with the mail, drafts and rules kept for it on this PC. The mail on the server stays where it is.",
-            TextWrapping = TextWrapping.Wrap,
-        };
+        var sure = Prose($"{owner.Email} is removed from Nail, with the mail, drafts and rules kept for it on this PC. The mail on the server stays where it is.");
         if (await ShowDialogAsync(Dialog($"Remove {owner.Name}?", sure, "Remove")) != ContentDialogResult.Primary)
             return;
         StopWatching();
