@@ -336,7 +336,8 @@ public sealed partial class MainWindow
         if (added is null)
             return;
         await LoadAccountsAsync();
-        if (accounts.Find(entry => entry.Id == added.Id) is { } made)
+        // The first account is opened by LoadAccountsAsync already; another is opened here.
+        if (account?.Id != added.Id && accounts.Find(entry => entry.Id == added.Id) is { } made)
             await ShowMailboxAsync(made, null);
         Announce($"{added.Email} added.");
     }
