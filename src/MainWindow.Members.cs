@@ -91,13 +91,8 @@ public sealed partial class MainWindow
     void Problem(InfoBarSeverity severity, string title, string message)
     {
         // Made the first time there is something to tell, in the panel the undo bar stands in.
-        if (told is null && UndoBar.Parent is Panel bars)
-            bars.Children.Insert(0, told = new InfoBar { IsClosable = true });
         if (told is null)
-        {
-            Say(title);
-            return;
-        }
+            ((Panel)UndoBar.Parent).Children.Insert(0, told = new InfoBar { IsClosable = true });
         told.Severity = severity;
         told.Title = title;
         told.Message = message;
