@@ -107,10 +107,10 @@ sealed class RulesDialog
         }
 
         StackPanel actions = new() { Orientation = Orientation.Horizontal, Spacing = 4 };
-        Button up = Sheet.Action(Chrome.Glyph("\uE70E"), $"Run {rule.Title} earlier", () => _ = MoveAsync(rule, -1));
+        Button up = Sheet.Action(new FontIcon { Glyph = "\uE70E", FontSize = 12 }, $"Run {rule.Title} earlier", () => _ = MoveAsync(rule, -1));
         up.IsEnabled = at > 0;
         actions.Children.Add(up);
-        Button down = Sheet.Action(Chrome.Glyph("\uE70D"), $"Run {rule.Title} later", () => _ = MoveAsync(rule, 1));
+        Button down = Sheet.Action(new FontIcon { Glyph = "\uE70D", FontSize = 12 }, $"Run {rule.Title} later", () => _ = MoveAsync(rule, 1));
         down.IsEnabled = at < rules.Count - 1;
         actions.Children.Add(down);
         actions.Children.Add(Sheet.Action("Edit", $"Edit {rule.Title}", () => sheet.Then(() => EditAsync(rule))));
