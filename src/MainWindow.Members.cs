@@ -91,13 +91,8 @@ public sealed partial class MainWindow
     void Problem(InfoBarSeverity severity, string title, string message)
     {
         // Made the first time there is something to tell, in the panel the undo bar stands in.
-        if (told is null && UndoBar.Parent is Panel bars)
-            bars.Children.Insert(0, told = new InfoBar { IsClosable = true });
         if (told is null)
-        {
-            Say(title);
-            return;
-        }
+            ((Panel)UndoBar.Parent).Children.Insert(0, told = new InfoBar { IsClosable = true });
         told.Severity = severity;
         told.Title = title;
         told.Message = message;
@@ -336,7 +331,8 @@ public sealed partial class MainWindow
         if (added is null)
             return;
         await LoadAccountsAsync();
-        if (accounts.Find(entry => entry.Id == added.Id) is { } made)
+        // The first account is opened by LoadAccountsAsync already; another is opened here.
+        if (account?.Id != added.Id && accounts.Find(entry => entry.Id == added.Id) is { } made)
             await ShowMailboxAsync(made, null);
         Announce($"{added.Email} added.");
     }
@@ -345,11 +341,7 @@ public sealed partial class MainWindow
     {
         if (account is not { } owner)
             return;
-        var sure = new TextBlock
-        {
-            Text = $"{owner.Email} is removed from Nail, with the mail, drafts and rules kept for it on this PC. The mail on the server stays where it is.",
-            TextWrapping = TextWrapping.Wrap,
-        };
+        var sure = Prose($"{owner.Email} is removed from Nail, with the mail, drafts and rules kept for it on this PC. The mail on the server stays where it is.");
         if (await ShowDialogAsync(Dialog($"Remove {owner.Name}?", sure, "Remove")) != ContentDialogResult.Primary)
             return;
         StopWatching();
