@@ -505,6 +505,7 @@ public sealed partial class MainWindow : Window
         focused = pane;
         openMessage = pane.Item;
         currentBody = pane.Body;
+        UpdateReaderCommands();
     }
 
     /// <summary>Called by a pane once its body is known. Only the focused

@@ -532,6 +532,7 @@ public sealed partial class MainWindow
         foreach (var pane in panes.Where(pane => places.Contains(pane.Item.Place)))
             pane.Refresh(Flagged(pane.Item));
         openMessage = focused?.Item ?? openMessage;
+        UpdateReaderCommands();
         RebuildConversations();
     }
 

@@ -30,7 +30,7 @@ public sealed partial class MainWindow
     InfoBar SearchProblem, UndoBar, QuotaBar;
     AppBarToggleButton UnreadOnlyToggle;
     AppBarButton BulkReadButton, BulkUnreadButton, BulkStarButton, BulkArchiveButton, BulkMoveButton,
-        BulkJunkButton, BulkSnoozeButton, BulkLabelButton, BulkDeleteButton, BulkSaveButton, JunkButton;
+        BulkJunkButton, BulkSnoozeButton, BulkLabelButton, BulkDeleteButton, BulkSaveButton, JunkButton, ReadButton, StarButton;
     MenuFlyout BulkMoveMenu, BulkSnoozeMenu, BulkLabelMenu;
     ScrollViewer ThreadScroller;
     ProgressBar SyncProgress;
@@ -118,6 +118,7 @@ public sealed partial class MainWindow
         };
         MessageList.SelectionChanged += MessageChanged;
         MessageList.ContextFlyout = BuildRowMenu();
+        Drawn(MessageList, row => row.ContextFlyout = MessageList.ContextFlyout);
         var older = new Button { Content = "Load older messages", HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 8, 0, 16) };
         older.Click += Clicked(LoadOlderAsync);
         MessageList.Footer = older;
@@ -318,6 +319,11 @@ public sealed partial class MainWindow
         bar.PrimaryCommands.Add(Bar("Archive", new FontIcon { Glyph = Unified.Glyph("Archive") }, Clicked(() => MoveToRoleAsync(Chosen(), "Archive"))));
         bar.PrimaryCommands.Add(Bar("Delete", Chrome.Icon(Symbol.Delete), Clicked(() => DeleteAsync(Chosen()))));
         bar.PrimaryCommands.Add(JunkButton);
+        // Read and star go both ways for the message being read; UpdateReaderCommands says which.
+        ReadButton = Bar("Mark unread", Chrome.Icon(Symbol.Mail), Clicked(() => Selected() is { } item ? FlagAsync([item], "\\Seen", !item.Seen) : Task.CompletedTask));
+        StarButton = Bar("Star", Chrome.Icon(Symbol.Favorite), Clicked(() => Selected() is { } item ? FlagAsync([item], "\\Flagged", !item.Starred) : Task.CompletedTask));
+        bar.PrimaryCommands.Add(ReadButton);
+        bar.PrimaryCommands.Add(StarButton);
         bar.PrimaryCommands.Add(Bar("Move", Chrome.Icon(Symbol.MoveToFolder), flyout: Menu(MoveMenuOpening)));
         bar.PrimaryCommands.Add(Bar("Snooze", Chrome.Icon(Symbol.Clock), flyout: Menu(SnoozeMenuOpening)));
         bar.PrimaryCommands.Add(Bar("Label", Chrome.Icon(Symbol.Tag), flyout: Menu(LabelMenuOpening)));
@@ -331,23 +337,31 @@ public sealed partial class MainWindow
         return bar;
     }
 
-    /// <summary>A row's own menu, built as it opens for whatever is chosen then.</summary>
-    MenuFlyout BuildRowMenu()
+    /// <summary>The reader's read and star commands name the state they will set.</summary>
+    void UpdateReaderCommands()
     {
-        var menu = new MenuFlyout();
-        menu.Opening += (_, _) =>
-        {
-            var chosen = Chosen();
-            menu.Items.Clear();
-            menu.Items.Add(Command("Reply", () => Guarded(() => ReplyAsync(false))));
-            menu.Items.Add(Command("Reply all", () => Guarded(() => ReplyAsync(true))));
-            menu.Items.Add(Command("Forward", () => Guarded(ForwardAcrossAsync)));
-            menu.Items.Add(new MenuFlyoutSeparator());
-            menu.Items.Add(SnoozeSubMenu(chosen));
-            menu.Items.Add(LabelSubMenu(chosen));
-        };
-        return menu;
+        ReadButton.Label = Selected()?.Seen == false ? "Mark read" : "Mark unread";
+        StarButton.Label = Selected()?.Starred == true ? "Unstar" : "Star";
+        ToolTipService.SetToolTip(ReadButton, ReadButton.Label);
+        ToolTipService.SetToolTip(StarButton, StarButton.Label);
     }
+
+    /// <summary>A row's own menu, built as it opens for the row it was opened on.</summary>
+    MenuFlyout BuildRowMenu() => Menu((sender, _) =>
+    {
+        var menu = (MenuFlyout)sender;
+        // A right-click does not select, so the row under the pointer is made the chosen one.
+        if ((menu.Target as FrameworkElement)?.DataContext is Conversation row && !MessageList.SelectedItems.Contains(row))
+            MessageList.SelectedItem = row;
+        var chosen = Chosen();
+        menu.Items.Clear();
+        menu.Items.Add(Command("Reply", () => Guarded(() => ReplyAsync(false))));
+        menu.Items.Add(Command("Reply all", () => Guarded(() => ReplyAsync(true))));
+        menu.Items.Add(Command("Forward", () => Guarded(ForwardAcrossAsync)));
+        menu.Items.Add(new MenuFlyoutSeparator());
+        menu.Items.Add(SnoozeSubMenu(chosen));
+        menu.Items.Add(LabelSubMenu(chosen));
+    });
 
     static AppBarButton Bar(string label, IconElement icon, RoutedEventHandler? click = null, FlyoutBase? flyout = null)
     {
