@@ -405,15 +405,31 @@ public sealed partial class MainWindow
             Text = status == null ? "How this account signs in could not be read." : status.Describe(),
             TextWrapping = TextWrapping.Wrap, Opacity = 0.75
         });
+        TextBlock said = new TextBlock
+        {
+            TextWrapping = TextWrapping.Wrap, Opacity = 0.75,
+            Style = global::Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"] as Style
+        };
+        async Task UpdateAsync(Button use, string secret, string done)
+        {
+            // The button is disabled while the account is updated so it cannot be submitted
+            // twice. The finally block always enables it again.
+            use.IsEnabled = false;
+            try
+            {
+                AccountRecord updated = await Task.Run(() => MailCore.AccountUpdate(owner, secret));
+                // The updated record replaces the one held, so the new secret is the one used
+                // from now on.
+                Remember(updated);
+                said.Text = done;
+            }
+            catch (Exception failure) { said.Text = Describe(failure); }
+            finally { use.IsEnabled = true; }
+        }
         if (status != null && status.IsOAuth2)
         {
             OAuthPanel signIn = new OAuthPanel();
             signIn.SignInAs(owner.Email);
-            TextBlock said = new TextBlock
-            {
-                TextWrapping = TextWrapping.Wrap, Opacity = 0.75,
-                Style = global::Microsoft.UI.Xaml.Application.Current.Resources["CaptionTextBlockStyle"] as Style
-            };
             Button use = new Button { Content = "Use this sign-in" };
             use.Click += async (_, _) =>
             {
@@ -424,21 +440,27 @@ public sealed partial class MainWindow
                     said.Text = problem ?? "Sign in first.";
                     return;
                 }
-                // The button is disabled while the account is updated so it cannot be submitted
-                // twice. The finally block always enables it again.
-                use.IsEnabled = false;
-                try
-                {
-                    AccountRecord updated = await Task.Run(() => MailCore.AccountUpdate(owner, granted.ToJson()));
-                    // The updated record replaces the one held, so the new token is the one used
-                    // from now on.
-                    Remember(updated);
-                    said.Text = "Signed in again. Nail renews it from here.";
-                }
-                catch (Exception failure) { said.Text = Describe(failure); }
-                finally { use.IsEnabled = true; }
+                await UpdateAsync(use, granted.ToJson(), "Signed in again. Nail renews it from here.");
             };
             panel.Children.Add(signIn.View);
+            panel.Children.Add(use);
+            panel.Children.Add(said);
+        }
+        else if (status != null)
+        {
+            // An account brought in without its password gets it here.
+            PasswordBox password = new PasswordBox { Header = "Password" };
+            Button use = new Button { Content = "Save the password" };
+            use.Click += async (_, _) =>
+            {
+                if (password.Password.Length == 0)
+                {
+                    said.Text = "Type the password first.";
+                    return;
+                }
+                await UpdateAsync(use, password.Password, "Saved. Nail signs in with it from here.");
+            };
+            panel.Children.Add(password);
             panel.Children.Add(use);
             panel.Children.Add(said);
         }
