@@ -78,7 +78,7 @@ public sealed partial class MainWindow
 
     /// <summary>
     /// Writes the selected messages out as a file: a single message as .eml, a selection of
-    /// more than one as .mbox, or either as a zipped maildir when that is the type chosen.
+    /// more than one as .mbox.
     /// </summary>
     private async Task SaveMailAsync(IReadOnlyList<MailItem> chosen)
     {
@@ -118,8 +118,6 @@ public sealed partial class MainWindow
             extension = format == "eml" ? ".eml" : ".mbox";
         }
         picker.FileTypeChoices.Add(format == "eml" ? "Email message" : "Mailbox file", new List<string> { extension });
-        // A maildir travels as a zip of its cur/ files.
-        picker.FileTypeChoices.Add("Maildir (zipped)", new List<string> { ".zip" });
         picker.SuggestedFileName = Path.GetFileNameWithoutExtension(exported.Filename);
 
         var file = await picker.PickSaveFileAsync();
@@ -127,8 +125,6 @@ public sealed partial class MainWindow
         {
             return; // They cancelled; nothing was written and nothing needs saying.
         }
-        if (file.FileType == ".zip")
-            exported = await Task.Run(() => MailCore.Export(owner.Id, mailbox.Path, uids, MailCore.MaildirFormat));
 
         await FileIO.WriteBytesAsync(file, Convert.FromBase64String(exported.DataBase64));
         // Uses the count the Core reports, not the number of messages asked for.

@@ -2,7 +2,6 @@
 // with the invitation, unsubscribe and receipt it carries, its parts, its source, its export and
 // its printable page. Remote images are never fetched: nothing here opens a socket.
 using System.Globalization;
-using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -96,15 +95,6 @@ public static partial class Engine
                         data.Write(Encoding.Latin1.GetBytes($"From {sender} {date.ToString("ddd MMM d HH:mm:ss yyyy", CultureInfo.InvariantCulture)}\n{text.TrimEnd('\r', '\n')}\n\n"));
                     }
                     return Exported(data, name + ".mbox", messages.Count, "application/mbox");
-                case "maildir":
-                    using (var zip = new ZipArchive(data, ZipArchiveMode.Create, true))
-                        foreach (var message in messages)
-                        {
-                            var flags = ((bool)message["starred"]! ? "F" : "") + ((bool)message["answered"]! ? "R" : "") + ((bool)message["seen"]! ? "S" : "");
-                            using var entry = zip.CreateEntry($"cur/{message["timestamp"]}.{message["uid"]}.nail:2,{flags}").Open();
-                            entry.Write(Raw(message));
-                        }
-                    return Exported(data, name + ".zip", messages.Count, "application/zip");
                 default:
                     throw new Fail("invalid", $"Mail cannot be exported as {format}{(format == "eml" ? " for more than one message" : "")}.");
             }

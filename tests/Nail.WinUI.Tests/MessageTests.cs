@@ -1,10 +1,9 @@
-using System.IO.Compression;
 using System.Text;
 using Xunit;
 
 namespace Nail.WinUI.Tests;
 
-/// <summary>Reading, acting on mail, snooze and the unified mailboxes (jobs 4, 5, 6, 8), and the
+/// <summary>Reading, acting on mail and snooze (jobs 4, 5, 6), and the
 /// sync and waiting the window's list rests on.</summary>
 public class MessageTests : Engine
 {
@@ -62,12 +61,11 @@ public class MessageTests : Engine
         Mailbox.Import(ann.Id, Inbox, Three);
         var uids = MailCore.CachedMessages(ann.Id, Inbox, 50).Select(item => item.Uid).ToList();
 
-        foreach (var (format, folder) in new[] { ("eml", "Sent"), ("mbox", "Archive"), ("maildir", "Junk") })
+        foreach (var (format, folder) in new[] { ("eml", "Sent"), ("mbox", "Archive") })
         {
             var exported = MailCore.Export(ann.Id, Inbox, format == "eml" ? uids[..1] : uids, format);
             var path = Path.Combine(Folder, exported.Filename);
             File.WriteAllBytes(path, Convert.FromBase64String(exported.DataBase64));
-            if (format == "maildir") ZipFile.ExtractToDirectory(path, path += ".d");
             var batch = MailCore.MailImport(ann.Id, folder, format, path, false, 0, 100);
             Assert.Equal(exported.Count, batch.Imported);
             Assert.Equal(MailCore.CachedMessages(ann.Id, Inbox, 50).Take(batch.Imported).Select(item => item.MessageId),
@@ -123,28 +121,6 @@ public class MessageTests : Engine
         MailCore.Snooze(ann.Id, Inbox, [woken.Uid!.Value], now);
         Assert.Equal(["Report"], MailCore.Sync(ann.Id, Inbox, 50).Woken.Select(message => message.Title));
         Assert.Equal(["Re: Lunch?"], MailCore.SnoozeList(ann.Id).Select(row => row.Title));
-    }
-
-    [Fact]
-    public void The_unified_inbox_pages_every_account_newest_first()
-    {
-        var ann = Mailbox.Account("ann@example.org");
-        var bob = Mailbox.Account("bob@example.org");
-        Mailbox.Import(ann.Id, Inbox, Three[0], Three[2]);
-        Mailbox.Import(bob.Id, Inbox, Three[1]);
-
-        // The role as the window asks for it: the unified row's, through Unified.RoleOf.
-        var inbox = Unified.RoleOf(MailCore.UnifiedFolders()[0]);
-        var first = MailCore.CachedAcross(inbox, 2);
-        Assert.Equal([(ann.Id, "Report"), (bob.Id, "Re: Lunch?")], first.Select(item => (item.AccountId!, item.Subject)));
-        Assert.All(first, item => Assert.True(item.FromAnotherAccount && item.Folder == Inbox));
-        var last = first[^1];
-        var rest = MailCore.CachedAcross(inbox, 2, last.Uid, last.Timestamp, last.AccountId, last.Folder);
-        Assert.Equal(["Lunch?"], rest.Select(item => item.Subject));
-
-        var lunch = Assert.Single(MailCore.ThreadsAcross(inbox, 10), thread => thread.MessageCount == 2);
-        Assert.True(lunch.CrossesAccounts);
-        Assert.Equal(2, Conversation.FromThreads([lunch], [.. first, .. rest])[0].Messages.Count);
     }
 
     [Fact]

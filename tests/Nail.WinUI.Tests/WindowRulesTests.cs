@@ -3,7 +3,7 @@ using Xunit;
 namespace Nail.WinUI.Tests;
 
 /// <summary>The rules the main window's list and sidebar rest on: conversations from threads and
-/// a window of messages, the label and unread-only filters, the folder tree, the unified cursor,
+/// a window of messages, the label and unread-only filters, the folder tree, the unified list (job 8),
 /// and the identity a reply is written from.</summary>
 public class WindowRulesTests : Engine
 {
@@ -87,8 +87,10 @@ public class WindowRulesTests : Engine
         List<MailItem> all = [.. first, .. rest];
         Assert.Equal((2, 1), (first.Count, rest.Count));
         Assert.Equal(3, all.Select(item => item.Place).Distinct().Count());
+        Assert.All(all, item => Assert.True(item.FromAnotherAccount && item.Folder == Inbox));
         Assert.Null(Unified.Cursor([]).Uid);
 
+        Assert.True(Assert.Single(MailCore.ThreadsAcross(role, 3), thread => thread.MessageCount == 2).CrossesAccounts);
         var thread = Assert.Single(Conversation.FromThreads(MailCore.ThreadsAcross(role, 3), all), row => row.Count == 2);
         Assert.Equal("ann · bob", thread.AccountLabel);
         Assert.Equal(3, Conversation.Flat(all).Select(row => row.Id).Distinct().Count());
