@@ -180,7 +180,7 @@ public static partial class Engine
             var keys = KeysOf(call, ring);
             var secret = ring.SecretKeyRingBundle.GetSecretKeyRing(keys.GetPublicKey().KeyId) ?? throw new Fail("invalid", "There is no secret key here for that key.");
             var passphrase = call.Text("passphrase") ?? "";
-            if (!Opens(secret.GetSecretKey(), passphrase)) throw new Fail("locked", "That passphrase does not unlock the key.");
+            if (!Opens(secret.GetSecretKey(), passphrase)) throw new Fail("auth", "That passphrase does not unlock the key.");
             var fingerprint = Hex(keys.GetPublicKey());
             (Unlocked.TryGetValue(call.Store.File, out var open) ? open : Unlocked[call.Store.File] = [])[fingerprint] = passphrase;
             if (call.Flag("remember") == true)

@@ -41,11 +41,13 @@ public class KeyTests : Engine
     }
 
     [Fact]
-    public void A_wrong_passphrase_is_refused_as_locked()
+    public void A_wrong_passphrase_is_refused_as_one()
     {
         var account = Mailbox.Account("ann@example.org");
         var key = MailCore.KeyGenerate(account.Id, account.Email, null, "ed25519", null, "a long passphrase");
-        Assert.Equal("locked", Assert.Throws<MailCoreException>(() => MailCore.KeyPassphraseUnlock(key.Fingerprint, "wrong", false)).Kind);
+        var refused = Assert.Throws<MailCoreException>(() => MailCore.KeyPassphraseUnlock(key.Fingerprint, "wrong", false));
+        // What PassphraseDialog reads as a wrong passphrase.
+        Assert.Equal(Security.KeyTrouble.WrongPassphrase, Security.Diagnose(refused.Kind, refused.Message));
 
         MailCore.KeyPassphraseUnlock(key.Fingerprint, "a long passphrase", false);
         Assert.True(MailCore.KeyList(account.Id).Single().Unlocked);
