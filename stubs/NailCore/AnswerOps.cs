@@ -1,6 +1,6 @@
 // The stand-in for the mail engine nail_core: the answers a message asks for: an
 // invitation's reply to its organiser, an unsubscribe by mail, a read receipt. Each one that is
-// sent is queued in the outbox (Queue) and goes with the next flush_actions.
+// sent is queued in the outbox (Queue) and goes out by itself (SendDue).
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using MimeKit;

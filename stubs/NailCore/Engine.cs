@@ -38,7 +38,13 @@ public static partial class Engine
             if (!Ops.TryGetValue(op, out var run)) throw new Fail("unsupported", $"The mail engine does not know the op \"{op}\".");
             var store = Store.For(cachePath);
             JsonNode? value;
-            lock (store.Gate) value = run(new Call(store, request));
+            lock (store.Gate)
+            {
+                // The outbox goes by itself: every account's due entries first, but the account
+                // flush_actions names, which that op carries out and reports on itself.
+                SendDue(store, op == "flush_actions" ? (string?)request["account_id"] : null);
+                value = run(new Call(store, request));
+            }
             return new JsonObject { ["ok"] = true, ["value"] = value }.ToJsonString();
         }
         catch (Fail fail)

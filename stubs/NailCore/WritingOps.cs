@@ -103,29 +103,12 @@ public static partial class Engine
         ops["flush_actions"] = call =>
         {
             var account = AccountOf(call);
-            var outbox = OutboxOf(call.Store, (string)account["id"]!);
-            var due = outbox.OfType<JsonObject>().Where(entry => Waiting(entry) && (long)entry["not_before"]! <= Call.Now).ToList();
-            var completed = 0;
-            foreach (var entry in due)
-            {
-                try
-                {
-                    Deliver(call.Store, account, (JsonObject)entry["draft"]!);
-                    outbox.Remove(entry);
-                    completed++;
-                }
-                catch (Fail fail)
-                {
-                    entry["attempts"] = (long)entry["attempts"]! + 1;
-                    entry["last_error"] = fail.Message;
-                    entry["failed"] = true;
-                }
-            }
+            var (due, completed) = SendDue(call.Store, account);
             call.Store.Save();
             return new JsonObject
             {
-                ["account_id"] = (string)account["id"]!, ["attempted"] = due.Count, ["completed"] = completed,
-                ["failed"] = due.Count - completed, ["pending"] = outbox.OfType<JsonObject>().Count(Waiting),
+                ["account_id"] = (string)account["id"]!, ["attempted"] = due, ["completed"] = completed,
+                ["failed"] = due - completed, ["pending"] = OutboxOf(call.Store, (string)account["id"]!).OfType<JsonObject>().Count(Waiting),
             };
         };
         ops["outbox_list"] = call => new JsonArray([.. OutboxOf(call.Store, (string)AccountOf(call)["id"]!).OfType<JsonObject>()
@@ -246,7 +229,7 @@ public static partial class Engine
     }
 
     /// <summary>Queues an outgoing mail (kind "send", or what the caller names) as an outbox entry of
-    /// the account, to be carried out by flush_actions from notBefore on; returns the entry.
+    /// the account, carried out by itself (SendDue) from notBefore on; returns the entry.
     /// Rules, invitations, unsubscribe and receipts queue their mail through it.</summary>
     public static JsonObject Queue(Store store, string accountId, string kind, JsonObject draft, long notBefore)
     {
@@ -327,7 +310,7 @@ public static partial class Engine
 
     static JsonArray OutboxOf(Store store, string accountId) => store.Array("outbox", accountId);
 
-    /// <summary>Neither cancelled nor failed: flush_actions still carries it out.</summary>
+    /// <summary>Neither cancelled nor failed: it still goes once due.</summary>
     static bool Waiting(JsonObject entry) => (bool?)entry["cancelled"] != true && (bool?)entry["failed"] != true;
 
     static JsonObject? EntryOf(Call call) =>
@@ -418,10 +401,47 @@ public static partial class Engine
         return (text, html);
     }
 
-    /// <summary>Sends a draft: sealed when its security asks, filed in Sent, and delivered to every
-    /// stored account whose address it is written to.</summary>
-    static void Deliver(Store store, JsonObject account, JsonObject draft)
+    /// <summary>Carries out every account's due outbox entries but those of the account named
+    /// except (each op does this first); saves when any was due.</summary>
+    public static void SendDue(Store store, string? except)
     {
+        if (store.Root["outbox"] is not JsonObject outboxes) return;
+        var any = false;
+        foreach (var account in Accounts(store).OfType<JsonObject>().Where(account => (string?)account["id"] != except && outboxes.ContainsKey((string)account["id"]!)).ToList())
+            any |= SendDue(store, account).Due > 0;
+        if (any) store.Save();
+    }
+
+    /// <summary>Carries out the account's due outbox entries; one that fails stays, marked failed
+    /// with its error. How many were due and how many went; the caller saves.</summary>
+    static (int Due, int Completed) SendDue(Store store, JsonObject account)
+    {
+        var outbox = OutboxOf(store, (string)account["id"]!);
+        var due = outbox.OfType<JsonObject>().Where(entry => Waiting(entry) && (long)entry["not_before"]! <= Call.Now).ToList();
+        var completed = 0;
+        foreach (var entry in due)
+        {
+            try
+            {
+                Deliver(store, account, entry);
+                outbox.Remove(entry);
+                completed++;
+            }
+            catch (Fail fail)
+            {
+                entry["attempts"] = (long)entry["attempts"]! + 1;
+                entry["last_error"] = fail.Message;
+                entry["failed"] = true;
+            }
+        }
+        return (due.Count, completed);
+    }
+
+    /// <summary>Sends an outbox entry's draft: sealed when its security asks, filed in Sent, and
+    /// delivered to every stored account whose address it is written to.</summary>
+    static void Deliver(Store store, JsonObject account, JsonObject entry)
+    {
+        var draft = (JsonObject)entry["draft"]!;
         var mime = Seal(store, account, draft, Compose(store, account, draft));
         var id = (string)account["id"]!;
         File(store, id, RolePath(store, id, "Sent"), mime, seen: true);

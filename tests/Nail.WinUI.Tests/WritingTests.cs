@@ -63,6 +63,19 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void A_due_send_of_any_account_goes_out_by_itself()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        MailCore.Send(ann.Id, To("Plans", "bob@example.org"), Now);
+
+        // No flush_actions: the next call, here on Bob's account, finds it delivered.
+        Assert.Equal((1u, 1u), Counts(bob.Id, "INBOX"));
+        Assert.Equal((1u, 0u), Counts(ann.Id, "Sent"));
+        Assert.Empty(MailCore.OutboxList(ann.Id));
+    }
+
+    [Fact]
     public void A_draft_is_saved_listed_loaded_and_deleted()
     {
         var ann = Mailbox.Account("ann@example.org");
@@ -165,7 +178,7 @@ public class WritingTests : Engine
         var answer = MailCore.InvitationRespond(bob.Id, "INBOX", 1, MailCore.Accepted, "See you", true);
         Assert.True(answer.Sent);
         Assert.Equal("ann@example.org", answer.To);
-        Assert.Equal("Accepted: Review", MailCore.OutboxList(bob.Id).Single(entry => entry.Id == answer.QueuedId).Subject);
+        Assert.Equal("Accepted: Review", MailCore.CachedMessages(bob.Id, "Sent", 50).Single().Subject);
     }
 
     [Fact]
@@ -180,7 +193,7 @@ public class WritingTests : Engine
 
         var byMail = MailCore.Unsubscribe(bob.Id, "INBOX", 1);
         Assert.True(byMail.Method == "mailto" && byMail.Done);
-        Assert.Equal("stop", MailCore.OutboxList(bob.Id).Single(entry => entry.Id == byMail.QueuedId).Subject);
+        Assert.Equal("stop", MailCore.CachedMessages(bob.Id, "Sent", 50).Single().Subject);
         Assert.Equal("https://example.org/u", MailCore.Unsubscribe(bob.Id, "INBOX", 2).OpenUrl);
         Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.Unsubscribe(bob.Id, "INBOX", 4)).Kind);
 
