@@ -273,7 +273,8 @@ public static partial class Engine
     }
 
     /// <summary>Signs and encrypts an outgoing message as its draft's security asks (PGP/MIME over the
-    /// stored keys); a locked signing key is `locked`, a recipient without a key is `send`.</summary>
+    /// stored keys); a locked signing key is `locked`, a recipient without a key is `send`. send
+    /// calls it, so that these are refused before the message is queued.</summary>
     public static MimeMessage Seal(Store store, JsonObject account, JsonObject draft, MimeMessage message)
     {
         bool sign = (bool?)draft["security"]?["sign"] == true, encrypt = (bool?)draft["security"]?["encrypt"] == true;
@@ -294,9 +295,11 @@ public static partial class Engine
             message.Body = MultipartSigned.Create(ring, signer!, DigestAlgorithm.Sha256, message.Body!);
             return message;
         }
-        var people = message.To.Mailboxes.Concat(message.Cc.Mailboxes).Concat(message.Bcc.Mailboxes).Select(person => person.Address).Append(email);
+        var people = message.To.Mailboxes.Concat(message.Cc.Mailboxes).Concat(message.Bcc.Mailboxes).Select(person => person.Address).ToList();
         var missing = people.Where(person => KeyFor(ring, person) is null).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (missing.Count > 0) throw new Fail("send", $"There is no key for {string.Join(", ", missing)}, so the message cannot be encrypted to them.");
+        // The sender's own key too, when there is one, so that the copy in Sent can be read.
+        if (KeyFor(ring, email) is not null) people.Add(email);
         var keys = people.Select(person => KeyFor(ring, person)!.GetPublicKeys().First(key => key.IsEncryptionKey)).DistinctBy(key => key.KeyId).ToList();
         message.Body = signer is null
             ? MultipartEncrypted.Encrypt(ring, keys, message.Body!)

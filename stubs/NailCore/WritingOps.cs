@@ -3,7 +3,8 @@
 // into the INBOX of every stored account it is addressed to.
 //
 // Store layout (each area keyed by account id, so remove_account takes it along):
-//   outbox: {account_id: [OutboxItem fields + draft (DraftRecord) + cancelled]}
+//   outbox: {account_id: [OutboxItem fields + draft (DraftRecord) + cancelled, and sealed: a signed
+//     or encrypted send as send wrote it (base64)]}
 //   drafts: {account_id: [StoredDraft]}
 //   identities: {account_id: [IdentityRecord]}, the account's own address first
 using System.Text.Json.Nodes;
@@ -97,7 +98,18 @@ public static partial class Engine
             var people = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToList();
             if (people.Count == 0) throw new Fail("send", "The message has no recipient.");
             if (people.FirstOrDefault(email => !Valid(email)) is { } wrong) throw new Fail("send", $"\"{wrong}\" is not an email address.");
+            // Signed and encrypted now, so that a locked key or a recipient without a key is refused
+            // here, while the message is still open; the sealed message is what goes.
+            var written = (bool?)draft["security"]?["sign"] == true || (bool?)draft["security"]?["encrypt"] == true
+                ? Seal(call.Store, account, draft, Compose(call.Store, account, draft)) : null;
             var entry = Queue(call.Store, (string)account["id"]!, "send", draft, call.Number("send_at") ?? Call.Now + UndoSeconds);
+            if (written is not null)
+            {
+                using var source = new MemoryStream();
+                written.WriteTo(source);
+                entry["sealed"] = Convert.ToBase64String(source.ToArray());
+                call.Store.Save();
+            }
             return new JsonObject { ["queued"] = true, ["id"] = (long)entry["id"]!, ["not_before"] = (long)entry["not_before"]! };
         };
         ops["flush_actions"] = call =>
@@ -116,6 +128,7 @@ public static partial class Engine
             {
                 var item = (JsonObject)entry.DeepClone();
                 item.Remove("draft");
+                item.Remove("sealed");
                 return (JsonNode)item;
             })]);
         ops["outbox_cancel"] = call =>
@@ -437,12 +450,19 @@ public static partial class Engine
         return (due.Count, completed);
     }
 
-    /// <summary>Sends an outbox entry's draft: sealed when its security asks, filed in Sent, and
-    /// delivered to every stored account whose address it is written to.</summary>
+    /// <summary>Sends an outbox entry: the message send sealed, dated now, or else its draft written
+    /// (and sealed when its security asks), filed in Sent, and delivered to every stored account
+    /// whose address it is written to.</summary>
     static void Deliver(Store store, JsonObject account, JsonObject entry)
     {
         var draft = (JsonObject)entry["draft"]!;
-        var mime = Seal(store, account, draft, Compose(store, account, draft));
+        MimeMessage mime;
+        if ((string?)entry["sealed"] is { } source)
+        {
+            mime = MimeMessage.Load(new MemoryStream(Convert.FromBase64String(source)));
+            mime.Date = DateTimeOffset.UtcNow;
+        }
+        else mime = Seal(store, account, draft, Compose(store, account, draft));
         var id = (string)account["id"]!;
         File(store, id, RolePath(store, id, "Sent"), mime, seen: true);
         mime.Bcc.Clear();

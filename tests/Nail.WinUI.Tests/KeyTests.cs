@@ -71,17 +71,25 @@ public class KeyTests : Engine
     }
 
     [Fact]
-    public void A_message_cannot_be_encrypted_to_a_recipient_without_a_key()
+    public void A_message_that_cannot_be_encrypted_or_signed_is_refused_at_send()
     {
-        var account = Mailbox.Account("ann@example.org");
-        MailCore.KeyGenerate(account.Id, account.Email, null, "ed25519", null, "");
-        var keys = MailCore.KeyForRecipients(["ann@example.org", "eve@example.org"]);
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        MailCore.KeyGenerate(bob.Id, bob.Email, null, "ed25519", null, "a long passphrase");
+        var keys = MailCore.KeyForRecipients(["bob@example.org", "eve@example.org"]);
         Assert.Equal(["eve@example.org"], keys.Missing);
-        Assert.Equal("ann@example.org", keys.Found.Single().Email);
+        Assert.Equal("bob@example.org", keys.Found.Single().Email);
 
-        var draft = DraftRecord.Empty() with { To = [new RecipientRecord("eve@example.org", "Eve")], Subject = "Hi", Text = "Hello.", Security = new DraftSecurity(false, true, Security.OpenPgp) };
-        MailCore.Send(account.Id, draft, 0);
-        Assert.Equal(1, MailCore.FlushActions(account.Id).Failed);
-        Assert.Contains("eve@example.org", MailCore.OutboxList(account.Id).Single().LastError);
+        // Ann has no key of her own: the check and send both name Eve alone.
+        var draft = DraftRecord.Empty() with { To = [new RecipientRecord("eve@example.org", "Eve"), new RecipientRecord(bob.Email, "Bob")], Subject = "Hi", Text = "Hello.", Security = new DraftSecurity(false, true, Security.OpenPgp) };
+        Assert.Equal(["eve@example.org"], MailCore.DraftCheck(ann.Id, draft).Unencryptable);
+        var refused = Assert.Throws<MailCoreException>(() => MailCore.Send(ann.Id, draft, 0));
+        Assert.Equal(("send", "There is no key for eve@example.org, so the message cannot be encrypted to them."), (refused.Kind, refused.Message));
+        Assert.True(MailCore.Send(ann.Id, draft with { To = [new RecipientRecord(bob.Email, "Bob")] }, 0).IsQueued);
+
+        // Bob's key is locked, so he cannot sign.
+        var signed = draft with { To = [new RecipientRecord(ann.Email, "Ann")], Security = new DraftSecurity(true, false, Security.OpenPgp) };
+        Assert.Equal("locked", Assert.Throws<MailCoreException>(() => MailCore.Send(bob.Id, signed)).Kind);
+        Assert.Empty(MailCore.OutboxList(bob.Id));
     }
 }
