@@ -1,6 +1,9 @@
 // The stand-in for the mail engine nail_core: the answers a message asks for: an
 // invitation's reply to its organiser, an unsubscribe by mail, a read receipt. Each one that is
 // sent is queued in the outbox (Queue) and goes out by itself (SendDue).
+//
+// Kept on the message: invitation_answer (the PARTSTAT last answered, which body reports as
+// your_partstat) and receipt_done (its receipt went or was declined: body asks for none).
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using MimeKit;
@@ -19,10 +22,13 @@ public static partial class Engine
                 ?? throw new Fail("invalid", "The message holds no invitation.");
             calendar = calendar.Replace("\r\n ", "").Replace("\n ", "");
             var organiser = Regex.Match(calendar, @"^ORGANIZER[^\r\n]*?mailto:([^\s;]+)", RegexOptions.Multiline | RegexOptions.IgnoreCase).Groups[1].Value;
-            if (call.Flag("send_reply") != true) return Answered(false, organiser, null);
-            string Field(string name) => Regex.Match(calendar, $@"^{name}(;[^:\r\n]*)?:([^\r\n]*)", RegexOptions.Multiline).Groups[2].Value;
             var response = call.Need("response");
             var word = response switch { "accepted" => "Accepted", "declined" => "Declined", _ => "Tentative" };
+            // The answer is kept whether or not the organiser is told, as the card shows it either way.
+            message["invitation_answer"] = word.ToUpperInvariant();
+            call.Store.Save();
+            if (call.Flag("send_reply") != true) return Answered(false, organiser, null);
+            string Field(string name) => Regex.Match(calendar, $@"^{name}(;[^:\r\n]*)?:([^\r\n]*)", RegexOptions.Multiline).Groups[2].Value;
             var reply = string.Join("\r\n", "BEGIN:VCALENDAR", "VERSION:2.0", "PRODID:-//Nail stand-in//EN", "METHOD:REPLY", "BEGIN:VEVENT",
                 "UID:" + Field("UID"), $"DTSTAMP:{DateTime.UtcNow:yyyyMMdd'T'HHmmss'Z'}", "ORGANIZER:mailto:" + organiser,
                 $"ATTENDEE;PARTSTAT={word.ToUpperInvariant()}:mailto:{(string)account["email"]!}", "SUMMARY:" + Field("SUMMARY"),
@@ -64,7 +70,14 @@ public static partial class Engine
             var because = call.Flag("automatic") != true ? null
                 : (string?)call.Store.Object("settings")["read_receipts"] == "never" ? "never" : offDomain ? "off_domain" : null;
             var answer = new JsonObject { ["queued_id"] = null, ["to"] = to, ["off_domain"] = offDomain, ["suppressed"] = because is not null, ["suppressed_because"] = because };
-            if (because is not null) return answer;
+            // Sent, or declined by the setting: either way the message asks no more. Off the domain it
+            // waits for a person.
+            if (because != "off_domain") message["receipt_done"] = true;
+            if (because is not null)
+            {
+                call.Store.Save();
+                return answer;
+            }
             var id = (string)message["message_id"]!;
             var subject = (string)message["subject"]!;
             var draft = Draft([Person(to)], [], "Read: " + subject, $"Your message to {(string)account["email"]!} with the subject \"{subject}\" was read on {DateTimeOffset.UtcNow:ddd d MMM yyyy HH:mm} UTC.", [], id, [(JsonNode)id]);

@@ -39,7 +39,7 @@ public static partial class Engine
                 ["references"] = new JsonArray([.. ((string?)message["references"] ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => (JsonNode)id)]),
                 ["invitation"] = Invitation(mime, account, message),
                 ["unsubscribe"] = UnsubscribeOf(mime, message),
-                ["receipt_requested"] = (string?)message["receipt_to"] is { Length: > 0 } receipt ? new JsonObject
+                ["receipt_requested"] = (string?)message["receipt_to"] is { Length: > 0 } receipt && (bool?)message["receipt_done"] != true ? new JsonObject
                 {
                     ["to"] = Address(receipt),
                     ["off_domain"] = OffDomain(Address(receipt), message),
@@ -196,7 +196,8 @@ public static partial class Engine
     }
 
     /// <summary>The message's first text/calendar part as InvitationRecord, or null when it has
-    /// none: the event of the iCalendar text, with the account's own answer among its attendees.
+    /// none: the event of the iCalendar text, with the account's own answer: the one given with
+    /// invitation_respond, or else its PARTSTAT among the attendees.
     /// part_id is the part's index in BodyParts, as attachment reads it.</summary>
     public static JsonObject? Invitation(MimeMessage mime, JsonObject account, JsonObject message)
     {
@@ -238,6 +239,7 @@ public static partial class Engine
         var own = attendees.OfType<JsonObject>().FirstOrDefault(person => string.Equals((string?)person["email"], (string?)account["email"], StringComparison.OrdinalIgnoreCase));
         var organizer = found.FirstOrDefault(entry => entry.Name == "ORGANIZER") is { Value: not null } who ? Person(who) : null;
         var rule = Text("RRULE");
+        var yours = message["invitation_answer"]?.DeepClone() ?? own?["partstat"]?.DeepClone();
         var invitation = new JsonObject
         {
             ["uid"] = Text("UID") ?? "",
@@ -264,11 +266,11 @@ public static partial class Engine
                 ["rule"] = rule,
             },
             ["attendees"] = attendees,
-            ["your_partstat"] = own?["partstat"]?.DeepClone(),
+            ["your_partstat"] = yours,
             ["reply_from"] = new JsonObject
             {
                 ["email"] = account["email"]?.DeepClone(), ["name"] = account["name"]?.DeepClone(),
-                ["partstat"] = own?["partstat"]?.DeepClone() ?? "NEEDS-ACTION", ["comment"] = "",
+                ["partstat"] = yours?.DeepClone() ?? "NEEDS-ACTION", ["comment"] = "",
             },
         };
         return invitation;

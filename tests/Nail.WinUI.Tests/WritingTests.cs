@@ -179,6 +179,8 @@ public class WritingTests : Engine
         Assert.True(answer.Sent);
         Assert.Equal("ann@example.org", answer.To);
         Assert.Equal("Accepted: Review", MailCore.CachedMessages(bob.Id, "Sent", 50).Single().Subject);
+        // Opened again, the card shows the answer given.
+        Assert.Equal("ACCEPTED", MailCore.Body(bob.Id, "INBOX", 1, false).Invitation!.YourPartstat);
     }
 
     [Fact]
@@ -201,5 +203,17 @@ public class WritingTests : Engine
         MailCore.SetSetting(MailCore.ReadReceiptsKey, MailCore.ReceiptsNever);
         var automatic = MailCore.ReceiptSend(bob.Id, "INBOX", 3, true);
         Assert.True(automatic.Suppressed && automatic.QueuedId is null);
+    }
+
+    [Fact]
+    public void A_read_receipt_is_sent_once()
+    {
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(bob.Id, "INBOX", "From: ann@example.org\nSubject: Read me\nDisposition-Notification-To: ann@example.org\n\nHi.\n");
+        Assert.NotNull(MailCore.Body(bob.Id, "INBOX", 1, false).ReceiptRequested);
+
+        // As "Always send one" sends it on opening: opened again, the message asks no more.
+        Assert.NotNull(MailCore.ReceiptSend(bob.Id, "INBOX", 1, true).QueuedId);
+        Assert.Null(MailCore.Body(bob.Id, "INBOX", 1, false).ReceiptRequested);
     }
 }
