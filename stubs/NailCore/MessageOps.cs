@@ -64,6 +64,7 @@ public static partial class Engine
             var fresh = MailIn(call.Store, id, folder).OfType<JsonObject>()
                 .Where(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0)).ToList();
             mark["synced"] = call.Store.Root["arrived"]?.DeepClone();
+            if ((string?)FindMailbox(call.Store, id, folder)?["role"] == "Inbox") Vacation(call.Store, account, fresh);
             var rules = RunIncoming(call.Store, account, folder, fresh);
             var rows = RowsIn(call, folder);
             var shown = rows.Take(Limit(call)).ToList();

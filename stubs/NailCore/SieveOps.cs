@@ -4,6 +4,7 @@
 // Store layout:
 //   sieve: {account_id: {active, scripts: {name: script}}}
 //   vacation: {account_id: VacationRecord fields}
+//   vacation_sent: {account_id: {sender: when the vacation reply last went to them}}
 using System.Text.Json.Nodes;
 
 namespace NailCore;
@@ -91,6 +92,31 @@ public static partial class Engine
             call.Store.Save();
             return null;
         };
+    }
+
+    /// <summary>The vacation reply, while it is on and within its dates: queued to the sender of each
+    /// new message of the inbox (sync calls it), at most once per sender every interval_days, and
+    /// never to the account's own addresses, to a mailing list or to an automatic message.</summary>
+    public static void Vacation(Store store, JsonObject account, List<JsonObject> messages)
+    {
+        var id = (string)account["id"]!;
+        var now = Call.Now;
+        if (store.Object("vacation")[id] is not JsonObject away || (bool?)away["enabled"] != true
+            || (long?)away["starts_at"] > now || (long?)away["ends_at"] <= now) return;
+        var own = IdentitiesOf(store, account).Select(identity => (string?)identity?["email"]).Append((string?)account["email"])
+            .Concat((away["addresses"] as JsonArray ?? []).Select(address => (string?)address)).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var answered = store.Object("vacation_sent", id);
+        foreach (var message in messages)
+        {
+            var sender = ((string?)message["sender_email"] ?? "").ToLowerInvariant();
+            if (!Valid(sender) || own.Contains(sender) || (long?)answered[sender] > now - ((long?)away["interval_days"] ?? 7) * 86400) continue;
+            var headers = Mime(message).Headers;
+            if (headers.Contains("List-Id") || headers["Precedence"]?.Trim().ToLowerInvariant() is "bulk" or "list"
+                || headers["Auto-Submitted"] is { } automatic && !automatic.Trim().Equals("no", StringComparison.OrdinalIgnoreCase)) continue;
+            answered[sender] = now;
+            var subject = (string?)away["subject"] is { Length: > 0 } set ? set : "Auto: " + (string?)message["subject"];
+            Queue(store, id, "send", Draft([Person(sender)], subject, (string?)away["message"] ?? "", message), now);
+        }
     }
 
     static JsonObject SieveOf(Call call)

@@ -81,6 +81,25 @@ public class RuleTests : Engine
     }
 
     [Fact]
+    public void The_vacation_reply_goes_once_to_each_person_but_not_to_lists_automatic_mail_or_oneself()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        MailCore.VacationSet(ann.Id, new VacationRecord(true, "Away", "Back on Monday."));
+        Mailbox.Import(ann.Id, "INBOX",
+            Mailbox.Message("One", from: "bob@example.org", to: "ann@example.org"),
+            Mailbox.Message("Two", from: "bob@example.org", to: "ann@example.org"),
+            "From: news@example.org\nList-Id: <news.example.org>\nSubject: News\n\nNews.\n",
+            "From: robot@example.org\nAuto-Submitted: auto-generated\nSubject: Done\n\nDone.\n",
+            Mailbox.Message("Note", from: "ann@example.org", to: "ann@example.org"));
+
+        MailCore.Sync(ann.Id, "INBOX", 50);
+        Assert.Equal(["Away"], MailCore.CachedMessages(ann.Id, "Sent", 50).Select(item => item.Subject));
+        var reply = MailCore.CachedMessages(bob.Id, "INBOX", 50).Single();
+        Assert.Contains("Back on Monday.", MailCore.Body(bob.Id, "INBOX", reply.Uid, false).Text);
+    }
+
+    [Fact]
     public void Searches_are_saved_listed_and_deleted()
     {
         var saved = MailCore.SearchSave(new SavedSearch("", "from:bob has:attachment"));
