@@ -3,7 +3,8 @@
 // into the INBOX of every stored account it is addressed to.
 //
 // Store layout (each area keyed by account id, so remove_account takes it along):
-//   outbox: {account_id: [OutboxItem fields + draft (DraftRecord) + cancelled]}
+//   outbox: {account_id: [OutboxItem fields + draft (DraftRecord) + cancelled, and sealed: a signed
+//     or encrypted send as send wrote it (base64)]}
 //   drafts: {account_id: [StoredDraft]}
 //   identities: {account_id: [IdentityRecord]}, the account's own address first
 using System.Text.Json.Nodes;
@@ -97,35 +98,29 @@ public static partial class Engine
             var people = Recipients(draft).Select(person => (string?)person["email"] ?? "").ToList();
             if (people.Count == 0) throw new Fail("send", "The message has no recipient.");
             if (people.FirstOrDefault(email => !Valid(email)) is { } wrong) throw new Fail("send", $"\"{wrong}\" is not an email address.");
+            // Signed and encrypted now, so that a locked key or a recipient without a key is refused
+            // here, while the message is still open; the sealed message is what goes.
+            var written = (bool?)draft["security"]?["sign"] == true || (bool?)draft["security"]?["encrypt"] == true
+                ? Seal(call.Store, account, draft, Compose(call.Store, account, draft)) : null;
             var entry = Queue(call.Store, (string)account["id"]!, "send", draft, call.Number("send_at") ?? Call.Now + UndoSeconds);
+            if (written is not null)
+            {
+                using var source = new MemoryStream();
+                written.WriteTo(source);
+                entry["sealed"] = Convert.ToBase64String(source.ToArray());
+                call.Store.Save();
+            }
             return new JsonObject { ["queued"] = true, ["id"] = (long)entry["id"]!, ["not_before"] = (long)entry["not_before"]! };
         };
         ops["flush_actions"] = call =>
         {
             var account = AccountOf(call);
-            var outbox = OutboxOf(call.Store, (string)account["id"]!);
-            var due = outbox.OfType<JsonObject>().Where(entry => Waiting(entry) && (long)entry["not_before"]! <= Call.Now).ToList();
-            var completed = 0;
-            foreach (var entry in due)
-            {
-                try
-                {
-                    Deliver(call.Store, account, (JsonObject)entry["draft"]!);
-                    outbox.Remove(entry);
-                    completed++;
-                }
-                catch (Fail fail)
-                {
-                    entry["attempts"] = (long)entry["attempts"]! + 1;
-                    entry["last_error"] = fail.Message;
-                    entry["failed"] = true;
-                }
-            }
+            var (due, completed) = SendDue(call.Store, account);
             call.Store.Save();
             return new JsonObject
             {
-                ["account_id"] = (string)account["id"]!, ["attempted"] = due.Count, ["completed"] = completed,
-                ["failed"] = due.Count - completed, ["pending"] = outbox.OfType<JsonObject>().Count(Waiting),
+                ["account_id"] = (string)account["id"]!, ["attempted"] = due, ["completed"] = completed,
+                ["failed"] = due - completed, ["pending"] = OutboxOf(call.Store, (string)account["id"]!).OfType<JsonObject>().Count(Waiting),
             };
         };
         ops["outbox_list"] = call => new JsonArray([.. OutboxOf(call.Store, (string)AccountOf(call)["id"]!).OfType<JsonObject>()
@@ -133,6 +128,7 @@ public static partial class Engine
             {
                 var item = (JsonObject)entry.DeepClone();
                 item.Remove("draft");
+                item.Remove("sealed");
                 return (JsonNode)item;
             })]);
         ops["outbox_cancel"] = call =>
@@ -246,7 +242,7 @@ public static partial class Engine
     }
 
     /// <summary>Queues an outgoing mail (kind "send", or what the caller names) as an outbox entry of
-    /// the account, to be carried out by flush_actions from notBefore on; returns the entry.
+    /// the account, carried out by itself (SendDue) from notBefore on; returns the entry.
     /// Rules, invitations, unsubscribe and receipts queue their mail through it.</summary>
     public static JsonObject Queue(Store store, string accountId, string kind, JsonObject draft, long notBefore)
     {
@@ -327,7 +323,7 @@ public static partial class Engine
 
     static JsonArray OutboxOf(Store store, string accountId) => store.Array("outbox", accountId);
 
-    /// <summary>Neither cancelled nor failed: flush_actions still carries it out.</summary>
+    /// <summary>Neither cancelled nor failed: it still goes once due.</summary>
     static bool Waiting(JsonObject entry) => (bool?)entry["cancelled"] != true && (bool?)entry["failed"] != true;
 
     static JsonObject? EntryOf(Call call) =>
@@ -418,11 +414,55 @@ public static partial class Engine
         return (text, html);
     }
 
-    /// <summary>Sends a draft: sealed when its security asks, filed in Sent, and delivered to every
-    /// stored account whose address it is written to.</summary>
-    static void Deliver(Store store, JsonObject account, JsonObject draft)
+    /// <summary>Carries out every account's due outbox entries but those of the account named
+    /// except (each op does this first); saves when any was due.</summary>
+    public static void SendDue(Store store, string? except)
     {
-        var mime = Seal(store, account, draft, Compose(store, account, draft));
+        if (store.Root["outbox"] is not JsonObject outboxes) return;
+        var any = false;
+        foreach (var account in Accounts(store).OfType<JsonObject>().Where(account => (string?)account["id"] != except && outboxes.ContainsKey((string)account["id"]!)).ToList())
+            any |= SendDue(store, account).Due > 0;
+        if (any) store.Save();
+    }
+
+    /// <summary>Carries out the account's due outbox entries; one that fails stays, marked failed
+    /// with its error. How many were due and how many went; the caller saves.</summary>
+    static (int Due, int Completed) SendDue(Store store, JsonObject account)
+    {
+        var outbox = OutboxOf(store, (string)account["id"]!);
+        var due = outbox.OfType<JsonObject>().Where(entry => Waiting(entry) && (long)entry["not_before"]! <= Call.Now).ToList();
+        var completed = 0;
+        foreach (var entry in due)
+        {
+            try
+            {
+                Deliver(store, account, entry);
+                outbox.Remove(entry);
+                completed++;
+            }
+            catch (Fail fail)
+            {
+                entry["attempts"] = (long)entry["attempts"]! + 1;
+                entry["last_error"] = fail.Message;
+                entry["failed"] = true;
+            }
+        }
+        return (due.Count, completed);
+    }
+
+    /// <summary>Sends an outbox entry: the message send sealed, dated now, or else its draft written
+    /// (and sealed when its security asks), filed in Sent, and delivered to every stored account
+    /// whose address it is written to.</summary>
+    static void Deliver(Store store, JsonObject account, JsonObject entry)
+    {
+        var draft = (JsonObject)entry["draft"]!;
+        MimeMessage mime;
+        if ((string?)entry["sealed"] is { } source)
+        {
+            mime = MimeMessage.Load(new MemoryStream(Convert.FromBase64String(source)));
+            mime.Date = DateTimeOffset.UtcNow;
+        }
+        else mime = Seal(store, account, draft, Compose(store, account, draft));
         var id = (string)account["id"]!;
         File(store, id, RolePath(store, id, "Sent"), mime, seen: true);
         mime.Bcc.Clear();

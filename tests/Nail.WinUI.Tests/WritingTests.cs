@@ -63,6 +63,19 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void A_due_send_of_any_account_goes_out_by_itself()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        MailCore.Send(ann.Id, To("Plans", "bob@example.org"), Now);
+
+        // No flush_actions: the next call, here on Bob's account, finds it delivered.
+        Assert.Equal((1u, 1u), Counts(bob.Id, "INBOX"));
+        Assert.Equal((1u, 0u), Counts(ann.Id, "Sent"));
+        Assert.Empty(MailCore.OutboxList(ann.Id));
+    }
+
+    [Fact]
     public void A_draft_is_saved_listed_loaded_and_deleted()
     {
         var ann = Mailbox.Account("ann@example.org");
@@ -165,7 +178,9 @@ public class WritingTests : Engine
         var answer = MailCore.InvitationRespond(bob.Id, "INBOX", 1, MailCore.Accepted, "See you", true);
         Assert.True(answer.Sent);
         Assert.Equal("ann@example.org", answer.To);
-        Assert.Equal("Accepted: Review", MailCore.OutboxList(bob.Id).Single(entry => entry.Id == answer.QueuedId).Subject);
+        Assert.Equal("Accepted: Review", MailCore.CachedMessages(bob.Id, "Sent", 50).Single().Subject);
+        // Opened again, the card shows the answer given.
+        Assert.Equal("ACCEPTED", MailCore.Body(bob.Id, "INBOX", 1, false).Invitation!.YourPartstat);
     }
 
     [Fact]
@@ -180,7 +195,7 @@ public class WritingTests : Engine
 
         var byMail = MailCore.Unsubscribe(bob.Id, "INBOX", 1);
         Assert.True(byMail.Method == "mailto" && byMail.Done);
-        Assert.Equal("stop", MailCore.OutboxList(bob.Id).Single(entry => entry.Id == byMail.QueuedId).Subject);
+        Assert.Equal("stop", MailCore.CachedMessages(bob.Id, "Sent", 50).Single().Subject);
         Assert.Equal("https://example.org/u", MailCore.Unsubscribe(bob.Id, "INBOX", 2).OpenUrl);
         Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.Unsubscribe(bob.Id, "INBOX", 4)).Kind);
 
@@ -188,5 +203,17 @@ public class WritingTests : Engine
         MailCore.SetSetting(MailCore.ReadReceiptsKey, MailCore.ReceiptsNever);
         var automatic = MailCore.ReceiptSend(bob.Id, "INBOX", 3, true);
         Assert.True(automatic.Suppressed && automatic.QueuedId is null);
+    }
+
+    [Fact]
+    public void A_read_receipt_is_sent_once()
+    {
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(bob.Id, "INBOX", "From: ann@example.org\nSubject: Read me\nDisposition-Notification-To: ann@example.org\n\nHi.\n");
+        Assert.NotNull(MailCore.Body(bob.Id, "INBOX", 1, false).ReceiptRequested);
+
+        // As "Always send one" sends it on opening: opened again, the message asks no more.
+        Assert.NotNull(MailCore.ReceiptSend(bob.Id, "INBOX", 1, true).QueuedId);
+        Assert.Null(MailCore.Body(bob.Id, "INBOX", 1, false).ReceiptRequested);
     }
 }
