@@ -274,10 +274,8 @@ public sealed partial class MainWindow
         refusedShown = refused.Count;
         // A send later is not counted down; the undo window is.
         var held = found.Exists(item => item.IsUndoable && !item.IsScheduled);
+        // The engine sends what a hold kept once the hold runs out; the list is read until then.
         outboxTick ??= NewOutboxTimer();
-        // When the last hold runs out, what it held goes.
-        if (!held && outboxTick.IsRunning)
-            _ = FlushOutboxAsync();
         if (held)
             outboxTick.Start();
         else
