@@ -4,7 +4,8 @@
 //
 // Kept beside the mail, each under the account's id:
 //   synced: {account_id: {path: {synced, held_from}}}  the arrival counter at the folder's last
-//     sync, and the lowest uid handed out (load_older pages below it)
+//     sync, and the last row the window holds ({timestamp, uid}, in the list's order; load_older
+//     pages below it)
 //   snoozed: {account_id: [SnoozedMessage]}              uid is the one in the snooze folder
 //   remote_images: {account_id: [sender_email]}
 using System.Collections.Concurrent;
@@ -31,23 +32,29 @@ public static partial class Engine
         {
             var rows = call.Text("role") is { } role ? Across(call.Store, role) : RowsIn(call, call.Need("folder"));
             var cursor = (call.Number("before_timestamp"), call.Text("before_account_id") ?? "", call.Text("before_folder") ?? "", call.Number("before_uid"));
-            return Items(rows.Where(row => Below(row, cursor, call.Text("role") is not null)).Take(Limit(call)), call.Text("role") is not null);
+            var page = rows.Where(row => Below(row, cursor, call.Text("role") is not null)).Take(Limit(call)).ToList();
+            // Without a cursor the window shows this page in place of what it held.
+            if (call.Text("role") is null && cursor is (null, _, _, null))
+            {
+                Hold(Mark(call.Store, (string)AccountOf(call)["id"]!, call.Need("folder")), page.LastOrDefault());
+                call.Store.Save();
+            }
+            return Items(page, call.Text("role") is not null);
         };
         ops["load_older"] = call =>
         {
             var folder = call.Need("folder");
             var rows = RowsIn(call, folder);
             var mark = Mark(call.Store, (string)AccountOf(call)["id"]!, folder);
-            var heldFrom = (long?)mark["held_from"] ?? long.MaxValue;
-            var page = rows.Where(row => row.Uid < heldFrom).OrderByDescending(row => row.Uid).Take(Limit(call)).ToList();
-            if (page.Count > 0) mark["held_from"] = heldFrom = page.Min(row => row.Uid);
+            var page = rows.Where(row => Beyond(mark, row)).Take(Limit(call)).ToList();
+            if (page.Count > 0) Hold(mark, page[^1]);
             call.Store.Save();
             return new JsonObject
             {
                 ["folder"] = folder,
-                ["loaded"] = rows.Count(row => row.Uid >= heldFrom),
-                ["oldest_uid"] = rows.Count == 0 ? null : Math.Min(heldFrom, rows.Max(row => row.Uid)),
-                ["reached_start"] = !rows.Any(row => row.Uid < heldFrom),
+                ["loaded"] = rows.Count(row => !Beyond(mark, row)),
+                ["oldest_uid"] = rows.LastOrDefault(row => !Beyond(mark, row))?.Uid,
+                ["reached_start"] = !rows.Any(row => Beyond(mark, row)),
                 ["messages"] = Items(page, false),
             };
         };
@@ -67,7 +74,8 @@ public static partial class Engine
             var rules = RunIncoming(call.Store, account, folder, fresh);
             var rows = RowsIn(call, folder);
             var shown = rows.Take(Limit(call)).ToList();
-            if (shown.Count > 0) mark["held_from"] = Math.Min((long?)mark["held_from"] ?? long.MaxValue, shown.Min(row => row.Uid));
+            // The window merges this page in and keeps the older rows it holds below it.
+            if (shown.Count > 0 && Beyond(mark, shown[^1])) Hold(mark, shown[^1]);
             call.Store.Save();
             return new JsonObject
             {
@@ -219,6 +227,15 @@ public static partial class Engine
         var key = (row.Timestamp, across ? (string)row.Account["id"]! : "", across ? row.Folder : "", row.Uid);
         return key.CompareTo((timestamp, cursor.Account, cursor.Folder, cursor.Uid ?? -1)) < 0;
     }
+
+    /// <summary>Notes the row as the last the window holds of its folder (none: nothing held).</summary>
+    static void Hold(JsonObject mark, Row? last) =>
+        mark["held_from"] = last is null ? null : new JsonObject { ["timestamp"] = last.Timestamp, ["uid"] = last.Uid };
+
+    /// <summary>Whether a row of the folder lies below the last one the window holds (in the list's
+    /// order, date then uid); with none held, every row does.</summary>
+    static bool Beyond(JsonObject mark, Row row) =>
+        mark["held_from"] is not JsonObject held || (row.Timestamp, row.Uid).CompareTo(((long)held["timestamp"]!, (long)held["uid"]!)) < 0;
 
     static JsonArray Items(IEnumerable<Row> rows, bool placed) => [.. rows.Select(row => (JsonNode)row.Item(placed))];
 

@@ -33,10 +33,6 @@ public class MessageTests : Engine
         Assert.Equal(["Lunch?"], MailCore.CachedMessages(ann.Id, Inbox, 50, list[1].Uid).Select(item => item.Subject));
         var conversations = Conversation.FromThreads(MailCore.Threads(ann.Id, Inbox, 50), list);
         Assert.Equal([1, 2], conversations.Select(conversation => conversation.Messages.Count).Order());
-        MailCore.Sync(ann.Id, Inbox, 1);
-        var older = MailCore.LoadOlder(ann.Id, Inbox, 1);
-        Assert.Equal(("Re: Lunch?", 2, false), (Assert.Single(older.Messages).Subject, older.Loaded, older.ReachedStart));
-        Assert.True(MailCore.LoadOlder(ann.Id, Inbox, 5).ReachedStart);
 
         var answer = list[1];
         var body = MailCore.Body(ann.Id, Inbox, answer.Uid, false);
@@ -53,6 +49,29 @@ public class MessageTests : Engine
         Assert.True(MailCore.PrintHtml(ann.Id, Inbox, answer.Uid, false).BlockedRemote);
         Assert.Contains("Subject: Re: Lunch?", MailCore.Source(ann.Id, Inbox, answer.Uid).Source);
         Assert.Equal("network", Assert.Throws<MailCoreException>(() => MailCore.InlineRemoteImages(ann.Id, Inbox, answer.Uid)).Kind);
+    }
+
+    [Fact]
+    public void Load_older_goes_on_below_the_page_a_reopened_mailbox_shows()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        // Imported out of date order, so the list's order (newest first) is not the uids'.
+        Mailbox.Import(ann.Id, Inbox, [.. new[] { 2, 5, 1, 4, 3 }.Select(day => Mailbox.Message($"Day {day}", date: $"0{day} Jan 2026 10:00:00 +0000"))]);
+        // As the window opens a mailbox: the cache's page, then a sync.
+        string[] Open()
+        {
+            var shown = MailCore.CachedMessages(ann.Id, Inbox, 2);
+            MailCore.Sync(ann.Id, Inbox, 2);
+            return [.. shown.Select(item => item.Subject)];
+        }
+        string[] Older() => [.. MailCore.LoadOlder(ann.Id, Inbox, 2).Messages.Select(item => item.Subject)];
+
+        Assert.Equal(["Day 5", "Day 4"], Open());
+        Assert.Equal(["Day 3", "Day 2"], Older());
+        Assert.Equal(["Day 5", "Day 4"], Open());
+        Assert.Equal(["Day 3", "Day 2"], Older());
+        var last = MailCore.LoadOlder(ann.Id, Inbox, 2);
+        Assert.Equal(("Day 1", 5, true), (Assert.Single(last.Messages).Subject, last.Loaded, last.ReachedStart));
     }
 
     [Fact]
