@@ -97,15 +97,19 @@ public static partial class Engine
             // Mail that arrived since the folder's last sync is a change even when it came before this call.
             var mark = Mark(call.Store, id, folder);
             bool Arrived() => MailIn(call.Store, id, folder).OfType<JsonObject>().Any(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0));
+            // A snooze of the account that has come due is a change too: the sync that follows wakes it.
+            long? Due() => Snoozed(call.Store, id).Select(entry => (long?)entry!["until"]).Min();
             var key = call.Store.File + "\n" + id;
             var cancelled = Cancels.GetValueOrDefault(key);
             var until = Environment.TickCount64 + (call.Number("timeout_ms") ?? 0);
-            var changed = Arrived();
-            // Monitor.Wait lets go of the store's lock while it waits; Save and wait_cancel wake it.
+            var changed = Arrived() || Due() <= Call.Now;
+            // Monitor.Wait lets go of the store's lock while it waits; Save and wait_cancel wake it,
+            // and it ends by itself when the next snooze comes due.
             while (!changed && Cancels.GetValueOrDefault(key) == cancelled && until - Environment.TickCount64 is > 0 and var left)
             {
+                if (Due() is { } due) left = Math.Min(left, Math.Max(1, due * 1000 - DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
                 Monitor.Wait(call.Store.Gate, (int)Math.Min(left, int.MaxValue));
-                changed = Look() != before || Arrived();
+                changed = Look() != before || Arrived() || Due() <= Call.Now;
             }
             return new JsonObject { ["changed"] = changed };
         };

@@ -187,6 +187,19 @@ public class MessageTests : Engine
     }
 
     [Fact]
+    public void A_snooze_coming_due_wakes_the_watcher_of_the_open_inbox()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three[0]);
+        MailCore.Sync(ann.Id, Inbox, 50);
+        MailCore.Snooze(ann.Id, Inbox, [MailCore.CachedMessages(ann.Id, Inbox, 50)[0].Uid], DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1);
+
+        // The background sync skips the watched inbox, so the snooze coming due has to end the wait.
+        Assert.True(MailCore.WaitForChange(ann.Id, Inbox, 5000));
+        Assert.Equal(["Lunch?"], MailCore.Sync(ann.Id, Inbox, 50).Woken.Select(message => message.Title));
+    }
+
+    [Fact]
     public void A_message_tells_of_its_invitation_unsubscribe_and_receipt()
     {
         var ann = Mailbox.Account("ann@example.org");
