@@ -38,7 +38,9 @@ public static partial class Engine
         ops["contact_delete"] = call =>
         {
             var list = call.Store.Array("contacts");
-            list.Remove(ById(list, call.Need("id"), "contact"));
+            // False: it is already gone, which is what was asked for.
+            if (WithId(list, call.Need("id")) is not { } contact) return false;
+            list.Remove(contact);
             foreach (var group in Groups(call.Store)) Remove((JsonArray)group["members"]!, call.Need("id"));
             call.Store.Save();
             return true;
@@ -87,7 +89,7 @@ public static partial class Engine
             call.Store.Save();
             return group.DeepClone();
         };
-        ops["contact_group_delete"] = call => Drop(call, "contact_groups", "contact group");
+        ops["contact_group_delete"] = call => Drop(call, "contact_groups");
 
         ops["carddav_add"] = call =>
         {
@@ -110,7 +112,7 @@ public static partial class Engine
         ops["carddav_list"] = call => Books(call.Store);
         ops["carddav_remove"] = call =>
         {
-            Drop(call, "carddav", "address book");
+            Drop(call, "carddav");
             return null;
         };
         ops["carddav_sync"] = call =>
@@ -142,7 +144,7 @@ public static partial class Engine
             return search.DeepClone();
         };
         ops["search_list"] = call => call.Store.Array("saved_searches").DeepClone();
-        ops["search_delete"] = call => Drop(call, "saved_searches", "saved search");
+        ops["search_delete"] = call => Drop(call, "saved_searches");
     }
 
     static IEnumerable<JsonObject> Contacts(Store store) => store.Array("contacts").OfType<JsonObject>();
@@ -161,19 +163,23 @@ public static partial class Engine
             .Concat(Emails(contact)).Concat((contact["phones"] as JsonArray ?? []).Select(phone => (string?)phone?["number"]))
             .Any(text => text?.Contains(query, StringComparison.OrdinalIgnoreCase) == true);
 
+    /// <summary>The entry of a list with that id, or null.</summary>
+    static JsonObject? WithId(JsonArray list, string id) => list.OfType<JsonObject>().FirstOrDefault(entry => (string?)entry["id"] == id);
+
     /// <summary>The entry of a list with that id, or invalid naming it.</summary>
-    static JsonObject ById(JsonArray list, string id, string what) =>
-        list.OfType<JsonObject>().FirstOrDefault(entry => (string?)entry["id"] == id) ?? throw new Fail("invalid", $"There is no {what} {id}.");
+    static JsonObject ById(JsonArray list, string id, string what) => WithId(list, id) ?? throw new Fail("invalid", $"There is no {what} {id}.");
 
     static void Remove(JsonArray list, string id)
     {
         foreach (var entry in list.Where(entry => (string?)(entry is JsonObject ? entry["id"] : entry) == id).ToList()) list.Remove(entry);
     }
 
-    /// <summary>Removes the entry the request names by id from a stored list; true.</summary>
-    static JsonNode Drop(Call call, string list, string what)
+    /// <summary>Removes the entry the request names by id from a stored list: true, or false when
+    /// it is already gone.</summary>
+    static JsonNode Drop(Call call, string list)
     {
-        call.Store.Array(list).Remove(ById(call.Store.Array(list), call.Need("id"), what));
+        if (WithId(call.Store.Array(list), call.Need("id")) is not { } entry) return false;
+        call.Store.Array(list).Remove(entry);
         call.Store.Save();
         return true;
     }

@@ -145,7 +145,8 @@ public static partial class Engine
         ops["key_delete"] = call =>
         {
             using var ring = new Keyring(call.Store);
-            var keys = KeysOf(call, ring);
+            // False: it is already gone, which is what was asked for.
+            if (KeysIn(call, ring) is not { } keys) return false;
             if (ring.SecretKeyRingBundle.GetSecretKeyRing(keys.GetPublicKey().KeyId) is { } secret) ring.Delete(secret);
             ring.Delete(keys);
             var fingerprint = Hex(keys.GetPublicKey());
@@ -193,7 +194,9 @@ public static partial class Engine
         ops["key_passphrase_lock"] = call =>
         {
             using var ring = new Keyring(call.Store);
-            var fingerprint = Hex(KeysOf(call, ring).GetPublicKey());
+            // False: there is no such key to lock.
+            if (KeysIn(call, ring) is not { } keys) return false;
+            var fingerprint = Hex(keys.GetPublicKey());
             Unlocked.GetValueOrDefault(call.Store.File)?.Remove(fingerprint);
             (KeyMeta(call.Store)[fingerprint] as JsonObject)?.Remove("remembered");
             call.Store.Save();
@@ -224,11 +227,14 @@ public static partial class Engine
     }
 
     /// <summary>The key the request names by fingerprint, or invalid.</summary>
-    static PgpPublicKeyRing KeysOf(Call call, Keyring ring)
+    static PgpPublicKeyRing KeysOf(Call call, Keyring ring) =>
+        KeysIn(call, ring) ?? throw new Fail("invalid", $"There is no key {call.Need("fingerprint").Replace(" ", "").ToUpperInvariant()}.");
+
+    /// <summary>The key the request names by fingerprint, or null.</summary>
+    static PgpPublicKeyRing? KeysIn(Call call, Keyring ring)
     {
         var fingerprint = call.Need("fingerprint").Replace(" ", "").ToUpperInvariant();
-        return ring.PublicKeyRingBundle.GetKeyRings().FirstOrDefault(keys => Hex(keys.GetPublicKey()) == fingerprint)
-            ?? throw new Fail("invalid", $"There is no key {fingerprint}.");
+        return ring.PublicKeyRingBundle.GetKeyRings().FirstOrDefault(keys => Hex(keys.GetPublicKey()) == fingerprint);
     }
 
     /// <summary>A key for the address that can be encrypted to now, or null.</summary>

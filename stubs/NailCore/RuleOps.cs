@@ -33,7 +33,9 @@ public static partial class Engine
         };
         ops["rule_remove"] = call =>
         {
-            RulesOf(call).Remove(ById(RulesOf(call), call.Need("rule_id"), "rule"));
+            // Removed false: it is already gone, which is what was asked for.
+            if (WithId(RulesOf(call), call.Need("rule_id")) is not { } rule) return new JsonObject { ["removed"] = false };
+            RulesOf(call).Remove(rule);
             call.Store.Save();
             return new JsonObject { ["removed"] = true };
         };

@@ -53,4 +53,14 @@ public class ContactTests : Engine
         Assert.Empty(MailCore.CarddavList());
         Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.CarddavSync(book.Id)).Kind);
     }
+
+    [Fact]
+    public void Deleting_what_is_already_gone_answers_false()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        // The contacts and rules dialogs read false as already gone, which is what was asked for.
+        Assert.False(MailCore.ContactDelete("contact-9"));
+        Assert.False(MailCore.ContactGroupDelete("group-9"));
+        Assert.False(MailCore.RuleRemove(account.Id, "rule-9"));
+    }
 }
