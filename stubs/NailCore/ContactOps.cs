@@ -93,7 +93,7 @@ public static partial class Engine
 
         ops["carddav_add"] = call =>
         {
-            call.Store.Array("carddav").Add(new JsonObject
+            var book = new JsonObject
             {
                 ["id"] = call.Store.NewId("book-"),
                 ["url"] = call.Need("url"),
@@ -105,20 +105,31 @@ public static partial class Engine
                 ["sync_token"] = "",
                 ["last_sync"] = 0,
                 ["secret"] = call.Text("secret"),
-            });
+            };
+            call.Store.Array("carddav").Add(book);
             call.Store.Save();
-            return Books(call.Store);
+            // What was found at that address: the one book the stand-in keeps for it.
+            return new JsonArray(AccountOut(book));
         };
         ops["carddav_list"] = call => Books(call.Store);
         ops["carddav_remove"] = call =>
         {
+            // The contacts that came down with the book go with it; those made here stay.
+            var id = call.Need("id");
+            var contacts = call.Store.Array("contacts");
+            foreach (var contact in Contacts(call.Store).Where(contact => (string?)contact["source"] == "carddav" && (string?)contact["collection_id"] == id).ToList())
+            {
+                contacts.Remove(contact);
+                foreach (var group in Groups(call.Store)) Remove((JsonArray)group["members"]!, (string)contact["id"]!);
+            }
             Drop(call, "carddav");
             return null;
         };
         ops["carddav_sync"] = call =>
         {
             var book = ById(call.Store.Array("carddav"), call.Need("id"), "address book");
-            var error = $"The address book at {book["url"]} cannot be reached from here.";
+            // Said inside a sentence (Book.DescribeSync, CardDavCollection.State), so no capital and no full stop.
+            var error = $"no server answers at {book["url"]} from here";
             book["last_error"] = error;
             call.Store.Save();
             return new JsonObject

@@ -44,13 +44,21 @@ public class ContactTests : Engine
     {
         var book = MailCore.CarddavAdd("https://dav.example.org/ann/", "ann", "password", "secret", null).Single();
         Assert.Equal("Never synced", MailCore.CarddavList().Single().State);
+        // The dialog offers what an add answers as what was found there: only that address's book.
+        var team = Assert.Single(MailCore.CarddavAdd("https://dav.example.org/team/", "ann", "password", "secret", null));
+        Assert.Equal("https://dav.example.org/team/", team.Url);
 
         var report = MailCore.CarddavSync(book.Id);
-        Assert.True(report.Failed);
-        Assert.True(MailCore.CarddavList().Single().HasTrouble);
+        Assert.Equal("That address book could not be reached — no server answers at https://dav.example.org/ann/ from here. "
+            + "Nail will try again on the next sync; nothing has been lost.", report.Describe());
+        Assert.True(MailCore.CarddavList().Single(entry => entry.Id == book.Id).HasTrouble);
 
+        // Removed, it takes the contacts that came down with it; one made here stays.
+        MailCore.ContactAdd(new ContactRecord { DisplayName = "Dora", Source = Book.Carddav, CollectionId = book.Id });
+        MailCore.ContactAdd(new ContactRecord { DisplayName = "Eve", CollectionId = book.Id });
         MailCore.CarddavRemove(book.Id);
-        Assert.Empty(MailCore.CarddavList());
+        Assert.Equal([team.Id], MailCore.CarddavList().Select(entry => entry.Id));
+        Assert.Equal(["Eve"], MailCore.ContactList("", 0, 0).Contacts.Select(contact => contact.Who));
         Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.CarddavSync(book.Id)).Kind);
     }
 
