@@ -113,7 +113,8 @@ public static partial class Engine
         {
             var id = (string)AccountOf(call)["id"]!;
             var path = call.Need("path");
-            if ((string?)MailboxOf(call.Store, id, path)["role"] is { Length: > 0 } role)
+            // Only these cannot be deleted (FolderRecord.IsProtected); Archive and Junk can.
+            if ((string?)MailboxOf(call.Store, id, path)["role"] is ("Inbox" or "Sent" or "Drafts" or "Trash") and var role)
                 throw new Fail("invalid", $"{path} is the account's {role} mailbox and cannot be deleted.");
             var mail = call.Store.Object("mail", id);
             foreach (var box in Family(call.Store, id, path))

@@ -56,12 +56,16 @@ public class MailboxTests : Engine
     }
 
     [Fact]
-    public void A_protected_mailbox_is_not_deleted_and_an_existing_path_not_created()
+    public void Only_a_protected_mailbox_is_not_deleted_and_an_existing_path_not_created()
     {
         var account = Mailbox.Account("ann@example.org");
-        Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.MailboxDelete(account.Id, "INBOX")).Kind);
+        var folders = MailCore.Folders(account.Id);
+        Assert.All(folders.Where(folder => folder.IsProtected),
+            folder => Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.MailboxDelete(account.Id, folder.Path)).Kind));
+        // The window offers to delete the rest (Archive, Junk).
+        foreach (var folder in folders.Where(folder => !folder.IsProtected)) MailCore.MailboxDelete(account.Id, folder.Path);
         Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.MailboxCreate(account.Id, "Sent")).Kind);
-        Assert.Equal(6, MailCore.Folders(account.Id).Count);
+        Assert.Equal(["INBOX", "Sent", "Drafts", "Trash"], MailCore.Folders(account.Id).Select(folder => folder.Path));
     }
 
     [Fact]
