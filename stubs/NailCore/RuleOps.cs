@@ -17,7 +17,7 @@ public static partial class Engine
         ops["rule_list"] = call => RulesOf(call).DeepClone();
         ops["rule_add"] = call =>
         {
-            var rule = (JsonObject)(call.Object("rule") ?? throw new Fail("invalid", "The request has no rule.")).DeepClone();
+            var rule = Checked((JsonObject)(call.Object("rule") ?? throw new Fail("invalid", "The request has no rule.")).DeepClone());
             rule["id"] = call.Store.NewId("rule-");
             RulesOf(call).Add(rule);
             call.Store.Save();
@@ -25,7 +25,7 @@ public static partial class Engine
         };
         ops["rule_update"] = call =>
         {
-            var rule = (JsonObject)(call.Object("rule") ?? throw new Fail("invalid", "The request has no rule.")).DeepClone();
+            var rule = Checked((JsonObject)(call.Object("rule") ?? throw new Fail("invalid", "The request has no rule.")).DeepClone());
             var rules = RulesOf(call);
             rules[rules.IndexOf(ById(rules, (string?)rule["id"] ?? "", "rule"))] = rule;
             call.Store.Save();
@@ -70,6 +70,18 @@ public static partial class Engine
     {
         var rules = store.Array("rules", (string)account["id"]!).OfType<JsonObject>().Where(rule => RunsOn(rule, "incoming")).ToList();
         return rules.Count == 0 || messages.Count == 0 ? null : Run(store, account, folder, rules, messages);
+    }
+
+    /// <summary>The rule, or invalid when a pattern it matches by does not compile: refused when it
+    /// is saved rather than failing the sync it would run in.</summary>
+    static JsonObject Checked(JsonObject rule)
+    {
+        foreach (var condition in Conditions(rule).Where(condition => (string?)condition["operator"] == "matches_regex"))
+        {
+            try { _ = new Regex((string?)condition["value"] ?? "", RegexOptions.IgnoreCase); }
+            catch (ArgumentException error) { throw new Fail("invalid", $"The pattern \"{condition["value"]}\" cannot be used: {error.Message}"); }
+        }
+        return rule;
     }
 
     /// <summary>The account's rules, in the order they run.</summary>

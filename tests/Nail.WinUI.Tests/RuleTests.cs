@@ -38,6 +38,19 @@ public class RuleTests : Engine
     }
 
     [Fact]
+    public void A_rule_whose_pattern_does_not_compile_is_refused_when_saved()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        var rule = MailCore.RuleAdd(account.Id, FromNews());
+        var broken = rule with { Conditions = [new ConditionRecord("subject", "matches_regex", "(weekly")] };
+
+        // Refused here, where the rule editor shows why, rather than failing the sync that would run it.
+        Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.RuleAdd(account.Id, broken)).Kind);
+        Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.RuleUpdate(account.Id, broken)).Kind);
+        Assert.Equal(rule.Summary, MailCore.RuleList(account.Id).Single().Summary);
+    }
+
+    [Fact]
     public void A_rule_matching_any_condition_acts_where_one_matching_all_does_not()
     {
         var account = Mailbox.Account("ann@example.org");
