@@ -15,7 +15,7 @@ public class MailboxTests : Engine
         var maildir = Path.Combine(Folder, "maildir");
         Directory.CreateDirectory(Path.Combine(maildir, "cur"));
         Directory.CreateDirectory(Path.Combine(maildir, "new"));
-        File.WriteAllText(Path.Combine(maildir, "cur", "1"), Mailbox.Message("Two"));
+        File.WriteAllText(Path.Combine(maildir, "cur", "1:2,FRS"), Mailbox.Message("Two"));
         File.WriteAllText(Path.Combine(maildir, "cur", "2"), "not a message");
         File.WriteAllText(Path.Combine(maildir, "new", "3"), Mailbox.Message("Three"));
         // Read in two batches; the file that is no message is a problem at its place, the rest go in.
@@ -24,6 +24,10 @@ public class MailboxTests : Engine
         Assert.Equal(1, first.Trouble.Single().Index);
         var rest = MailCore.MailImport(account.Id, "INBOX", MailCore.MaildirFormat, maildir, false, first.NextOffset, 2);
         Assert.Equal((1, 3L, true), (rest.Imported, rest.NextOffset, rest.Done));
+        // The flags of a file's name come along (flagged, answered, seen); the one in new/ is unread.
+        var imported = MailCore.CachedMessages(account.Id, "INBOX", 50);
+        Assert.Equal((true, true, true), imported.Where(item => item.Subject == "Two").Select(item => (item.Starred, item.Answered, item.Seen)).Single());
+        Assert.False(imported.Single(item => item.Subject == "Three").Seen);
 
         // The mbox holds the eml's message again: it is skipped, not filed twice.
         var batch = Mailbox.Import(account.Id, "INBOX", Mailbox.Message("Four"), Mailbox.Message("One", messageId: "<one@example.org>"));
