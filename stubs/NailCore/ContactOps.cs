@@ -38,7 +38,9 @@ public static partial class Engine
         ops["contact_delete"] = call =>
         {
             var list = call.Store.Array("contacts");
-            list.Remove(ById(list, call.Need("id"), "contact"));
+            // False: it is already gone, which is what was asked for.
+            if (WithId(list, call.Need("id")) is not { } contact) return false;
+            list.Remove(contact);
             foreach (var group in Groups(call.Store)) Remove((JsonArray)group["members"]!, call.Need("id"));
             call.Store.Save();
             return true;
@@ -87,11 +89,11 @@ public static partial class Engine
             call.Store.Save();
             return group.DeepClone();
         };
-        ops["contact_group_delete"] = call => Drop(call, "contact_groups", "contact group");
+        ops["contact_group_delete"] = call => Drop(call, "contact_groups");
 
         ops["carddav_add"] = call =>
         {
-            call.Store.Array("carddav").Add(new JsonObject
+            var book = new JsonObject
             {
                 ["id"] = call.Store.NewId("book-"),
                 ["url"] = call.Need("url"),
@@ -103,20 +105,31 @@ public static partial class Engine
                 ["sync_token"] = "",
                 ["last_sync"] = 0,
                 ["secret"] = call.Text("secret"),
-            });
+            };
+            call.Store.Array("carddav").Add(book);
             call.Store.Save();
-            return Books(call.Store);
+            // What was found at that address: the one book the stand-in keeps for it.
+            return new JsonArray(AccountOut(book));
         };
         ops["carddav_list"] = call => Books(call.Store);
         ops["carddav_remove"] = call =>
         {
-            Drop(call, "carddav", "address book");
+            // The contacts that came down with the book go with it; those made here stay.
+            var id = call.Need("id");
+            var contacts = call.Store.Array("contacts");
+            foreach (var contact in Contacts(call.Store).Where(contact => (string?)contact["source"] == "carddav" && (string?)contact["collection_id"] == id).ToList())
+            {
+                contacts.Remove(contact);
+                foreach (var group in Groups(call.Store)) Remove((JsonArray)group["members"]!, (string)contact["id"]!);
+            }
+            Drop(call, "carddav");
             return null;
         };
         ops["carddav_sync"] = call =>
         {
             var book = ById(call.Store.Array("carddav"), call.Need("id"), "address book");
-            var error = $"The address book at {book["url"]} cannot be reached from here.";
+            // Said inside a sentence (Book.DescribeSync, CardDavCollection.State), so no capital and no full stop.
+            var error = $"no server answers at {book["url"]} from here";
             book["last_error"] = error;
             call.Store.Save();
             return new JsonObject
@@ -142,7 +155,7 @@ public static partial class Engine
             return search.DeepClone();
         };
         ops["search_list"] = call => call.Store.Array("saved_searches").DeepClone();
-        ops["search_delete"] = call => Drop(call, "saved_searches", "saved search");
+        ops["search_delete"] = call => Drop(call, "saved_searches");
     }
 
     static IEnumerable<JsonObject> Contacts(Store store) => store.Array("contacts").OfType<JsonObject>();
@@ -161,19 +174,23 @@ public static partial class Engine
             .Concat(Emails(contact)).Concat((contact["phones"] as JsonArray ?? []).Select(phone => (string?)phone?["number"]))
             .Any(text => text?.Contains(query, StringComparison.OrdinalIgnoreCase) == true);
 
+    /// <summary>The entry of a list with that id, or null.</summary>
+    static JsonObject? WithId(JsonArray list, string id) => list.OfType<JsonObject>().FirstOrDefault(entry => (string?)entry["id"] == id);
+
     /// <summary>The entry of a list with that id, or invalid naming it.</summary>
-    static JsonObject ById(JsonArray list, string id, string what) =>
-        list.OfType<JsonObject>().FirstOrDefault(entry => (string?)entry["id"] == id) ?? throw new Fail("invalid", $"There is no {what} {id}.");
+    static JsonObject ById(JsonArray list, string id, string what) => WithId(list, id) ?? throw new Fail("invalid", $"There is no {what} {id}.");
 
     static void Remove(JsonArray list, string id)
     {
         foreach (var entry in list.Where(entry => (string?)(entry is JsonObject ? entry["id"] : entry) == id).ToList()) list.Remove(entry);
     }
 
-    /// <summary>Removes the entry the request names by id from a stored list; true.</summary>
-    static JsonNode Drop(Call call, string list, string what)
+    /// <summary>Removes the entry the request names by id from a stored list: true, or false when
+    /// it is already gone.</summary>
+    static JsonNode Drop(Call call, string list)
     {
-        call.Store.Array(list).Remove(ById(call.Store.Array(list), call.Need("id"), what));
+        if (WithId(call.Store.Array(list), call.Need("id")) is not { } entry) return false;
+        call.Store.Array(list).Remove(entry);
         call.Store.Save();
         return true;
     }

@@ -15,7 +15,7 @@ public class MailboxTests : Engine
         var maildir = Path.Combine(Folder, "maildir");
         Directory.CreateDirectory(Path.Combine(maildir, "cur"));
         Directory.CreateDirectory(Path.Combine(maildir, "new"));
-        File.WriteAllText(Path.Combine(maildir, "cur", "1"), Mailbox.Message("Two"));
+        File.WriteAllText(Path.Combine(maildir, "cur", "1:2,FRS"), Mailbox.Message("Two"));
         File.WriteAllText(Path.Combine(maildir, "cur", "2"), "not a message");
         File.WriteAllText(Path.Combine(maildir, "new", "3"), Mailbox.Message("Three"));
         // Read in two batches; the file that is no message is a problem at its place, the rest go in.
@@ -24,6 +24,10 @@ public class MailboxTests : Engine
         Assert.Equal(1, first.Trouble.Single().Index);
         var rest = MailCore.MailImport(account.Id, "INBOX", MailCore.MaildirFormat, maildir, false, first.NextOffset, 2);
         Assert.Equal((1, 3L, true), (rest.Imported, rest.NextOffset, rest.Done));
+        // The flags of a file's name come along (flagged, answered, seen); the one in new/ is unread.
+        var imported = MailCore.CachedMessages(account.Id, "INBOX", 50);
+        Assert.Equal((true, true, true), imported.Where(item => item.Subject == "Two").Select(item => (item.Starred, item.Answered, item.Seen)).Single());
+        Assert.False(imported.Single(item => item.Subject == "Three").Seen);
 
         // The mbox holds the eml's message again: it is skipped, not filed twice.
         var batch = Mailbox.Import(account.Id, "INBOX", Mailbox.Message("Four"), Mailbox.Message("One", messageId: "<one@example.org>"));
@@ -56,12 +60,16 @@ public class MailboxTests : Engine
     }
 
     [Fact]
-    public void A_protected_mailbox_is_not_deleted_and_an_existing_path_not_created()
+    public void Only_a_protected_mailbox_is_not_deleted_and_an_existing_path_not_created()
     {
         var account = Mailbox.Account("ann@example.org");
-        Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.MailboxDelete(account.Id, "INBOX")).Kind);
+        var folders = MailCore.Folders(account.Id);
+        Assert.All(folders.Where(folder => folder.IsProtected),
+            folder => Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.MailboxDelete(account.Id, folder.Path)).Kind));
+        // The window offers to delete the rest (Archive, Junk).
+        foreach (var folder in folders.Where(folder => !folder.IsProtected)) MailCore.MailboxDelete(account.Id, folder.Path);
         Assert.Equal("invalid", Assert.Throws<MailCoreException>(() => MailCore.MailboxCreate(account.Id, "Sent")).Kind);
-        Assert.Equal(6, MailCore.Folders(account.Id).Count);
+        Assert.Equal(["INBOX", "Sent", "Drafts", "Trash"], MailCore.Folders(account.Id).Select(folder => folder.Path));
     }
 
     [Fact]

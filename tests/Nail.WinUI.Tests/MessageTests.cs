@@ -32,10 +32,6 @@ public class MessageTests : Engine
         Assert.Equal(["Lunch?"], MailCore.CachedMessages(ann.Id, Inbox, 50, list[1].Uid).Select(item => item.Subject));
         var conversations = Conversation.FromThreads(MailCore.Threads(ann.Id, Inbox, 50), list);
         Assert.Equal([1, 2], conversations.Select(conversation => conversation.Messages.Count).Order());
-        MailCore.Sync(ann.Id, Inbox, 1);
-        var older = MailCore.LoadOlder(ann.Id, Inbox, 1);
-        Assert.Equal(("Re: Lunch?", 2, false), (Assert.Single(older.Messages).Subject, older.Loaded, older.ReachedStart));
-        Assert.True(MailCore.LoadOlder(ann.Id, Inbox, 5).ReachedStart);
 
         var answer = list[1];
         var body = MailCore.Body(ann.Id, Inbox, answer.Uid, false);
@@ -52,6 +48,29 @@ public class MessageTests : Engine
         Assert.True(MailCore.PrintHtml(ann.Id, Inbox, answer.Uid, false).BlockedRemote);
         Assert.Contains("Subject: Re: Lunch?", MailCore.Source(ann.Id, Inbox, answer.Uid).Source);
         Assert.Equal("network", Assert.Throws<MailCoreException>(() => MailCore.InlineRemoteImages(ann.Id, Inbox, answer.Uid)).Kind);
+    }
+
+    [Fact]
+    public void Load_older_goes_on_below_the_page_a_reopened_mailbox_shows()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        // Imported out of date order, so the list's order (newest first) is not the uids'.
+        Mailbox.Import(ann.Id, Inbox, [.. new[] { 2, 5, 1, 4, 3 }.Select(day => Mailbox.Message($"Day {day}", date: $"0{day} Jan 2026 10:00:00 +0000"))]);
+        // As the window opens a mailbox: the cache's page, then a sync.
+        string[] Open()
+        {
+            var shown = MailCore.CachedMessages(ann.Id, Inbox, 2);
+            MailCore.Sync(ann.Id, Inbox, 2);
+            return [.. shown.Select(item => item.Subject)];
+        }
+        string[] Older() => [.. MailCore.LoadOlder(ann.Id, Inbox, 2).Messages.Select(item => item.Subject)];
+
+        Assert.Equal(["Day 5", "Day 4"], Open());
+        Assert.Equal(["Day 3", "Day 2"], Older());
+        Assert.Equal(["Day 5", "Day 4"], Open());
+        Assert.Equal(["Day 3", "Day 2"], Older());
+        var last = MailCore.LoadOlder(ann.Id, Inbox, 2);
+        Assert.Equal(("Day 1", 5, true), (Assert.Single(last.Messages).Subject, last.Loaded, last.ReachedStart));
     }
 
     [Fact]
@@ -141,6 +160,19 @@ public class MessageTests : Engine
         // Cancelled until it ends: a cancel that comes before the call waits has nothing to wake.
         while (!cancelled.Wait(100)) MailCore.WaitCancel(ann.Id);
         Assert.False(cancelled.Result);
+    }
+
+    [Fact]
+    public void A_snooze_coming_due_wakes_the_watcher_of_the_open_inbox()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three[0]);
+        MailCore.Sync(ann.Id, Inbox, 50);
+        MailCore.Snooze(ann.Id, Inbox, [MailCore.CachedMessages(ann.Id, Inbox, 50)[0].Uid], DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 1);
+
+        // The background sync skips the watched inbox, so the snooze coming due has to end the wait.
+        Assert.True(MailCore.WaitForChange(ann.Id, Inbox, 5000));
+        Assert.Equal(["Lunch?"], MailCore.Sync(ann.Id, Inbox, 50).Woken.Select(message => message.Title));
     }
 
     [Fact]
