@@ -764,7 +764,7 @@ internal sealed class ComposeWindow : Window
         }
         else
         {
-            var swapped = SwapPlainSignature(plain.Text, previous, picked);
+            var swapped = SwapPlainSignature(PlainText, previous, picked);
             // Null means the old block is not there word for word, so the text as edited is left
             // alone.
             if (swapped == null)
@@ -813,7 +813,7 @@ internal sealed class ComposeWindow : Window
         // does not fall back to the account-level plain signature.
         if (string.IsNullOrWhiteSpace(text) && one.IsDefault && one.SignatureHtml == null)
             text = account.Signature;
-        return string.IsNullOrWhiteSpace(text) ? null : text.TrimEnd();
+        return string.IsNullOrWhiteSpace(text) ? null : text.TrimEnd().ReplaceLineEndings("\n");
     }
 
     private string SignatureBlock(IdentityRecord one)
@@ -931,12 +931,12 @@ internal sealed class ComposeWindow : Window
         {
             // From plain text, the signature is taken off before conversion and put back as markup
             // at the end.
-            source.Text = mode == Mode.Plain ? MailText.FromPlain(WithoutPlainSignature(plain.Text)) + SignatureMarkup() : await editor.MarkupAsync();
+            source.Text = mode == Mode.Plain ? MailText.FromPlain(WithoutPlainSignature(PlainText)) + SignatureMarkup() : await editor.MarkupAsync();
             mode = Mode.Source;
         }
         else
         {
-            var currentHtml = mode == Mode.Plain ? MailText.FromPlain(WithoutPlainSignature(plain.Text)) : source.Text;
+            var currentHtml = mode == Mode.Plain ? MailText.FromPlain(WithoutPlainSignature(PlainText)) : source.Text;
             // Only HTML source is checked for what the editor would remove; plain text converts
             // with nothing to lose.
             if (mode == Mode.Source && MailText.Dropped(currentHtml) is { Count: > 0 } gone
@@ -971,7 +971,7 @@ internal sealed class ComposeWindow : Window
     {
         // Plain text is converted with its signature still in it.
         if (mode != Mode.Rich)
-            return mode == Mode.Source ? source.Text : MailText.FromPlain(plain.Text);
+            return mode == Mode.Source ? source.Text : MailText.FromPlain(PlainText);
         // While set, EditorChanged ignores the editor, so any Changed raised by the flush is not
         // taken as an edit. Without it, every autosave reads the editor through OutgoingAsync,
         // calls Touched and restarts the timer. The draft would then be saved every two seconds
@@ -1395,7 +1395,7 @@ internal sealed class ComposeWindow : Window
             Cc = cc.Recipients.ToList(),
             Bcc = bcc.Recipients.ToList(),
             Subject = subject.Text,
-            Text = mode == Mode.Plain ? plain.Text : string.Empty,
+            Text = mode == Mode.Plain ? PlainText : string.Empty,
             Html = string.IsNullOrWhiteSpace(html) ? null : html,
             Attachments = new List<OutgoingAttachment>(attachments),
             IdentityId = identity?.Id,
@@ -1449,6 +1449,8 @@ internal sealed class ComposeWindow : Window
 
             if (!await ReviewAsync(report, sendAt))
                 return;
+            // The review may have turned encryption off; the message goes as the toolbar now says.
+            outgoing = outgoing with { Security = Wanted() };
 
             // A message with a recipient is never blank, so this stores it, and draftId then names
             // the draft that ComposeSent is given.
@@ -1569,6 +1571,9 @@ internal sealed class ComposeWindow : Window
         return found ? SignatureState.Ours : SignatureState.Missing;
     }
 
+    /// <summary>The plain body with '\n' line ends: a WinUI text box keeps its lines with '\r'.</summary>
+    private string PlainText => plain.Text.ReplaceLineEndings("\n");
+
     private SignatureState PlainSignatureState()
     {
         var block = SignatureBlock(identity);
@@ -1577,9 +1582,9 @@ internal sealed class ComposeWindow : Window
         // counts as Missing.
         return block == null
             ? SignatureState.Missing
-            : plain.Text.Contains(block, StringComparison.Ordinal)
+            : PlainText.Contains(block, StringComparison.Ordinal)
                 ? SignatureState.Ours
-                : plain.Text.Contains("\n-- \n", StringComparison.Ordinal) ? SignatureState.Edited : SignatureState.Missing;
+                : PlainText.Contains("\n-- \n", StringComparison.Ordinal) ? SignatureState.Edited : SignatureState.Missing;
     }
 
     // ----- scheduled send ------------------------------------------------
