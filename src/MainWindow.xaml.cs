@@ -349,7 +349,7 @@ public sealed partial class MainWindow
         // Only one undo kind is live at a time. Setting one clears the other, so the timer tick
         // and UndoAsync never act on both.
         undo = new UndoStep(accountId, from, to, ids);
-        undoSend = null;
+        LetSendGo();
         UndoBar.Title = label;
         UndoBar.Message = string.Empty;
         UndoBar.IsOpen = true;
@@ -371,6 +371,7 @@ public sealed partial class MainWindow
             return;
         }
         undo = null;
+        LetSendGo();
         undoSend = new SendStep(accountId, receipt.Id, draftId);
         UndoBar.Title = "Sending";
         // The seconds are rounded up, so any positive window shows at least 1. For example, 4.2
@@ -426,6 +427,16 @@ public sealed partial class MainWindow
         undoDelay.Start();
     }
 
+    /// <summary>The send on offer can no longer be recalled, so its kept draft is discarded.</summary>
+    void LetSendGo()
+    {
+        if (undoSend is { } send)
+        {
+            undoSend = null;
+            _ = DiscardKeptDraftAsync(send.AccountId, send.DraftId);
+        }
+    }
+
     DispatcherQueueTimer NewUndoTimer()
     {
         var timer = DispatcherQueue.CreateTimer();
@@ -436,11 +447,7 @@ public sealed partial class MainWindow
             // Once the window closes, a queued send can no longer be recalled, so its kept draft
             // is discarded here.
             undo = null;
-            if (undoSend is { } send)
-            {
-                undoSend = null;
-                _ = DiscardKeptDraftAsync(send.AccountId, send.DraftId);
-            }
+            LetSendGo();
             UndoBar.IsOpen = false;
             _ = RefreshOutboxAsync();
         };
