@@ -112,10 +112,10 @@ internal sealed class ContactEditor
     }
 
     /// <summary>
-    /// Splits on '\n', trims each piece and discards empty ones, so stray spaces and blank lines
-    /// never become addresses or numbers.
+    /// Splits on '\r' and '\n' (a WinUI text box ends its lines with '\r'), trims each piece and
+    /// discards empty ones, so stray spaces and blank lines never become addresses or numbers.
     /// </summary>
-    private static List<string> Lines(string text) => text.Split('\n')
+    private static List<string> Lines(string text) => text.Split('\r', '\n')
         .Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
 
     /// <summary>
