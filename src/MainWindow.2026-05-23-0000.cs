@@ -372,7 +372,8 @@ public sealed partial class MainWindow : Window
         // holds this query. Otherwise a slow search could overwrite a newer list or a newer
         // question.
         int issued = listGeneration;
-        var (accountId, path) = Find.Narrow(searchScope, account?.Id, folder?.Path);
+        // An open saved search narrows by its own account and mailboxes, as it was opened.
+        var (accountId, path) = Find.Narrow(searchScope, openSearch?.AccountId ?? account?.Id, folder?.Path);
         DrawSearchChips();
         SearchProblem.IsOpen = false;
         Say("Searching…");
@@ -380,7 +381,7 @@ public sealed partial class MainWindow : Window
         try
         {
             SearchAnswer answer = await Task.Run(() => MailCore.Find(
-                query, searchScope, accountId, path, null, true));
+                query, searchScope, accountId, path, searchScope == Find.ThisFolder ? openSearch?.Folders : null, true));
             if (issued != listGeneration || filter != query) return;
 
             // Only `hits` is replaced; `messages` keeps the list the search runs within. A saved

@@ -88,15 +88,16 @@ public sealed partial class MainWindow
         }
 
         // Only the account part of the narrowed scope is stored with the search.
-        string? accountId = Find.Narrow(searchScope, account?.Id, folder?.Path).Item1;
+        string? accountId = Find.Narrow(searchScope, openSearch?.AccountId ?? account?.Id, folder?.Path).Item1;
         // The name is trimmed, but it is not checked for being empty.
         var wanted = new SavedSearch(name.Text.Trim(), filter)
         {
             Scope = searchScope,
             AccountId = accountId,
+            // Kept again from inside a saved search, its mailboxes go with it.
             Folders = searchScope == "folder" && folder is { } current
                 ? new List<string> { current.Path }
-                : new List<string>(),
+                : searchScope == "folder" && openSearch is { } saved ? saved.Folders : new List<string>(),
         };
 
         try
