@@ -417,7 +417,9 @@ public sealed partial class MainWindow
             use.IsEnabled = false;
             try
             {
-                AccountRecord updated = await Task.Run(() => MailCore.AccountUpdate(owner, secret));
+                // The record as it stands now, so a rename made in this sheet is not undone.
+                AccountRecord current = accounts.Find(entry => entry.Id == owner.Id) ?? owner;
+                AccountRecord updated = await Task.Run(() => MailCore.AccountUpdate(current, secret));
                 // The updated record replaces the one held, so the new secret is the one used
                 // from now on.
                 Remember(updated);
