@@ -91,7 +91,7 @@ public static partial class Engine
             var settings = call.Store.Object("settings");
             if (call.Text("mode") == "replace")
             {
-                foreach (var here in Accounts(call.Store).OfType<JsonObject>().Where(here => !incoming.Any(account => (string?)account["id"] == (string?)here["id"])).ToList())
+                foreach (var here in Accounts(call.Store).OfType<JsonObject>().Where(here => !incoming.Any(account => SameAccount(here, account))).ToList())
                 {
                     Ops["remove_account"](new Call(call.Store, new JsonObject { ["op"] = "remove_account", ["account_id"] = (string?)here["id"] }));
                     removed++;
@@ -101,7 +101,7 @@ public static partial class Engine
             foreach (var account in incoming)
             {
                 var secret = withSecrets ? (string?)account["secret"] : null;
-                var here = Accounts(call.Store).OfType<JsonObject>().FirstOrDefault(here => (string?)here["id"] == (string?)account["id"]);
+                var here = Accounts(call.Store).OfType<JsonObject>().FirstOrDefault(here => SameAccount(here, account));
                 try
                 {
                     if (here is null)
@@ -111,7 +111,8 @@ public static partial class Engine
                     }
                     else
                     {
-                        foreach (var (field, value) in AccountOut(account).ToList()) here[field] = value?.DeepClone();
+                        // The account keeps the id its mail is stored under here.
+                        foreach (var (field, value) in AccountOut(account).Where(field => field.Key != "id").ToList()) here[field] = value?.DeepClone();
                         if (secret is { Length: > 0 } && (string?)here["secret"] is { Length: > 0 }) overwritten++;
                         if (secret is { Length: > 0 }) here["secret"] = secret;
                         updated++;
@@ -160,6 +161,10 @@ public static partial class Engine
 
     /// <summary>The profile the request's data holds, opened with its passphrase: a wrong passphrase
     /// (or a changed file) is auth, anything that is not a profile invalid.</summary>
+    /// <summary>A profile's account is one held here when the id or the address is the same, as the
+    /// window's import dialog and report match them (a new PC gives the same account a new id).</summary>
+    static bool SameAccount(JsonObject here, JsonObject account) => (string?)here["id"] == (string?)account["id"] || Same(here, (string?)account["email"]);
+
     static JsonObject OpenProfile(Call call)
     {
         byte[] raw;

@@ -27,6 +27,22 @@ public class ServiceTests : Engine
     }
 
     [Fact]
+    public void A_replace_keeps_an_account_already_here_under_another_id_with_its_mail()
+    {
+        Mailbox.Account("ann@example.org");
+        var data = ProfileFile.Payload(ProfileFile.Bytes(MailCore.ProfileExport("correct horse", false).Data));
+
+        // The same address added on another PC has an id of its own.
+        MailCore.CachePath = Path.Combine(Folder, "other.sqlite");
+        var here = Mailbox.Account("ann@example.org");
+        Mailbox.Import(here.Id, "INBOX", Mailbox.Message("Kept"));
+        var report = MailCore.ProfileImport(data, "correct horse", MailCore.ReplaceImport, false);
+        Assert.Equal((0, 1, 0), (report.AccountsAdded, report.AccountsUpdated, report.AccountsRemoved));
+        Assert.Equal(here.Id, MailCore.Accounts().Single().Id);
+        Assert.Equal("Kept", MailCore.CachedMessages(here.Id, "INBOX", 10).Single().Subject);
+    }
+
+    [Fact]
     public void The_signing_and_encryption_defaults_are_kept_per_account()
     {
         var ann = Mailbox.Account("ann@example.org");
