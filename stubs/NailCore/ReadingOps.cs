@@ -38,7 +38,9 @@ public static partial class Engine
                 ["references"] = new JsonArray([.. ((string?)message["references"] ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(id => (JsonNode)id)]),
                 ["invitation"] = Invitation(mime, account, message),
                 ["unsubscribe"] = UnsubscribeOf(mime, message),
-                ["receipt_requested"] = (string?)message["receipt_to"] is { Length: > 0 } receipt && (bool?)message["receipt_done"] != true ? new JsonObject
+                // Not asked of the one it would go to: a receipt their own sent mail asks for.
+                ["receipt_requested"] = (string?)message["receipt_to"] is { Length: > 0 } receipt && (bool?)message["receipt_done"] != true
+                    && !IdentitiesOf(call.Store, account).OfType<JsonObject>().Any(identity => Same(identity, Address(receipt))) ? new JsonObject
                 {
                     ["to"] = Address(receipt),
                     ["off_domain"] = OffDomain(Address(receipt), message),

@@ -215,5 +215,9 @@ public class WritingTests : Engine
         // As "Always send one" sends it on opening: opened again, the message asks no more.
         Assert.NotNull(MailCore.ReceiptSend(bob.Id, "INBOX", 1, true).QueuedId);
         Assert.Null(MailCore.Body(bob.Id, "INBOX", 1, false).ReceiptRequested);
+
+        // Bob's own mail that asks for a receipt (here filed away) does not ask him for one.
+        Mailbox.Import(bob.Id, "Archive", "From: bob@example.org\nSubject: Mine\nDisposition-Notification-To: bob@example.org\n\nHi.\n");
+        Assert.Null(MailCore.Body(bob.Id, "Archive", 1, false).ReceiptRequested);
     }
 }
