@@ -41,7 +41,7 @@ public static partial class Engine
             }
             var id = (string)message["message_id"]!;
             var when = DateTimeOffset.FromUnixTimeSeconds((long)message["timestamp"]!);
-            var quoted = string.Join("\n", ((string?)message["text"] ?? "").ReplaceLineEndings("\n").TrimEnd().Split('\n').Select(line => "> " + line));
+            var quoted = string.Join("\n", (TextOf(message) ?? "").ReplaceLineEndings("\n").TrimEnd().Split('\n').Select(line => "> " + line));
             var references = new JsonArray([.. ((string?)message["references"] ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Append(id).Select(one => (JsonNode)one)]);
             return Draft(to, cc, Prefixed("Re:", (string)message["subject"]!), $"\n\nOn {when:ddd d MMM yyyy HH:mm}, {(string)message["sender"]!} wrote:\n{quoted}\n", [], id, references);
         };
@@ -60,7 +60,7 @@ public static partial class Engine
             var subject = (string)message["subject"]!;
             var header = $"\n\n---------- Forwarded message ----------\nFrom: {(string)message["sender"]!} <{(string)message["sender_email"]!}>\n"
                 + $"Date: {DateTimeOffset.FromUnixTimeSeconds((long)message["timestamp"]!):ddd d MMM yyyy HH:mm}\nSubject: {subject}\nTo: {to}\n\n";
-            return Draft([], [], Prefixed("Fwd:", subject), header + (string?)message["text"], attachments, null, []);
+            return Draft([], [], Prefixed("Fwd:", subject), header + TextOf(message), attachments, null, []);
         };
         ops["draft_check"] = call =>
         {
@@ -265,6 +265,21 @@ public static partial class Engine
         ["attachments"] = attachments, ["in_reply_to"] = inReplyTo, ["references"] = references,
         ["reply_to"] = new JsonArray(), ["priority"] = "normal", ["request_receipt"] = false,
     };
+
+    /// <summary>The message's text body, or else its HTML body as text (mail formatted in the
+    /// compose window goes HTML only).</summary>
+    static string? TextOf(JsonObject message) =>
+        (string?)message["text"] ?? ((string?)message["html"] is { } html ? Flattened(html) : null);
+
+    /// <summary>HTML as plain text: what is never shown left out, the markup gone, a line break
+    /// at each break and block.</summary>
+    static string Flattened(string html)
+    {
+        var text = Regex.Replace(html, @"<(head|style|script)\b.*?</\1\s*>|<!--.*?-->", "", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+        text = Regex.Replace(Regex.Replace(text, @"\s+", " "), @"<(br|/?(p|div|li|tr|h[1-6]|blockquote|ul|ol|table))\b[^>]*>", "\n", RegexOptions.IgnoreCase);
+        text = System.Net.WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]*>", ""));
+        return Regex.Replace(Regex.Replace(text, @" *\n *", "\n"), @"\n{3,}", "\n\n").Trim();
+    }
 
     public static JsonObject Person(string email, string name = "") => new() { ["email"] = email, ["name"] = name };
 

@@ -32,6 +32,17 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void A_reply_and_a_forward_of_formatted_mail_carry_its_words()
+    {
+        var bob = Mailbox.Account("bob@example.org");
+        // As the compose window sends formatted mail: HTML only.
+        Mailbox.Import(bob.Id, "INBOX", "From: ann@example.org\nTo: bob@example.org\nSubject: Lunch\nMIME-Version: 1.0\nContent-Type: text/html\n\n<p>Noon at <b>the usual place</b>?</p>\n");
+
+        Assert.Contains("> Noon at the usual place?", MailCore.ReplyDraft(bob.Id, "INBOX", 1, false).Text);
+        Assert.Contains("Noon at the usual place?", MailCore.ForwardDraft(bob.Id, "INBOX", 1).Text);
+    }
+
+    [Fact]
     public void A_send_is_queued_cancelled_and_restored()
     {
         var ann = Mailbox.Account("ann@example.org");
