@@ -424,7 +424,9 @@ public static partial class Engine
     {
         static string? Kept(JsonNode? value) => (string?)value is { } text && text.Trim().Length > 0 ? text.ReplaceLineEndings("\n").TrimEnd() : null;
         var borrowed = (bool?)identity?["is_default"] == true ? Kept(account["signature"]) : null;
-        var text = Kept(identity?["signature_text"]) ?? (identity?["signature_html"] is null ? borrowed : null);
+        // An HTML signature alone gives the text its flattened form (as the identity section says).
+        var text = Kept(identity?["signature_text"]) ?? (identity?["signature_html"] is null ? borrowed
+            : Kept(identity["signature_html"]) is { } only ? Kept(Flattened(only)) : null);
         var html = Kept(identity?["signature_html"])?.Trim() ?? ((Kept(identity?["signature_text"]) ?? borrowed) is { } plain ? System.Net.WebUtility.HtmlEncode(plain).Replace("\n", "<br>") : null);
         return (text, html);
     }

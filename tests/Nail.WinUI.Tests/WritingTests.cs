@@ -178,6 +178,17 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void An_HTML_only_signature_goes_flattened_under_plain_text()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { SignatureHtml = "<p>Ann, <b>at work</b></p>" });
+        MailCore.Send(ann.Id, To("Plain", "bob@example.org") with { IdentityId = work.Id }, Now);
+        MailCore.FlushActions(ann.Id);
+
+        Assert.Contains("Ann, at work", MailCore.Body(ann.Id, "Sent", 1, false).Text);
+    }
+
+    [Fact]
     public void An_invitation_is_answered_to_its_organiser()
     {
         var bob = Mailbox.Account("bob@example.org");
