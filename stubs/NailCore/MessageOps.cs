@@ -71,8 +71,10 @@ public static partial class Engine
             var fresh = MailIn(call.Store, id, folder).OfType<JsonObject>()
                 .Where(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0)).ToList();
             mark["synced"] = call.Store.Root["arrived"]?.DeepClone();
-            if ((string?)FindMailbox(call.Store, id, folder)?["role"] == "Inbox") Vacation(call.Store, account, fresh);
-            var rules = RunIncoming(call.Store, account, folder, fresh);
+            // The vacation reply and the rules for incoming mail answer what comes into the inbox only.
+            var inbox = (string?)FindMailbox(call.Store, id, folder)?["role"] == "Inbox";
+            if (inbox) Vacation(call.Store, account, fresh);
+            var rules = inbox ? RunIncoming(call.Store, account, folder, fresh) : null;
             var rows = RowsIn(call, folder);
             var shown = rows.Take(Limit(call)).ToList();
             // The window merges this page in and keeps the older rows it holds below it.

@@ -38,6 +38,19 @@ public class RuleTests : Engine
     }
 
     [Fact]
+    public void A_rule_on_new_mail_runs_on_the_inbox_only()
+    {
+        var account = Mailbox.Account("ann@example.org");
+        MailCore.RuleAdd(account.Id, FromNews() with { Actions = [new ActionRecord("copy_to") { Folder = "Archive" }] });
+        Mailbox.Import(account.Id, "INBOX", Mailbox.Message("Weekly", from: "News <news@list.org>"));
+        MailCore.Sync(account.Id, "INBOX", 50);
+
+        // The copy is new in Archive, but it is not mail coming in: it is not copied again.
+        Assert.Null(MailCore.Sync(account.Id, "Archive", 50).Rules);
+        Assert.Single(MailCore.CachedMessages(account.Id, "Archive", 50));
+    }
+
+    [Fact]
     public void A_rule_whose_pattern_does_not_compile_is_refused_when_saved()
     {
         var account = Mailbox.Account("ann@example.org");
