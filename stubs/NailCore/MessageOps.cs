@@ -137,7 +137,11 @@ public static partial class Engine
         ops["junk_mark"] = call =>
         {
             var junk = call.Flag("junk") ?? true;
-            return EachUid(call, call.Need("folder"), (row, message) =>
+            // Junk may have been deleted: marking as junk makes it again, and says so.
+            var boxes = MailboxesOf(call.Store, (string)AccountOf(call)["id"]!);
+            var created = junk && !boxes.OfType<JsonObject>().Any(box => (string?)box["role"] == "Junk");
+            if (created) boxes.Add(NewMailbox("Junk", "Junk"));
+            var report = EachUid(call, call.Need("folder"), (row, message) =>
             {
                 SetFlag(message, junk ? "$Junk" : "$NotJunk", true);
                 SetFlag(message, junk ? "$NotJunk" : "$Junk", false);
@@ -145,6 +149,8 @@ public static partial class Engine
                 if (junk) MoveTo(call.Store, row.Id, row.Folder, message, junkPath);
                 else if (row.Folder == junkPath) MoveTo(call.Store, row.Id, row.Folder, message, RolePath(call.Store, row.Id, "Inbox"));
             });
+            if (report is JsonObject bulk) bulk["created_junk_folder"] = created;
+            return report;
         };
         ops["mark_folder_read"] = call =>
         {

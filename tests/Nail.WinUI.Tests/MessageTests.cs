@@ -123,6 +123,18 @@ public class MessageTests : Engine
     }
 
     [Fact]
+    public void Marking_junk_makes_the_Junk_mailbox_again_once_it_was_deleted()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, Three[0]);
+        MailCore.MailboxDelete(ann.Id, "Junk");
+
+        Assert.True(MailCore.JunkMark(ann.Id, Inbox, [1u], true).CreatedJunkFolder);
+        Assert.Equal("Junk", MailCore.Folders(ann.Id).Single(folder => folder.Path == "Junk").Role);
+        Assert.True(Assert.Single(MailCore.CachedMessages(ann.Id, "Junk", 50)).IsJunk);
+    }
+
+    [Fact]
     public void Snoozed_mail_waits_in_the_snooze_folder_and_comes_back()
     {
         var ann = Mailbox.Account("ann@example.org");
