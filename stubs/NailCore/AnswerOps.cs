@@ -32,14 +32,15 @@ public static partial class Engine
             var reply = string.Join("\r\n", "BEGIN:VCALENDAR", "VERSION:2.0", "PRODID:-//Nail stand-in//EN", "METHOD:REPLY", "BEGIN:VEVENT",
                 "UID:" + Field("UID"), $"DTSTAMP:{DateTime.UtcNow:yyyyMMdd'T'HHmmss'Z'}", "ORGANIZER:mailto:" + organiser,
                 $"ATTENDEE;PARTSTAT={word.ToUpperInvariant()}:mailto:{(string)account["email"]!}", "SUMMARY:" + Field("SUMMARY"),
-                call.Text("comment") is { Length: > 0 } comment ? "COMMENT:" + comment : "", "END:VEVENT", "END:VCALENDAR").Replace("\r\n\r\n", "\r\n");
+                // RFC 5545 TEXT: backslash, semicolon, comma and line breaks escaped.
+                call.Text("comment") is { Length: > 0 } comment ? "COMMENT:" + comment.ReplaceLineEndings("\n").Replace("\\", "\\\\").Replace(";", "\\;").Replace(",", "\\,").Replace("\n", "\\n") : "", "END:VEVENT", "END:VCALENDAR").Replace("\r\n\r\n", "\r\n");
             var ics = new JsonObject
             {
                 ["filename"] = "reply.ics", ["mime_type"] = "text/calendar; method=REPLY",
                 ["data_base64"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(reply)), ["is_inline"] = false,
             };
             var id = (string)message["message_id"]!;
-            var draft = Draft([Person(organiser)], [], $"{word}: {Field("SUMMARY")}", $"{(string)account["email"]!} has {word.ToLowerInvariant()} this invitation.\n{call.Text("comment")}", [ics], id, [(JsonNode)id]);
+            var draft = Draft([Person(organiser)], [], $"{word}: {Field("SUMMARY")}", $"{(string)account["email"]!} has {(word == "Tentative" ? "tentatively accepted" : word.ToLowerInvariant())} this invitation.\n{call.Text("comment")}", [ics], id, [(JsonNode)id]);
             return Answered(true, organiser, (long)Queue(call.Store, (string)account["id"]!, "send", draft, Call.Now)["id"]!);
         };
         ops["unsubscribe"] = call =>

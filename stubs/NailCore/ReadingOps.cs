@@ -257,7 +257,12 @@ public static partial class Engine
             },
             ["attendees"] = attendees,
             ["your_partstat"] = yours,
-            ["reply_from"] = new JsonObject
+            // A REPLY tells what its attendee answered; anything else, what this account would.
+            ["reply_from"] = method == "REPLY" && attendees.FirstOrDefault() is JsonObject replied ? new JsonObject
+            {
+                ["email"] = replied["email"]!.DeepClone(), ["name"] = replied["name"]!.DeepClone(),
+                ["partstat"] = replied["partstat"]!.DeepClone(), ["comment"] = Text("COMMENT") ?? "",
+            } : new JsonObject
             {
                 ["email"] = account["email"]?.DeepClone(), ["name"] = account["name"]?.DeepClone(),
                 ["partstat"] = yours?.DeepClone() ?? "NEEDS-ACTION", ["comment"] = "",

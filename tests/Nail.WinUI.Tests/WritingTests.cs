@@ -206,6 +206,23 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void An_answer_to_an_invitation_shows_the_organiser_who_answered_how_and_what_they_said()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(bob.Id, "INBOX", "From: ann@example.org\nTo: bob@example.org\nSubject: Review\nMessage-ID: <review@example.org>\n"
+            + "Content-Type: text/calendar; method=REQUEST\n\nBEGIN:VCALENDAR\nMETHOD:REQUEST\nBEGIN:VEVENT\nUID:review-1\n"
+            + "SUMMARY:Review\nORGANIZER;CN=Ann:mailto:ann@example.org\nEND:VEVENT\nEND:VCALENDAR\n");
+        MailCore.InvitationRespond(bob.Id, "INBOX", 1, MailCore.Tentative, "Late, maybe;\nstart without me", true);
+
+        // The reply goes out by itself and lands in Ann's inbox.
+        var reply = MailCore.Body(ann.Id, "INBOX", 1, false);
+        var said = reply.Invitation!.ReplyFrom!;
+        Assert.Equal(("bob@example.org", "TENTATIVE", "Late, maybe;\nstart without me"), (said.Email, said.Partstat, said.Comment));
+        Assert.StartsWith("bob@example.org has tentatively accepted this invitation.", reply.Text);
+    }
+
+    [Fact]
     public void Unsubscribe_and_read_receipts_queue_their_mail()
     {
         var bob = Mailbox.Account("bob@example.org");
