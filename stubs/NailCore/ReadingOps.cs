@@ -54,13 +54,7 @@ public static partial class Engine
             if (index < 0 || index >= parts.Count || parts[index] is not MimePart part) throw new Fail("invalid", $"The message has no part {index}.");
             return new JsonObject { ["filename"] = part.FileName ?? $"part{index}", ["mime_type"] = part.ContentType.MimeType, ["data_base64"] = Decoded(part) };
         };
-        ops["inline_parts"] = call =>
-        {
-            var parts = new JsonObject();
-            foreach (var part in Mime(MessageOf(call)).BodyParts.OfType<MimePart>().Where(part => part.ContentId is { Length: > 0 }))
-                parts[part.ContentId!] = new JsonObject { ["mime_type"] = part.ContentType.MimeType, ["data_base64"] = Decoded(part) };
-            return parts;
-        };
+        ops["inline_parts"] = call => InlineParts(Mime(MessageOf(call)));
         ops["inline_remote_images"] = call =>
         {
             MessageOf(call);
@@ -104,6 +98,10 @@ public static partial class Engine
             var message = MessageOf(call);
             Unseal(call.Store, Mime(message), out var mime);
             var (html, blocked) = Shown(call, message, mime.HtmlBody);
+            // The page is printed as it comes: its inline pictures go in as data: URIs, as the
+            // reader puts them in (MailText.WithInlineParts), the longest Content-ID first.
+            foreach (var (id, part) in InlineParts(mime).OrderByDescending(part => part.Key.Length))
+                html = html?.Replace("cid:" + id, $"data:{(string)part!["mime_type"]!};base64,{(string)part["data_base64"]!}", StringComparison.Ordinal);
             var content = html is { Length: > 0 }
                 ? Regex.Match(html, "<body[^>]*>(.*)</body>", RegexOptions.Singleline | RegexOptions.IgnoreCase) is { Success: true } inner ? inner.Groups[1].Value : html
                 : $"<pre style=\"white-space: pre-wrap\">{WebUtility.HtmlEncode(mime.TextBody)}</pre>";
@@ -127,6 +125,15 @@ public static partial class Engine
             || RemoteSenders(call).Any(sender => (string?)sender == ((string?)message["sender_email"])?.ToLowerInvariant());
         if (allowed || html is null || !RemoteImage.IsMatch(html)) return (html, false);
         return (RemoteImage.Replace(html, ""), true);
+    }
+
+    /// <summary>The message's parts with a Content-ID, decoded: {content_id: InlinePart}.</summary>
+    static JsonObject InlineParts(MimeMessage mime)
+    {
+        var parts = new JsonObject();
+        foreach (var part in mime.BodyParts.OfType<MimePart>().Where(part => part.ContentId is { Length: > 0 }))
+            parts[part.ContentId!] = new JsonObject { ["mime_type"] = part.ContentType.MimeType, ["data_base64"] = Decoded(part) };
+        return parts;
     }
 
     static string Decoded(MimePart part)

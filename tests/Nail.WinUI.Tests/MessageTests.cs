@@ -135,6 +135,18 @@ public class MessageTests : Engine
     }
 
     [Fact]
+    public void A_printed_page_carries_its_inline_pictures()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        Mailbox.Import(ann.Id, Inbox, "From: bob@example.org\nSubject: Logo\nMIME-Version: 1.0\nContent-Type: multipart/related; boundary=b\n\n"
+            + "--b\nContent-Type: text/html\n\n<p>Our logo:</p><img src=\"cid:logo@example.org\">\n"
+            + "--b\nContent-Type: image/png\nContent-ID: <logo@example.org>\nContent-Transfer-Encoding: base64\n\niVBORw0KGgo=\n--b--\n");
+
+        // The window prints the page as it comes, so the picture has to be in it.
+        Assert.Contains("<img src=\"data:image/png;base64,iVBORw0KGgo=\">", MailCore.PrintHtml(ann.Id, Inbox, 1, false).Html);
+    }
+
+    [Fact]
     public void Snoozed_mail_waits_in_the_snooze_folder_and_comes_back()
     {
         var ann = Mailbox.Account("ann@example.org");
