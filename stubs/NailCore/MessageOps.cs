@@ -71,8 +71,10 @@ public static partial class Engine
             var fresh = MailIn(call.Store, id, folder).OfType<JsonObject>()
                 .Where(message => ((long?)message["arrived"] ?? 0) > ((long?)mark["synced"] ?? 0)).ToList();
             mark["synced"] = call.Store.Root["arrived"]?.DeepClone();
-            if ((string?)FindMailbox(call.Store, id, folder)?["role"] == "Inbox") Vacation(call.Store, account, fresh);
-            var rules = RunIncoming(call.Store, account, folder, fresh);
+            // The vacation reply and the rules for incoming mail answer what comes into the inbox only.
+            var inbox = (string?)FindMailbox(call.Store, id, folder)?["role"] == "Inbox";
+            if (inbox) Vacation(call.Store, account, fresh);
+            var rules = inbox ? RunIncoming(call.Store, account, folder, fresh) : null;
             var rows = RowsIn(call, folder);
             var shown = rows.Take(Limit(call)).ToList();
             // The window merges this page in and keeps the older rows it holds below it.
@@ -135,7 +137,11 @@ public static partial class Engine
         ops["junk_mark"] = call =>
         {
             var junk = call.Flag("junk") ?? true;
-            return EachUid(call, call.Need("folder"), (row, message) =>
+            // Junk may have been deleted: marking as junk makes it again, and says so.
+            var boxes = MailboxesOf(call.Store, (string)AccountOf(call)["id"]!);
+            var created = junk && !boxes.OfType<JsonObject>().Any(box => (string?)box["role"] == "Junk");
+            if (created) boxes.Add(NewMailbox("Junk", "Junk"));
+            var report = EachUid(call, call.Need("folder"), (row, message) =>
             {
                 SetFlag(message, junk ? "$Junk" : "$NotJunk", true);
                 SetFlag(message, junk ? "$NotJunk" : "$Junk", false);
@@ -143,6 +149,8 @@ public static partial class Engine
                 if (junk) MoveTo(call.Store, row.Id, row.Folder, message, junkPath);
                 else if (row.Folder == junkPath) MoveTo(call.Store, row.Id, row.Folder, message, RolePath(call.Store, row.Id, "Inbox"));
             });
+            if (report is JsonObject bulk) bulk["created_junk_folder"] = created;
+            return report;
         };
         ops["mark_folder_read"] = call =>
         {

@@ -32,6 +32,17 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void A_reply_and_a_forward_of_formatted_mail_carry_its_words()
+    {
+        var bob = Mailbox.Account("bob@example.org");
+        // As the compose window sends formatted mail: HTML only.
+        Mailbox.Import(bob.Id, "INBOX", "From: ann@example.org\nTo: bob@example.org\nSubject: Lunch\nMIME-Version: 1.0\nContent-Type: text/html\n\n<p>Noon at <b>the usual place</b>?</p>\n");
+
+        Assert.Contains("> Noon at the usual place?", MailCore.ReplyDraft(bob.Id, "INBOX", 1, false).Text);
+        Assert.Contains("Noon at the usual place?", MailCore.ForwardDraft(bob.Id, "INBOX", 1).Text);
+    }
+
+    [Fact]
     public void A_send_is_queued_cancelled_and_restored()
     {
         var ann = Mailbox.Account("ann@example.org");
@@ -167,6 +178,17 @@ public class WritingTests : Engine
     }
 
     [Fact]
+    public void An_HTML_only_signature_goes_flattened_under_plain_text()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var work = MailCore.IdentityAdd(ann.Id, new IdentityRecord("ann@work.example.org") { SignatureHtml = "<p>Ann, <b>at work</b></p>" });
+        MailCore.Send(ann.Id, To("Plain", "bob@example.org") with { IdentityId = work.Id }, Now);
+        MailCore.FlushActions(ann.Id);
+
+        Assert.Contains("Ann, at work", MailCore.Body(ann.Id, "Sent", 1, false).Text);
+    }
+
+    [Fact]
     public void An_invitation_is_answered_to_its_organiser()
     {
         var bob = Mailbox.Account("bob@example.org");
@@ -181,6 +203,23 @@ public class WritingTests : Engine
         Assert.Equal("Accepted: Review", MailCore.CachedMessages(bob.Id, "Sent", 50).Single().Subject);
         // Opened again, the card shows the answer given.
         Assert.Equal("ACCEPTED", MailCore.Body(bob.Id, "INBOX", 1, false).Invitation!.YourPartstat);
+    }
+
+    [Fact]
+    public void An_answer_to_an_invitation_shows_the_organiser_who_answered_how_and_what_they_said()
+    {
+        var ann = Mailbox.Account("ann@example.org");
+        var bob = Mailbox.Account("bob@example.org");
+        Mailbox.Import(bob.Id, "INBOX", "From: ann@example.org\nTo: bob@example.org\nSubject: Review\nMessage-ID: <review@example.org>\n"
+            + "Content-Type: text/calendar; method=REQUEST\n\nBEGIN:VCALENDAR\nMETHOD:REQUEST\nBEGIN:VEVENT\nUID:review-1\n"
+            + "SUMMARY:Review\nORGANIZER;CN=Ann:mailto:ann@example.org\nEND:VEVENT\nEND:VCALENDAR\n");
+        MailCore.InvitationRespond(bob.Id, "INBOX", 1, MailCore.Tentative, "Late, maybe;\nstart without me", true);
+
+        // The reply goes out by itself and lands in Ann's inbox.
+        var reply = MailCore.Body(ann.Id, "INBOX", 1, false);
+        var said = reply.Invitation!.ReplyFrom!;
+        Assert.Equal(("bob@example.org", "TENTATIVE", "Late, maybe;\nstart without me"), (said.Email, said.Partstat, said.Comment));
+        Assert.StartsWith("bob@example.org has tentatively accepted this invitation.", reply.Text);
     }
 
     [Fact]
