@@ -242,7 +242,7 @@ public static partial class Engine
                 return type;
             case "forward":
                 var address = (string?)action["to"] ?? "";
-                Queue(store, accountId, "send", Draft([Person(address)], "Fwd: " + (string?)message["subject"], (string?)message["text"] ?? "", message), Call.Now);
+                Queue(store, accountId, "send", Draft([Person(address)], "Fwd: " + (string?)message["subject"], TextOf(message) ?? "", message), Call.Now);
                 return "forward:" + address;
             case "reply":
                 Queue(store, accountId, "send", Draft(AnswerTo(message), (string?)action["subject"] is { Length: > 0 } subject ? subject : "Re: " + (string?)message["subject"], (string?)action["body"] ?? "", message), Call.Now);
