@@ -97,15 +97,19 @@ internal sealed class ContactEditor
         // line, not necessarily the first line typed.
         var addresses = Lines(emails.Text);
         // The with-copy keeps Id, FromServer and every other field the form does not show; only
-        // the listed properties are replaced.
+        // the listed properties are replaced. An address or number that was already there keeps
+        // its label (and an address its key flag), which the form does not show.
         return existing with
         {
             DisplayName = name.Text.Trim(),
             Organisation = Empty(organisation.Text),
             Title = Empty(title.Text),
             Notes = Empty(notes.Text),
-            Emails = addresses.Select((address, at) => new ContactEmail(address) { Primary = at == 0 }).ToList(),
-            Phones = Lines(phones.Text).Select(number => new ContactPhone(number)).ToList(),
+            Emails = addresses.Select((address, at) => (existing.Emails.FirstOrDefault(entry =>
+                string.Equals(entry.Address, address, StringComparison.OrdinalIgnoreCase)) ?? new ContactEmail(address))
+                with { Address = address, Primary = at == 0 }).ToList(),
+            Phones = Lines(phones.Text).Select(number => existing.Phones.FirstOrDefault(entry => entry.Number == number)
+                ?? new ContactPhone(number)).ToList(),
             Groups = membership.SelectedItems.OfType<ListViewItem>()
                 .Select(item => item.Tag as string ?? string.Empty).Where(id => id.Length > 0).ToList(),
         };

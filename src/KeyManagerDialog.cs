@@ -238,7 +238,13 @@ internal sealed class KeyManagerDialog
         if (file == null || root == null) return;
 
         // The whole file goes to mailcore in one string. A key file is small.
-        IBuffer buffer = await FileIO.ReadBufferAsync(file);
+        IBuffer buffer;
+        try { buffer = await FileIO.ReadBufferAsync(file); }
+        catch (Exception ex)
+        {
+            Say(InfoBarSeverity.Error, "Could not open that file", MainWindow.Describe(ex));
+            return;
+        }
         // Base64 carries the raw bytes, armored text or binary alike, inside one string.
         string data = Convert.ToBase64String(buffer.ToArray());
 
