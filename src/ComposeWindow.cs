@@ -615,7 +615,9 @@ internal sealed class ComposeWindow : Window
             editor.SwapSignature(SignatureBody(identity));
         }
         else
-            plain.Text = SignedText(carried.Text, identity);
+            // A formatted draft keeps no text of its own, so without the runtime its words come from its HTML.
+            plain.Text = SignedText(string.IsNullOrEmpty(carried.Html) || carried.Text.Trim().Length > 0
+                ? carried.Text : MailText.ToPlain(MailText.WithoutSignature(carried.Html, out _)), identity);
         ApplyMode();
 
         RedrawFiles();
@@ -965,6 +967,8 @@ internal sealed class ComposeWindow : Window
         plain.Visibility = mode == Mode.Plain ? Visibility.Visible : Visibility.Collapsed;
         format.Visibility = mode == Mode.Rich ? Visibility.Visible : Visibility.Collapsed;
         editorHost.Background = mode == Mode.Rich ? new SolidColorBrush(Colors.White) : Chrome.Field();
+        // The chips are drawn again, so "Show it in the message" is offered only in formatted text.
+        RedrawFiles();
     }
 
     private async Task<string> CurrentHtmlAsync()
@@ -1318,8 +1322,9 @@ internal sealed class ComposeWindow : Window
     /// <summary>
     /// Saved quietly as a draft, so quitting now and reopening it is not how
     /// anything is lost. Nothing is written while a new message is still empty.
+    /// False, with the reason shown, when the draft could not be stored.
     /// </summary>
-    private async Task KeepAsync()
+    private async Task<bool> KeepAsync()
     {
         try
         {
@@ -1327,7 +1332,7 @@ internal sealed class ComposeWindow : Window
             // Only a message that has never been stored is skipped when blank. Once draftId is
             // set, emptying the message is saved like any other change.
             if (draftId == null && Blank(one))
-                return;
+                return true;
             var known = draftId;
             var saved = await Task.Run(() => MailCore.DraftSave(account.Id, known, one));
             // The returned id is kept, so later saves, the delete in DiscardAsync and ComposeSent
@@ -1335,8 +1340,13 @@ internal sealed class ComposeWindow : Window
             draftId = saved.DraftId;
             savedAt = "Draft saved " + DateTime.Now.ToString("HH:mm");
             status.Text = Summary();
+            return true;
         }
-        catch (Exception) { }
+        catch (Exception ex)
+        {
+            Say(InfoBarSeverity.Error, "This draft was not saved", MainWindow.Describe(ex));
+            return false;
+        }
     }
 
     private async Task MeasureAsync()
@@ -1415,9 +1425,9 @@ internal sealed class ComposeWindow : Window
 
     private async Task SendAsync(long? sendAt)
     {
-        // Send or Ctrl+Enter does nothing while a dialog is up, or after the message has gone or
-        // been discarded.
-        if (sent || dialogOpen)
+        // Send or Ctrl+Enter does nothing while a dialog is up, while the window is busy (a first
+        // send among that), or after the message has gone or been discarded.
+        if (sent || dialogOpen || working.IsActive)
             return;
         Busy(true);
         // No timed save may start, or still be running, while the message is built and sent.
@@ -1666,7 +1676,11 @@ internal sealed class ComposeWindow : Window
         if (!string.IsNullOrEmpty(draftId))
         {
             try { await Task.Run(() => MailCore.DraftDelete(account.Id, draftId)); }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Say(InfoBarSeverity.Error, "This draft was not deleted", MainWindow.Describe(ex));
+                return;
+            }
             draftId = null;
         }
         // sent blocks any later SendAsync. closing makes WindowClosing skip its save, so the
@@ -1693,7 +1707,12 @@ internal sealed class ComposeWindow : Window
             // Any timed save is allowed to finish first. The last save on the way out then runs
             // after it and holds the final edits.
             await saving;
-            await KeepAsync();
+            // A last save that fails leaves the window open unless closing without it is chosen.
+            if (!await KeepAsync() && !await AskAsync("Close without saving?", "This draft could not be saved, so what was written since it was last saved is lost.", "Close"))
+            {
+                closing = false;
+                return;
+            }
         }
         catch (Exception) { }
         // The owner is told even when the last save failed.
