@@ -80,7 +80,7 @@ internal static class Chrome
         // FontIcon does not measure the way SymbolIcon does, so without an explicit
         // size it takes the control's font size (14) rather than the glyph's own
         // 16px em - which is why the arrow and folder came out an eighth smaller.
-        FontSize = 15,
+        FontSize = 16,
     };
 
     internal static string Size(long bytes) => Sizes.Readable(bytes);

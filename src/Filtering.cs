@@ -22,5 +22,5 @@ static class Filtering
 
     // Whether any client-side narrowing is on.
     internal static bool IsFiltered(string? labelFilter, bool unreadOnly) =>
-        labelFilter != null || unreadOnly;
+        !string.IsNullOrEmpty(labelFilter) || unreadOnly;
 }

@@ -162,10 +162,10 @@ internal static class Find
         if (value.Length == 0)
         { return "\"\""; }
 
-        // Whitespace and brackets would split the term, so such values are wrapped in quotes.
-        // Inner double quotes are dropped because the tokenizer has no escape for them and would
-        // close the phrase early.
-        if (value.Any(char.IsWhiteSpace) || value.Contains(':', System.StringComparison.Ordinal)
+        // Whitespace and brackets would split the term, and a double quote would open a phrase,
+        // so such values are wrapped in quotes. Inner double quotes are dropped because the
+        // tokenizer has no escape for them and would close the phrase early.
+        if (value.Any(char.IsWhiteSpace) || value.Contains(':', System.StringComparison.Ordinal) || value.Contains('"', System.StringComparison.Ordinal)
             || value.Contains('(', System.StringComparison.Ordinal) || value.Contains(')', System.StringComparison.Ordinal))
         { return "\"" + value.Replace("\"", string.Empty, System.StringComparison.Ordinal) + "\""; }
 

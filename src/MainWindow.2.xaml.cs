@@ -596,9 +596,9 @@ public sealed partial class MainWindow : Window
             }
             DispatcherQueue.TryEnqueue(() =>
             {
-                // The local row and counts change only if the flag call succeeded and nothing
-                // cancelled this mark in the meantime.
-                if (marked && !cancellation.IsCancellationRequested)
+                // The local row and counts change only if the flag call succeeded; moving on while
+                // it ran cancels nothing, as the server has already marked it.
+                if (marked)
                 {
                     ApplyFlagLocally(item, "\\Seen", true);
                     _ = RefreshFolderCountsAsync(selectedAccount);

@@ -142,6 +142,9 @@ public sealed partial class MainWindow : Window
             await OpenFolderAsync();
             return;
         }
+        // Refused messages are still there, and reopening the folder brings them back.
+        if (report.Failed.Count > 0)
+            await OpenFolderAsync();
         await RefreshFolderCountsAsync(selectedAccount);
         await AfterBulkAsync(report, items.Count, junk ? "marked as junk" : "put back in your inbox", true);
     }

@@ -57,6 +57,9 @@ public sealed partial class MainWindow : Window
             return;
         }
 
+        // Refused messages are still there, and reopening the folder brings them back.
+        if (report.Failed.Count > 0)
+            await OpenFolderAsync();
         await RefreshFolderCountsAsync(selectedAccount);
         // A queued snooze counts as away as well as an applied one. The announcement is skipped
         // only when neither happened.

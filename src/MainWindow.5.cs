@@ -310,6 +310,7 @@ public sealed partial class MainWindow : Window
                 // Copied out for this batch so the queued UI update shows the numbers this batch
                 // reached.
                 long? total = done.Total; long reached = done.NextOffset;
+                int now = imported, passed = skipped, troubled = problems.Count;
                 DispatcherQueue.TryEnqueue(() =>
                 {
                     // With no total, or a total of zero, the bar stays indeterminate, and the
@@ -321,7 +322,7 @@ public sealed partial class MainWindow : Window
                         // if the offset passes the total.
                         bar.Value = Math.Clamp((double)reached / all * 100, 0, 100);
                     }
-                    counted.Text = Counted(imported, skipped, problems.Count);
+                    counted.Text = Counted(now, passed, troubled);
                 });
                 if (done.Done) break;
                 offset = done.NextOffset;

@@ -507,6 +507,9 @@ public sealed partial class MainWindow
         }
         var gone = report.Applied.Concat(report.Queued.Select(entry => entry.Uid)).ToHashSet();
         var moved = chosen.Where(item => gone.Contains(item.Uid)).ToList();
+        // Refused messages are still there, and reopening the folder brings them back.
+        if (report.Failed.Count > 0)
+            await OpenFolderAsync();
         await RefreshFolderCountsAsync(owner);
         await AfterBulkAsync(report, chosen.Count, "moved", moved.Count == 0);
         if (moved.Count > 0 && report.Failed.Count == 0)

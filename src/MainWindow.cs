@@ -39,9 +39,9 @@ public sealed partial class MainWindow
         rename.Click += async (_, _) =>
         {
             // Surrounding spaces are dropped. An empty or unchanged name returns without calling
-            // MailCore.
+            // MailCore; unchanged from the name the account has now, after any earlier rename here.
             string wanted = name.Text.Trim();
-            if (wanted.Length == 0 || wanted == owner.Name)
+            if (wanted.Length == 0 || wanted == (accounts.Find(entry => entry.Id == owner.Id) ?? owner).Name)
             {
                 return;
             }

@@ -60,6 +60,9 @@ public sealed partial class MainWindow
             gone.Add(entry.Uid);
         var deleted = items.Where(item => gone.Contains(item.Uid)).ToList();
 
+        // Refused messages are still there, and reopening the folder brings them back.
+        if (report.Failed.Count > 0)
+            await OpenFolderAsync();
         await RefreshFolderCountsAsync(selectedAccount);
         // When an undo bar will follow, its title carries the success message. Failures are warned
         // about either way, because the undo bar is withheld when anything failed.
@@ -515,8 +518,9 @@ public sealed partial class MainWindow
             Warn("Those messages could not be found to put back.");
         else
             Announce(returned == 1 ? "Put back" : $"{returned} messages put back");
-        if (account is not null)
-            await RefreshFolderCountsAsync(account);
+        // The counts are those of the account the messages went back to, which may no longer be open.
+        if (accounts.Find(entry => entry.Id == step.AccountId) is { } owner)
+            await RefreshFolderCountsAsync(owner);
         await SyncAsync();
     }
 

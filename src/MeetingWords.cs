@@ -52,7 +52,7 @@ internal static class MeetingWords
                 ? $" – {finished.ToString("HH:mm", CultureInfo.CurrentCulture)}"
                 : $" – {Stamp(finished)}";
         }
-        words += $" ({here.StandardName})";
+        words += $" ({(here.IsDaylightSavingTime(MailItem.Moment(seconds)) ? here.DaylightName : here.StandardName)})";
         if (invitation.Timezone is { Length: > 0 } zone) words += $" · organiser's time zone: {zone}";
         return words;
     }

@@ -296,6 +296,10 @@ internal sealed class MessagePane
         }
 
         await LoadAsync(false);
+        // A load already out (the one that expanding the pane started) returns above at once, so
+        // it is waited for here.
+        while (loading)
+            await Task.Delay(50);
 
         // Throws where no web view is shown, such as when the body fell back to text after the
         // browser failed to start.

@@ -117,11 +117,12 @@ internal sealed class Settings
             return;
         }
 
-        if (settings.TryGetValue("theme", out string? theme))
+        // A theme, delay or interval that is none of the choices offered keeps its default.
+        if (settings.TryGetValue("theme", out string? theme) && Themes.Any(choice => choice.Id == theme))
             Theme = theme;
-        if (settings.TryGetValue("mark_read_delay", out string? delay))
+        if (settings.TryGetValue("mark_read_delay", out string? delay) && MarkReadDelays.Any(choice => choice.Id == delay))
             MarkReadDelay = delay;
-        if (settings.TryGetValue("sync_interval", out string? interval))
+        if (settings.TryGetValue("sync_interval", out string? interval) && SyncIntervals.Any(choice => choice.Id == interval))
             SyncInterval = interval;
         // A zero or unparseable limit keeps the current value, which is 300 unless loaded.
         if (settings.TryGetValue("message_limit", out string? limit) && uint.TryParse(limit, out uint amount) && amount > 0)
