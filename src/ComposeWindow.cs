@@ -1293,7 +1293,7 @@ internal sealed class ComposeWindow : Window
         // The timer is created on first use. A tick that finds a save still running restarts the
         // countdown instead of starting a second save. So at most one timed KeepAsync runs at
         // once, and saving always holds the latest one.
-        autosave ??= NewTimer(AutosaveDelay, () => { if (saving.IsCompleted) saving = KeepAsync(); else autosave?.Start(); });
+        autosave ??= NewTimer(AutosaveDelay, () => { if (saving.IsCompleted) saving = KeepAsync(commit: false); else autosave?.Start(); });
         // Stop then Start restarts the countdown, so a save waits for a pause. Changes at 0 s, 1.5
         // s and 3 s give one save at about 5 s.
         autosave.Stop();
@@ -1324,11 +1324,15 @@ internal sealed class ComposeWindow : Window
     /// anything is lost. Nothing is written while a new message is still empty.
     /// False, with the reason shown, when the draft could not be stored.
     /// </summary>
-    private async Task<bool> KeepAsync()
+    private async Task<bool> KeepAsync(bool commit = true)
     {
+        // Until the draft is in the window there is nothing of it to save, and saving would
+        // store it without its body.
+        if (loading)
+            return true;
         try
         {
-            var one = await OutgoingAsync();
+            var one = await OutgoingAsync(commit);
             // Only a message that has never been stored is skipped when blank. Once draftId is
             // set, emptying the message is saved like any other change.
             if (draftId == null && Blank(one))
@@ -1353,7 +1357,7 @@ internal sealed class ComposeWindow : Window
     {
         try
         {
-            var latest = await OutgoingAsync();
+            var latest = await OutgoingAsync(commit: false);
             var report = await Task.Run(() => MailCore.DraftCheck(account.Id, latest));
             weighed = report;
         }
@@ -1387,12 +1391,16 @@ internal sealed class ComposeWindow : Window
     /// front of somebody, so the text alternative is the one derived from what
     /// they saw rather than an older pass at the same words.
     /// </summary>
-    private async Task<DraftRecord> OutgoingAsync()
+    private async Task<DraftRecord> OutgoingAsync(bool commit = true)
     {
-        // Addresses still being typed are committed first, so what is kept or sent includes them.
-        to.CommitPending();
-        cc.CommitPending();
-        bcc.CommitPending();
+        // Addresses still being typed are committed first, so what is kept or sent includes them;
+        // not by the timed save and measure, which would make a chip of a half-typed address.
+        if (commit)
+        {
+            to.CommitPending();
+            cc.CommitPending();
+            bcc.CommitPending();
+        }
         // Plain mode carries no HTML, and Text is filled only in plain mode.
         var html = mode == Mode.Plain ? null : await CurrentHtmlAsync();
         // HTML source is kept with its signature taken out.
