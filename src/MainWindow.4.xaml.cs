@@ -498,9 +498,11 @@ public sealed partial class MainWindow : Window
             var moved = await Task.Run(() => MailCore.MailboxRename(owner.Id, mailbox.Path, typed));
             Say(string.Empty);
             // The old path no longer exists, so the open folder is dropped before the list
-            // reloads.
-            if (folder?.Path == mailbox.Path) folder = null;
+            // reloads, and opened again under its new path.
+            var open = folder?.Path == mailbox.Path;
+            if (open) folder = null;
             await ReloadFoldersAsync(owner);
+            if (open) await ShowMailboxAsync(owner, folders.Find(box => box.Path == moved.Path));
             // The server reports its own path, which need not match what was typed.
             Announce($"Renamed to {typed}. Your server calls it {moved.Path}.");
         }

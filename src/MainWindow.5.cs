@@ -45,9 +45,11 @@ public sealed partial class MainWindow : Window
             await Task.Run(() => MailCore.MailboxDelete(account.Id, mailbox.Path));
             Say("");
             // The open mailbox is forgotten if it is the deleted one, before the reload shows the
-            // list without it.
-            if (folder?.Path == mailbox.Path) folder = null;
+            // list without it, and the inbox is opened in its place.
+            var open = folder?.Path == mailbox.Path;
+            if (open) folder = null;
             await ReloadFoldersAsync(account);
+            if (open) await ShowMailboxAsync(account, null);
             Announce($"{mailbox.Name} deleted.");
         }
         catch (Exception err) { Say(""); Report(err); }

@@ -342,7 +342,7 @@ public sealed partial class MainWindow
         if (issued != listGeneration)
             return false;
         // Fewer than the limit is the whole mailbox, so anything older is gone from it.
-        var oldest = fresh.Count < settings.MessageLimit ? long.MaxValue : fresh.Min(message => message.Timestamp);
+        var oldest = fresh.Count < settings.MessageLimit ? long.MinValue : fresh.Min(message => message.Timestamp);
         var held = fresh.Select(message => message.Place).ToHashSet();
         messages = [.. fresh.OrderByDescending(message => message.Timestamp),
             .. messages.Where(message => message.Timestamp < oldest && !held.Contains(message.Place))];

@@ -503,13 +503,21 @@ public sealed partial class MainWindow
             MailCore.Sync(step.AccountId, step.To, limit);
             var back = MailCore.CachedMessages(step.AccountId, step.To, limit, null, null);
             var restored = 0;
-            foreach (var message in back)
+            // A moved message keeps its date, so it may sit below the newest page; the pages are
+            // read on until every one is found or there are no more.
+            while (back.Count > 0)
             {
-                if (message.MessageId is { } id && step.MessageIds.Contains(id))
+                foreach (var message in back)
                 {
-                    MailCore.Move(step.AccountId, step.To, step.From, message.Uid);
-                    restored++;
+                    if (message.MessageId is { } id && step.MessageIds.Contains(id))
+                    {
+                        MailCore.Move(step.AccountId, step.To, step.From, message.Uid);
+                        restored++;
+                    }
                 }
+                if (restored >= step.MessageIds.Count)
+                    break;
+                back = MailCore.CachedMessages(step.AccountId, step.To, limit, back[^1].Uid, back[^1].Timestamp);
             }
             return restored;
         });

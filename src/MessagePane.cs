@@ -336,7 +336,10 @@ internal sealed class MessagePane
         // A load still in flight completes against the store, and must not
         // write a page into a pane that has since let its one go.
         loadGeneration++;
-        // Reset so a reopened pane can start a fresh load even if the released one never finished.
+        // Reset so a reopened pane can start a fresh load even if the released one never finished,
+        // or was cut off after it counted as loaded but before its page was shown.
+        if (loading)
+            loaded = false;
         loading = false;
 
         // With no view there is no page to give back, and the shown text and height stay as they
