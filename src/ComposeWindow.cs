@@ -327,7 +327,7 @@ internal sealed class ComposeWindow : Window
         extras.Click += (_, _) => ShowExtras(!showingExtras);
         bar.SecondaryCommands.Add(extras);
 
-        var as_ = new AppBarButton { Label = "Write in", Icon = Chrome.Icon(Symbol.Font) };
+        var writeIn = new AppBarButton { Label = "Write in", Icon = Chrome.Icon(Symbol.Font) };
         var modeMenu = new MenuFlyout();
         foreach (var (value, text) in new[] { (Mode.Rich, "Formatted text"), (Mode.Source, "HTML source"), (Mode.Plain, "Plain text") })
         {
@@ -336,8 +336,8 @@ internal sealed class ComposeWindow : Window
             modes.Add(item);
             modeMenu.Items.Add(item);
         }
-        as_.Flyout = modeMenu;
-        bar.SecondaryCommands.Add(as_);
+        writeIn.Flyout = modeMenu;
+        bar.SecondaryCommands.Add(writeIn);
 
         bar.SecondaryCommands.Add(new AppBarSeparator());
 
