@@ -240,15 +240,14 @@ internal sealed class ComposeWindow : Window
         Grid.SetRow(format, 3);
         grid.Children.Add(format);
 
-        var body = editorHost;
         // All three surfaces share one cell, and ApplyMode keeps exactly one visible.
         var stack = new Grid();
         stack.Children.Add(editor.View);
         stack.Children.Add(source);
         stack.Children.Add(plain);
-        body.Child = stack;
-        Grid.SetRow(body, 4);
-        grid.Children.Add(body);
+        editorHost.Child = stack;
+        Grid.SetRow(editorHost, 4);
+        grid.Children.Add(editorHost);
 
         Grid.SetRow(filesHost, 5);
         grid.Children.Add(filesHost);
@@ -381,9 +380,8 @@ internal sealed class ComposeWindow : Window
             {
                 Text = label + " — " + moment.LocalDateTime.ToString("ddd d MMM, HH:mm", CultureInfo.CurrentCulture)
             };
-            var at = moment;
             // Passed on as Unix seconds.
-            item.Click += (_, _) => _ = SendAsync(at.ToUnixTimeSeconds());
+            item.Click += (_, _) => _ = SendAsync(moment.ToUnixTimeSeconds());
             menu.Items.Add(item);
         }
         menu.Items.Add(new MenuFlyoutSeparator());
@@ -496,8 +494,7 @@ internal sealed class ComposeWindow : Window
         {
             var swatch = new Button { Width = 26, Height = 26, Padding = new Thickness(0), MinWidth = 0, CornerRadius = new CornerRadius(3), Background = new SolidColorBrush(Parse(colour)) };
             ToolTipService.SetToolTip(swatch, colour);
-            var value = colour;
-            swatch.Click += (_, _) => pick(value);
+            swatch.Click += (_, _) => pick(colour);
             grid.Children.Add(swatch);
         }
         var none = new Button { Content = "No colour", HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -664,8 +661,7 @@ internal sealed class ComposeWindow : Window
         var wanted = carried.Security;
         if (wanted == null)
         {
-            var who = account.Id;
-            wanted = await Task.Run(() => Security.StoredDefaults(who));
+            wanted = await Task.Run(() => Security.StoredDefaults(account.Id));
         }
         protocol = Security.DefaultProtocol(wanted.Protocol);
 
@@ -1358,8 +1354,7 @@ internal sealed class ComposeWindow : Window
         try
         {
             var latest = await OutgoingAsync(commit: false);
-            var report = await Task.Run(() => MailCore.DraftCheck(account.Id, latest));
-            weighed = report;
+            weighed = await Task.Run(() => MailCore.DraftCheck(account.Id, latest));
         }
         catch (Exception) { weighed = null; }
         status.Text = Summary();
