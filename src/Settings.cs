@@ -27,15 +27,15 @@ internal sealed class Settings
     internal static bool IsSnoozeFolder(FolderRecord folder, string setting, IEnumerable<string> snoozedIn)
     {
         // Where messages actually were put.
-        foreach (string by in snoozedIn)
-            if (by == folder.Path)
+        foreach (string path in snoozedIn)
+            if (path == folder.Path)
                 return true;
 
         // The account's own separator between a folder and its subfolders (IMAP's "." or "/").
-        string? p = folder.Delimiter;
+        string? delimiter = folder.Delimiter;
         // An empty delimiter or an empty setting never matches. With delimiter ".", the setting
         // "Follow Up/Snoozed" matches only the path "Follow Up.Snoozed".
-        return p is { Length: > 0 } && setting.Length > 0 && folder.Path == setting.Replace("/", p);
+        return delimiter is { Length: > 0 } && setting.Length > 0 && folder.Path == setting.Replace("/", delimiter);
     }
 
     /// <summary>
@@ -131,8 +131,8 @@ internal sealed class Settings
         if (settings.TryGetValue("snooze_folder", out string? snooze) && snooze.Trim().Length > 0)
             SnoozeFolder = snooze;
         // Any stored value other than "on", including an empty one, turns threading off.
-        if (settings.TryGetValue("threading", out string? orient))
-            Threading = orient == "on";
+        if (settings.TryGetValue("threading", out string? threading))
+            Threading = threading == "on";
         // Unknown values fall back to "ask" rather than being kept.
         if (settings.TryGetValue("read_receipts", out string? receipts))
             ReadReceipts = receipts switch
