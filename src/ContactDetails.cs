@@ -21,12 +21,11 @@ public record ContactEmail([property: JsonPropertyName("address")] string Addres
     {
         get
         {
-            var label = Label;
             // An empty label counts as no label, but a whitespace-only label is still shown in
             // parentheses.
-            if (label == null || label.Length <= 0)
+            if (Label == null || Label.Length <= 0)
                 return Address;
-            return Address + " (" + label + ")";
+            return Address + " (" + Label + ")";
         }
     }
 }
@@ -43,11 +42,10 @@ public record ContactPhone([property: JsonPropertyName("number")] string Number)
     {
         get
         {
-            var label = Label;
             // Same rule as ContactEmail: "555 0100" with label "home" gives "555 0100 (home)".
-            if (label == null || label.Length <= 0)
+            if (Label == null || Label.Length <= 0)
                 return Number;
-            return Number + " (" + label + ")";
+            return Number + " (" + Label + ")";
         }
     }
 }
