@@ -10,8 +10,7 @@ static class Filtering
         // Null and empty labels both leave the label unnarrowed.
         if (!string.IsNullOrEmpty(labelFilter))
         {
-            var wanted = labelFilter!;
-            filtered = filtered.Where(message => message.Labels.Contains(wanted));
+            filtered = filtered.Where(message => message.Labels.Contains(labelFilter));
         }
 
         if (unreadOnly)

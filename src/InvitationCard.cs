@@ -371,7 +371,7 @@ internal sealed class InvitationCard
 
             // Nothing waits for the organiser: the calendar has already changed, and
             // the status line says whether the answer actually went out.
-            var invitation = this.invitation with
+            invitation = invitation with
             {
                 YourPartstat = response switch
                 {
@@ -380,7 +380,6 @@ internal sealed class InvitationCard
                     _ => "TENTATIVE",
                 },
             };
-            this.invitation = invitation;
             Draw();
 
             // There are three outcomes: not sent at all, queued to go out later, or sent now.

@@ -455,9 +455,7 @@ internal sealed class MessagePane
 
         try
         {
-            var account = Account!;
-            var folder = Folder!;
-            var body = await Task.Run(() => MailCore.Body(account.Id, folder.Path, Item.Uid, withRemote));
+            var body = await Task.Run(() => MailCore.Body(Account!.Id, Folder!.Path, Item.Uid, withRemote));
 
             // A superseded load writes nothing, not even Body.
             if (issued != loadGeneration)
@@ -599,9 +597,7 @@ internal sealed class MessagePane
         InlinedImages inlined;
         try
         {
-            var account = Account!;
-            var folder = Folder!;
-            inlined = await Task.Run(() => MailCore.InlineRemoteImages(account.Id, folder.Path, Item.Uid));
+            inlined = await Task.Run(() => MailCore.InlineRemoteImages(Account!.Id, Folder!.Path, Item.Uid));
         }
         catch (Exception)
         {
@@ -866,9 +862,8 @@ internal sealed class MessagePane
     {
         labels.Children.Clear();
 
-        foreach (var raw in Item.Labels)
+        foreach (var label in Item.Labels)
         {
-            var label = raw;
             var chip = new Microsoft.UI.Xaml.Controls.StackPanel
             {
                 Orientation = Orientation.Horizontal,

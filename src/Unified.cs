@@ -167,12 +167,11 @@ internal static class Unified
         }
         if (!String.IsNullOrEmpty(addressedTo))
         {
-            string want = addressedTo;
             foreach (IdentityRecord identity in identities)
             {
                 // The identity is the bare address; the message it was read out of
                 // names a person around it.
-                if (Addresses.Same(identity.Email, want))
+                if (Addresses.Same(identity.Email, addressedTo))
                 {
                     return identity;
                 }
