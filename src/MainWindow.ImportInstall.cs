@@ -30,31 +30,31 @@ namespace Nail.WinUI
             string path;
             if (format == "maildir")
             {
-                var folder = new Windows.Storage.Pickers.FolderPicker
+                var folderPicker = new Windows.Storage.Pickers.FolderPicker
                 {
                     SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary
                 };
                 // Pickers in a desktop WinUI app need an owner window, or they fail to open.
-                InitializeWithWindow.Initialize(folder, Handle);
+                InitializeWithWindow.Initialize(folderPicker, Handle);
                 // A FolderPicker needs at least one filter entry.
-                folder.FileTypeFilter.Add("*");
-                var picked_folder = await folder.PickSingleFolderAsync();
-                if (picked_folder is null) return;
-                path = picked_folder.Path;
+                folderPicker.FileTypeFilter.Add("*");
+                var pickedFolder = await folderPicker.PickSingleFolderAsync();
+                if (pickedFolder is null) return;
+                path = pickedFolder.Path;
             }
             else
             {
-                var picked = new Windows.Storage.Pickers.FileOpenPicker
+                var filePicker = new Windows.Storage.Pickers.FileOpenPicker
                 {
                     SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary,
                     ViewMode = Windows.Storage.Pickers.PickerViewMode.List
                 };
-                InitializeWithWindow.Initialize(picked, Handle);
+                InitializeWithWindow.Initialize(filePicker, Handle);
                 // The format's own extension is listed first, and "*" still lets any file be
                 // picked.
-                picked.FileTypeFilter.Add(format == "eml" ? ".eml" : ".mbox");
-                picked.FileTypeFilter.Add("*");
-                var file = await picked.PickSingleFileAsync();
+                filePicker.FileTypeFilter.Add(format == "eml" ? ".eml" : ".mbox");
+                filePicker.FileTypeFilter.Add("*");
+                var file = await filePicker.PickSingleFileAsync();
                 if (file is null) return;
                 path = file.Path;
             }
@@ -65,14 +65,14 @@ namespace Nail.WinUI
 
             // Only the mailboxes that can hold a message: the account root
             // and the section folders are not.
-            var digits = new ComboBox { Header = "Into which mailbox", HorizontalAlignment = HorizontalAlignment.Stretch };
+            var intoBox = new ComboBox { Header = "Into which mailbox", HorizontalAlignment = HorizontalAlignment.Stretch };
             foreach (var entry in folders.Where(entry => entry.Selectable))
-                digits.Items.Add(new ComboBoxItem
+                intoBox.Items.Add(new ComboBoxItem
                 {
                     Content = FolderTree.Label(entry),
                     Tag = entry.Path
                 });
-            if (digits.Items.Count == 0)
+            if (intoBox.Items.Count == 0)
             {
                 Warn("This account has no mailbox to import into yet.");
                 return;
@@ -81,8 +81,8 @@ namespace Nail.WinUI
             // This filters the folders exactly as the combo box does, so an index here is the same
             // index there. With no Inbox, FindIndex gives -1 and Math.Max turns that into the
             // first mailbox.
-            var total = folders.FindAll(entry => entry.Selectable);
-            digits.SelectedIndex = Math.Max(0, total.FindIndex(entry => entry.Role == "Inbox"));
+            var selectable = folders.FindAll(entry => entry.Selectable);
+            intoBox.SelectedIndex = Math.Max(0, selectable.FindIndex(entry => entry.Role == "Inbox"));
 
             var upload = new CheckBox
             {
@@ -104,14 +104,14 @@ namespace Nail.WinUI
                 TextWrapping = TextWrapping.Wrap,
                 FontWeight = FontWeights.SemiBold
             });
-            content.Children.Add(digits);
+            content.Children.Add(intoBox);
             content.Children.Add(upload);
             content.Children.Add(body);
 
             if (await ShowDialogAsync(Dialog("Import mail", content, "Import")) !=
                 ContentDialogResult.Primary) return;
 
-            var target = (digits.SelectedItem as ComboBoxItem)?.Tag as string;
+            var target = (intoBox.SelectedItem as ComboBoxItem)?.Tag as string;
             if (string.IsNullOrEmpty(target)) return;
 
             await RunImportAsync(owner, target, format, path, upload.IsChecked == true);

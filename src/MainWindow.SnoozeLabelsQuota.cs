@@ -200,7 +200,7 @@ public sealed partial class MainWindow : Window
             items.Add(new MenuFlyoutItem { Text = "Reading this mailbox's labels…", IsEnabled = false });
             // Not awaited. The open menu keeps the reading text, and the next opening finds the
             // labels.
-            if (account is { } by && folder is { } cc) LoadKeywordsAsync(by, cc);
+            if (account is { } owner && folder is { } mailbox) LoadKeywordsAsync(owner, mailbox);
             return;
         }
 
