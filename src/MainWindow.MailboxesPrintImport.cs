@@ -258,13 +258,12 @@ public sealed partial class MainWindow : Window
             ("A Maildir folder…", "maildir"),
         })
         {
-            var wanted = format;
             var button = new Button { Content = label };
             button.Click += (_, _) =>
             {
                 // The import is stored in afterSettings rather than started here, and the settings
                 // sheet is hidden.
-                afterSettings = () => MenuImport(wanted);
+                afterSettings = () => MenuImport(format);
                 sheet?.Hide();
             };
             formats.Children.Add(button);

@@ -156,8 +156,7 @@ public sealed partial class MainWindow
         // The old timer is stopped before a new one replaces it, otherwise both would keep
         // syncing. A null SyncEvery means off and leaves only the stopped timer behind.
         backgroundSync?.Stop();
-        TimeSpan? every = settings.SyncEvery;
-        if (every is not { } interval) return;
+        if (settings.SyncEvery is not { } interval) return;
         backgroundSync = DispatcherQueue.CreateTimer();
         backgroundSync.Interval = interval;
         backgroundSync.IsRepeating = true;
@@ -528,14 +527,13 @@ public sealed partial class MainWindow
             panel.Children.Add(row);
         }
 
-        Expander expander = new Expander
+        return new Expander
         {
             Header = "Senders whose pictures load",
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             Content = panel
         };
-        return expander;
     }
 
     // === Settings: Nail Cloud =========================================

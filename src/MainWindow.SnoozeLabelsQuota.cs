@@ -204,9 +204,8 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        foreach (var wanted in here.Labels)
+        foreach (string keyword in here.Labels)
         {
-            string keyword = wanted;
             // Ticked when every selected message carries it already, otherwise untouched.
             bool everywhere = chosen.All(item => item.Labels.Contains(keyword));
             var entry = new ToggleMenuFlyoutItem
@@ -272,9 +271,8 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        foreach (var wanted in here.Labels)
+        foreach (string keyword in here.Labels)
         {
-            string keyword = wanted;
             var entry = new ToggleMenuFlyoutItem
             {
                 Text = MailText.PrettyKeyword(keyword),
@@ -440,9 +438,8 @@ public sealed partial class MainWindow : Window
 
         if (mailbox is not null)
         {
-            var here = mailbox;
             menu.Items.Add(Command("Mark everything read", () =>
-                Guarded(() => account is { } owner ? MarkFolderReadAsync(owner, here) : Task.CompletedTask)));
+                Guarded(() => account is { } owner ? MarkFolderReadAsync(owner, mailbox) : Task.CompletedTask)));
             menu.Items.Add(new MenuFlyoutSeparator());
         }
 
@@ -450,18 +447,17 @@ public sealed partial class MainWindow : Window
 
         if (mailbox is not null)
         {
-            var named = mailbox;
-            menu.Items.Add(Command("Rename…", () => Guarded(() => AskRenameAsync(named))));
-            if (named.IsProtected)
-                menu.Items.Add(new MenuFlyoutItem { Text = $"Delete — {named.Name} is your {named.Role.ToLowerInvariant()} mailbox", IsEnabled = false });
+            menu.Items.Add(Command("Rename…", () => Guarded(() => AskRenameAsync(mailbox))));
+            if (mailbox.IsProtected)
+                menu.Items.Add(new MenuFlyoutItem { Text = $"Delete — {mailbox.Name} is your {mailbox.Role.ToLowerInvariant()} mailbox", IsEnabled = false });
             else
-                menu.Items.Add(Command("Delete…", () => Guarded(() => AskDeleteAsync(named))));
+                menu.Items.Add(Command("Delete…", () => Guarded(() => AskDeleteAsync(mailbox))));
 
             menu.Items.Add(new MenuFlyoutSeparator());
             // Inbox cannot be unsubscribed.
-            var subscribed = new ToggleMenuFlyoutItem { Text = "Subscribed", IsChecked = named.Subscribed, IsEnabled = named.Role != "Inbox" };
+            var subscribed = new ToggleMenuFlyoutItem { Text = "Subscribed", IsChecked = mailbox.Subscribed, IsEnabled = mailbox.Role != "Inbox" };
             // Inverts the subscription as it stands at click time.
-            subscribed.Click += (_, _) => Guarded(() => SubscribeAsync(named, !named.Subscribed));
+            subscribed.Click += (_, _) => Guarded(() => SubscribeAsync(mailbox, !mailbox.Subscribed));
             menu.Items.Add(subscribed);
         }
 

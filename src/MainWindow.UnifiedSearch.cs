@@ -246,11 +246,10 @@ public sealed partial class MainWindow : Window
         MenuFlyout scopeMenu = new();
         foreach ((string value, string label) in Find.Scopes)
         {
-            string chosen = value;
             scopeMenu.Items.Add(Command(label, () =>
             {
-                searchScope = chosen;
-                scope.Content = Find.ScopeLabel(chosen);
+                searchScope = value;
+                scope.Content = Find.ScopeLabel(value);
                 // Changing scope re-runs the search only when there is a query to run.
                 if (filter.Length > 0) _ = SearchScopedAsync(filter);
             }));
