@@ -102,13 +102,13 @@ public sealed partial class MainWindow
     }
 
     async void BulkReadClicked(object sender, RoutedEventArgs args) =>
-        await Guarded(() => BulkFlagAsync("\\Seen", true));
+        await Guarded(() => BulkFlagAsync(MailCore.SeenFlag, true));
 
     async void BulkUnreadClicked(object sender, RoutedEventArgs args) =>
-        await Guarded(() => BulkFlagAsync("\\Seen", false));
+        await Guarded(() => BulkFlagAsync(MailCore.SeenFlag, false));
 
     async void BulkStarClicked(object sender, RoutedEventArgs args) =>
-        await Guarded(() => BulkFlagAsync("\\Flagged", true));
+        await Guarded(() => BulkFlagAsync(MailCore.FlaggedFlag, true));
 
     async void BulkArchiveClicked(object sender, RoutedEventArgs args) =>
         await Guarded(() => MoveToRoleAsync(ChosenInList(), "Archive"));
@@ -195,9 +195,9 @@ public sealed partial class MainWindow
     /// </summary>
     static string Verb(string flag, bool on) => flag switch
     {
-        "\\Seen" => on ? "marked read" : "marked unread",
-        "\\Flagged" => on ? "starred" : "unstarred",
-        "\\Answered" => on ? "marked answered" : "marked unanswered",
+        MailCore.SeenFlag => on ? "marked read" : "marked unread",
+        MailCore.FlaggedFlag => on ? "starred" : "unstarred",
+        MailCore.AnsweredFlag => on ? "marked answered" : "marked unanswered",
         _ => on ? "labelled" : "unlabelled",
     };
 
@@ -255,7 +255,7 @@ public sealed partial class MainWindow
         Say(string.Empty);
         // The open mailbox shows the change at once.
         if (folder?.Path == mailbox.Path && account?.Id == owner.Id)
-            ApplyFlagLocally([.. messages.FindAll(message => !message.Seen)], "\\Seen", true);
+            ApplyFlagLocally([.. messages.FindAll(message => !message.Seen)], MailCore.SeenFlag, true);
         Filed(report.Queued);
         await RefreshFolderCountsAsync(owner);
         // A non-null Queued means the server could not be reached, and the change waits locally.

@@ -587,7 +587,7 @@ public sealed partial class MainWindow : Window
                 {
                     await Task.Delay(delay, cancellation.Token);
                 }
-                MailCore.SetFlag(selectedAccount.Id, selectedFolder.Path, item.Uid, "\\Seen", true);
+                MailCore.SetFlag(selectedAccount.Id, selectedFolder.Path, item.Uid, MailCore.SeenFlag, true);
                 marked = true;
             }
             catch (Exception)
@@ -600,7 +600,7 @@ public sealed partial class MainWindow : Window
                 // it ran cancels nothing, as the server has already marked it.
                 if (marked)
                 {
-                    ApplyFlagLocally(item, "\\Seen", true);
+                    ApplyFlagLocally(item, MailCore.SeenFlag, true);
                     _ = RefreshFolderCountsAsync(selectedAccount);
                 }
                 // A newer schedule may have replaced the field already. Only this schedule's own
@@ -747,7 +747,7 @@ public sealed partial class MainWindow : Window
         ClearReader();
         labelFilter = null;
         ShowLabelFilter();
-        searchScope = "all";
+        searchScope = Find.Everywhere;
         BuildSearchTools();
         SearchBox.PlaceholderText = "Search everything";
         _ = OpenUnifiedAsync();

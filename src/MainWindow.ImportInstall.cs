@@ -28,7 +28,7 @@ namespace Nail.WinUI
             if (account is not AccountRecord owner) return;
 
             string path;
-            if (format == "maildir")
+            if (format == MailCore.MaildirFormat)
             {
                 var folderPicker = new Windows.Storage.Pickers.FolderPicker
                 {
@@ -52,7 +52,7 @@ namespace Nail.WinUI
                 InitializeWithWindow.Initialize(filePicker, Handle);
                 // The format's own extension is listed first, and "*" still lets any file be
                 // picked.
-                filePicker.FileTypeFilter.Add(format == "eml" ? ".eml" : ".mbox");
+                filePicker.FileTypeFilter.Add(format == MailCore.EmlFormat ? ".eml" : ".mbox");
                 filePicker.FileTypeFilter.Add("*");
                 var file = await filePicker.PickSingleFileAsync();
                 if (file is null) return;

@@ -103,7 +103,7 @@ public sealed partial class MainWindow
         ClearReader();
         labelFilter = null;
         ShowLabelFilter();
-        searchScope = "folder";
+        searchScope = Find.ThisFolder;
         BuildSearchTools();
         SearchBox.PlaceholderText = "Search " + (box?.Name ?? owner.Name);
         ShowPane(ListPane.Mail);
@@ -522,9 +522,9 @@ public sealed partial class MainWindow
         var places = items.Select(item => item.Place).ToHashSet();
         MailItem Flagged(MailItem message) => !places.Contains(message.Place) ? message : flag switch
         {
-            "\\Seen" => message with { Seen = on },
-            "\\Flagged" => message with { Starred = on },
-            "\\Answered" => message with { Answered = on },
+            MailCore.SeenFlag => message with { Seen = on },
+            MailCore.FlaggedFlag => message with { Starred = on },
+            MailCore.AnsweredFlag => message with { Answered = on },
             _ => message with { Keywords = [.. (message.Keywords ?? []).Where(word => word != flag), .. on ? new[] { flag } : []] },
         };
         messages = messages.ConvertAll(Flagged);

@@ -253,9 +253,9 @@ public sealed partial class MainWindow : Window
         var formats = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         foreach (var (label, format) in new[]
         {
-            ("A message (.eml)…", "eml"),
-            ("A mailbox file (mbox)…", "mbox"),
-            ("A Maildir folder…", "maildir"),
+            ("A message (.eml)…", MailCore.EmlFormat),
+            ("A mailbox file (mbox)…", MailCore.MboxFormat),
+            ("A Maildir folder…", MailCore.MaildirFormat),
         })
         {
             var button = new Button { Content = label };

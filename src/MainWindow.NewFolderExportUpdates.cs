@@ -140,7 +140,7 @@ public sealed partial class MainWindow
             return;
         if (!installable)
         {
-            await Launcher.LaunchUriAsync(new Uri("https://download.nail.example/"));
+            await Launcher.LaunchUriAsync(new Uri(UpdateWords.DownloadPage));
             return;
         }
         await InstallUpdateAsync(offer.File);

@@ -92,7 +92,7 @@ public sealed partial class MainWindow
 
         var uids = chosen.Select(item => item.Uid).ToList();
         // One message gives .eml; two or more are written together as one .mbox.
-        string format = uids.Count == 1 ? "eml" : "mbox";
+        string format = uids.Count == 1 ? MailCore.EmlFormat : MailCore.MboxFormat;
 
         Say(uids.Count == 1 ? "Preparing the message…" : $"Preparing {uids.Count} messages…");
         ExportedMail exported;
@@ -115,9 +115,9 @@ public sealed partial class MainWindow
         // If the Core's filename has no extension, the format's own is offered instead.
         if (string.IsNullOrEmpty(extension))
         {
-            extension = format == "eml" ? ".eml" : ".mbox";
+            extension = format == MailCore.EmlFormat ? ".eml" : ".mbox";
         }
-        picker.FileTypeChoices.Add(format == "eml" ? "Email message" : "Mailbox file", new List<string> { extension });
+        picker.FileTypeChoices.Add(format == MailCore.EmlFormat ? "Email message" : "Mailbox file", new List<string> { extension });
         picker.SuggestedFileName = Path.GetFileNameWithoutExtension(exported.Filename);
 
         var file = await picker.PickSaveFileAsync();

@@ -95,9 +95,9 @@ public sealed partial class MainWindow
             Scope = searchScope,
             AccountId = accountId,
             // Kept again from inside a saved search, its mailboxes go with it.
-            Folders = searchScope == "folder" && folder is { } current
+            Folders = searchScope == Find.ThisFolder && folder is { } current
                 ? new List<string> { current.Path }
-                : searchScope == "folder" && openSearch is { } saved ? saved.Folders : new List<string>(),
+                : searchScope == Find.ThisFolder && openSearch is { } saved ? saved.Folders : new List<string>(),
         };
 
         try

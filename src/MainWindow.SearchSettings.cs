@@ -220,7 +220,7 @@ public sealed partial class MainWindow
             {
                 // The setting is read again on every tick, so turning checks off takes effect
                 // without rearming the timer. Any value other than "off" counts as on.
-                if (await Task.Run(() => MailCore.Setting("device.check_for_updates")) != "off")
+                if (await Task.Run(() => MailCore.Setting(UpdateWords.AutomaticSetting)) != "off")
                     await CheckForUpdatesAsync(true);
             }
             catch (Exception) { /* the check may be unavailable; Help still offers it */ }

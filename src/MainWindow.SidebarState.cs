@@ -17,7 +17,7 @@ public sealed partial class MainWindow
     readonly HashSet<string> expandedFolders = new(StringComparer.Ordinal);
     List<UnifiedFolder> unifiedFolders = [];
     List<SavedSearch> savedSearches = [];
-    string searchScope = "folder";
+    string searchScope = Find.ThisFolder;
     readonly Dictionary<string, List<FolderRecord>> mailboxesByAccount = new(StringComparer.Ordinal);
     /// <summary>
     /// MinValue means the first cloud sync is never held back by the one-minute gap.

@@ -504,7 +504,7 @@ public sealed partial class MainWindow : Window
         try
         {
             ContactsFromMessage made = await Task.Run(() => MailCore.ContactAddFromMessage(
-                owner.Id, inFolder.Path, message.Uid, everybody ? "all" : "sender", null));
+                owner.Id, inFolder.Path, message.Uid, everybody ? Book.Everybody : Book.Sender, null));
             Announce(made.Describe());
         }
         catch (Exception error)

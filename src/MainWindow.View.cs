@@ -257,7 +257,7 @@ public sealed partial class MainWindow
         bar.SecondaryCommands.Add(Bar("Rules…", Chrome.Icon(Symbol.Filter), Clicked(ShowRulesAsync)));
         bar.SecondaryCommands.Add(new AppBarSeparator());
         var formats = new MenuFlyout();
-        foreach (var (label, format) in new[] { ("A message (.eml)…", "eml"), ("A mailbox file (mbox)…", "mbox"), ("A Maildir folder…", "maildir") })
+        foreach (var (label, format) in new[] { ("A message (.eml)…", MailCore.EmlFormat), ("A mailbox file (mbox)…", MailCore.MboxFormat), ("A Maildir folder…", MailCore.MaildirFormat) })
             formats.Items.Add(Command(label, () => Guarded(() => MenuImport(format))));
         bar.SecondaryCommands.Add(Bar("Import mail", Chrome.Icon(Symbol.Import), flyout: formats));
         bar.SecondaryCommands.Add(Bar("Send what is waiting", Chrome.Icon(Symbol.Send), Clicked(FlushOutboxAsync)));
@@ -320,8 +320,8 @@ public sealed partial class MainWindow
         bar.PrimaryCommands.Add(Bar("Delete", Chrome.Icon(Symbol.Delete), Clicked(() => DeleteAsync(Chosen()))));
         bar.PrimaryCommands.Add(JunkButton);
         // Read and star go both ways for the message being read; UpdateReaderCommands says which.
-        ReadButton = Bar("Mark unread", Chrome.Icon(Symbol.Mail), Clicked(() => Selected() is { } item ? FlagAsync([item], "\\Seen", !item.Seen) : Task.CompletedTask));
-        StarButton = Bar("Star", Chrome.Icon(Symbol.Favorite), Clicked(() => Selected() is { } item ? FlagAsync([item], "\\Flagged", !item.Starred) : Task.CompletedTask));
+        ReadButton = Bar("Mark unread", Chrome.Icon(Symbol.Mail), Clicked(() => Selected() is { } item ? FlagAsync([item], MailCore.SeenFlag, !item.Seen) : Task.CompletedTask));
+        StarButton = Bar("Star", Chrome.Icon(Symbol.Favorite), Clicked(() => Selected() is { } item ? FlagAsync([item], MailCore.FlaggedFlag, !item.Starred) : Task.CompletedTask));
         bar.PrimaryCommands.Add(ReadButton);
         bar.PrimaryCommands.Add(StarButton);
         bar.PrimaryCommands.Add(Bar("Move", Chrome.Icon(Symbol.MoveToFolder), flyout: Menu(MoveMenuOpening)));

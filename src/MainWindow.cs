@@ -86,7 +86,7 @@ public sealed partial class MainWindow
         // The stored value is read off the UI thread. The continuation is scheduled on the UI
         // thread's context so it can set the toggle. Only "off" turns the toggle off; any other
         // answer keeps it on, and so does a failed read.
-        Task.Run(() => MailCore.Setting("device.check_for_updates")).ContinueWith(answer =>
+        Task.Run(() => MailCore.Setting(UpdateWords.AutomaticSetting)).ContinueWith(answer =>
         {
             if (answer.Status == TaskStatus.RanToCompletion)
             {
@@ -98,7 +98,7 @@ public sealed partial class MainWindow
             {
                 string value = automatic.IsOn ? "on" : "off";
                 // The write is not awaited, and a failure there goes unobserved.
-                Task.Run(() => MailCore.SetSetting("device.check_for_updates", value));
+                Task.Run(() => MailCore.SetSetting(UpdateWords.AutomaticSetting, value));
             };
         }, TaskScheduler.FromCurrentSynchronizationContext());
         var check = new Microsoft.UI.Xaml.Controls.Button { Content = "Check now" };
