@@ -230,7 +230,7 @@ public sealed partial class MainWindow : Window
         var selectedAccount = account;
         var selectedFolder = folder;
         var issued = listGeneration;
-        Say($"Syncing {selectedFolder.Name}…");
+        Say($"{Syncing} {selectedFolder.Name}…");
         syncing = true;
         syncsRunning++;
         SyncProgress.Visibility = Visibility.Visible;

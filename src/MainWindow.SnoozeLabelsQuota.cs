@@ -44,7 +44,7 @@ public sealed partial class MainWindow : Window
         if (AcrossAccounts(chosen))
         {
             var (applied, queued, failed) = await AcrossAsync(chosen, (id, path, group) => MailCore.Snooze(id, path, group, until));
-            Announce(Counted("snoozed", applied, queued, failed));
+            Announce(Counted(SnoozedTag, applied, queued, failed));
             await OpenUnifiedAsync();
             return;
         }
