@@ -231,7 +231,7 @@ public sealed partial class MainWindow : Window
     // MARK: Building the search and its options
 
     /// <summary>
-    /// The picker and the Add a filter menu (L506). Rebuilt together, because which
+    /// The picker and the Add a filter menu. Rebuilt together, because which
     /// scopes are offered depends on where this search started.
     /// </summary>
     void BuildSearchTools()
@@ -239,7 +239,7 @@ public sealed partial class MainWindow : Window
         StackPanel host = SearchTools;
         host.Children.Clear();
 
-        // Where to search (L509) is a choice, not a toggle, so it is a button that names
+        // Where to search is a choice, not a toggle, so it is a button that names
         // the choice in force. Switching it re-runs the question.
         var scope = new DropDownButton { Content = Find.ScopeLabel(searchScope) };
         AutomationProperties.SetName(scope, "Where to search");
@@ -258,7 +258,7 @@ public sealed partial class MainWindow : Window
         scope.Flyout = scopeMenu;
         host.Children.Add(scope);
 
-        // Every operator the grammar reads, grouped as the help groups them (L468). Each
+        // Every operator the grammar reads, grouped as the help groups them. Each
         // item writes the operator's own spelling into the box.
         var add = new DropDownButton { Content = "Add a filter" };
         AutomationProperties.SetName(add, "Add a search filter");
@@ -293,14 +293,14 @@ public sealed partial class MainWindow : Window
         add.Flyout = addMenu;
         host.Children.Add(add);
 
-        // Keep the current search in the sidebar (L516).
+        // Keep the current search in the sidebar.
         var save = new Button { Content = "Save this search" };
         AutomationProperties.SetName(save, "Keep this search in the sidebar");
         save.Click += (_, _) => _ = SaveSearchAsync();
         host.Children.Add(save);
     }
 
-    // MARK: Chips (L466)
+    // MARK: Chips
 
     /// <summary>
     /// The current query, broken into its filters. The text box remains the way to write
@@ -357,7 +357,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // MARK: Running the question by where it is allowed to go (L510, L512)
+    // MARK: Running the question by where it is allowed to go
 
     /// <summary>
     /// Runs the query within the chosen scope. When part of it was searched on this PC
@@ -427,11 +427,11 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // MARK: Keeping a search (L516)
+    // MARK: Keeping a search
 
     /// <summary>
     /// Opens a kept search in the list pane, where it is searched afresh as a question
-    /// rather than as saved results (L519) — the account may have had things happen since.
+    /// rather than as saved results — the account may have had things happen since.
     /// </summary>
     async Task OpenSavedSearchAsync(SavedSearch search)
     {
@@ -550,7 +550,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The signing and encryption defaults for one account (L525, L526), with a note on
+    /// The signing and encryption defaults for one account, with a note on
     /// which key it signs with.
     /// </summary>
     async Task<FrameworkElement> EncryptionSectionAsync(AccountRecord owner)
@@ -639,7 +639,7 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Says what the rules did, if anything did (L352). Saying nothing when nothing ran
+    /// Says what the rules did, if anything did. Saying nothing when nothing ran
     /// is what keeps this from being a popup that appears on every refresh.
     /// </summary>
     void AnnounceRules(SyncReport report)
