@@ -60,10 +60,10 @@ internal static class Book
 
         // A name with an address attached is cut at the '<'; a bare address
         // takes its letters from the part before the '@'.
-        var gutille = trimmed.IndexOf('<');
-        if (gutille > 0)
+        var bracket = trimmed.IndexOf('<');
+        if (bracket > 0)
         {
-            trimmed = trimmed[..gutille].TrimEnd();
+            trimmed = trimmed[..bracket].TrimEnd();
         }
 
         var at = trimmed.IndexOf('@');
