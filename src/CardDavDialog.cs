@@ -168,9 +168,9 @@ sealed class CardDavDialog
 
         // The first entry's Tag is empty and means "use the typed password"; any other Tag is an
         // account Id, which switches sign-in to that account's oauth2 credentials.
-        string accounts = (reuse.SelectedItem as ComboBoxItem)?.Tag as string ?? string.Empty;
+        string accountId = (reuse.SelectedItem as ComboBoxItem)?.Tag as string ?? string.Empty;
         string secret = password.Password;
-        string here = address.Text.Trim();
+        string url = address.Text.Trim();
         string name = login.Text.Trim();
 
         Busy(true);
@@ -179,9 +179,9 @@ sealed class CardDavDialog
         {
             // When an account is reused, the typed password is not passed to the server; when it
             // is not, no account Id is passed.
-            found = await Task.Run(() => accounts.Length > 0
-                ? MailCore.CarddavAdd(here, name, "oauth2", null, accounts, null)
-                : MailCore.CarddavAdd(here, name, "password", secret, null, null));
+            found = await Task.Run(() => accountId.Length > 0
+                ? MailCore.CarddavAdd(url, name, "oauth2", null, accountId, null)
+                : MailCore.CarddavAdd(url, name, "password", secret, null, null));
         }
         catch (Exception ex)
         {

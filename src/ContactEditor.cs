@@ -21,7 +21,7 @@ internal sealed class ContactEditor
     private readonly TextBox emails = new() { Header = "Email addresses, one per line", AcceptsReturn = true, Height = 84 };
     private readonly TextBox phones = new() { Header = "Telephone numbers, one per line", AcceptsReturn = true, Height = 64 };
     private readonly TextBox notes = new() { Header = "Notes", AcceptsReturn = true, Height = 72, TextWrapping = TextWrapping.Wrap };
-    private readonly InfoBar readOnly = new()
+    private readonly InfoBar serverNote = new()
     {
         Severity = InfoBarSeverity.Informational,
         IsClosable = false,
@@ -47,7 +47,7 @@ internal sealed class ContactEditor
         emails.Text = string.Join("\n", existing.Emails.Select(entry => entry.Address));
         phones.Text = string.Join("\n", existing.Phones.Select(entry => entry.Number));
         notes.Text = existing.Notes ?? string.Empty;
-        readOnly.IsOpen = existing.FromServer;
+        serverNote.IsOpen = existing.FromServer;
 
         var membership = new ListView { SelectionMode = ListViewSelectionMode.Multiple, MaxHeight = 140 };
         foreach (var offered in groups)
@@ -64,7 +64,7 @@ internal sealed class ContactEditor
         }
 
         var fields = new StackPanel { Spacing = 10, MinWidth = 460 };
-        fields.Children.Add(readOnly);
+        fields.Children.Add(serverNote);
         fields.Children.Add(name);
         fields.Children.Add(organisation);
         fields.Children.Add(title);

@@ -136,12 +136,12 @@ internal static class ProfileWords
             var yours = before.Exists(mine => mine.Id == entry.Id
                 || string.Equals(mine.Email, entry.Email, StringComparison.OrdinalIgnoreCase));
 
-            var restored = report.Trouble.Exists(trouble => trouble.AccountId == entry.Id);
-            var stranded = secret && !restored;
+            var troubled = report.Trouble.Exists(trouble => trouble.AccountId == entry.Id);
+            var secretRestored = secret && !troubled;
 
             // Skipped here: accounts already on this device, accounts with a password and no
             // reported trouble, and addresses already listed.
-            if ((yours || stranded) || names.Contains(entry.Email)) continue;
+            if ((yours || secretRestored) || names.Contains(entry.Email)) continue;
 
             names.Add(entry.Email);
             if (secret) named++;
