@@ -117,7 +117,7 @@ sealed class ProfileExportDialog
 			return "Choose a passphrase. A profile export is always encrypted, and there is no " +
 				"unencrypted one to fall back on.";
 		if (chosen != repeated) return "The two passphrases are not the same.";
-		if (withSecrets && ProfileWords.Letters(chosen) < 8)
+		if (withSecrets && ProfileWords.Letters(chosen) < MailCore.MinSecretPassphrase)
 			return "A file carrying passwords needs a passphrase of at least " +
 				"8 characters. The file is offline, so every " +
 				"guess an attacker makes at it is free.";
