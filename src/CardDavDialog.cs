@@ -142,10 +142,9 @@ sealed class CardDavDialog
         TextBox address = new() { Header = "Address", PlaceholderText = "https://dav.example.test" };
         TextBox login = new() { Header = "Username" };
         PasswordBox password = new() { Header = "Password" };
-        IReadOnlyList<AccountRecord> all = owner.KnownAccounts;
         ComboBox reuse = new() { Header = "Or reuse a mail account's sign-in", HorizontalAlignment = HorizontalAlignment.Stretch };
         reuse.Items.Add(new ComboBoxItem { Content = "Use the password above", Tag = string.Empty });
-        foreach (AccountRecord entry in all)
+        foreach (AccountRecord entry in owner.KnownAccounts)
             reuse.Items.Add(new ComboBoxItem { Content = entry.Email, Tag = entry.Id });
         reuse.SelectedIndex = 0;
         StackPanel content = new() { Spacing = 10, MinWidth = 420 };

@@ -269,7 +269,7 @@ sealed class IdentitySection
             finally { save.IsEnabled = true; }
         };
 
-        var stack = new StackPanel
+        return new StackPanel
         {
             Spacing = 8, Margin = new Thickness(0, 6, 0, 0), Children =
             {
@@ -288,7 +288,6 @@ sealed class IdentitySection
                 }
             }
         };
-        return stack;
     }
 
     /// <summary>
