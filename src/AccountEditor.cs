@@ -72,8 +72,6 @@ internal sealed class AccountDialog
         return box;
     }
 
-    // --- Content ---------------------------------------------------------------
-
     internal async Task<AccountRecord?> ShowAsync(XamlRoot xamlRoot)
     {
         imapHost.TextChanged += (_, _) => Typed();
@@ -185,8 +183,6 @@ internal sealed class AccountDialog
         return added;
     }
 
-    // --- Layout ----------------------------------------------------------------
-
     private static void Follow(ComboBox security, NumberBox port, double implicitTls, double startTls) =>
         security.SelectionChanged += (_, _) =>
         {
@@ -255,8 +251,6 @@ internal sealed class AccountDialog
         Grid.SetColumn(element, column);
         grid.Children.Add(element);
     }
-
-    // --- Sign-in method ---------------------------------------------------------
 
     private bool UsesOAuth => method.SelectedIndex == 1;
 
@@ -335,8 +329,6 @@ internal sealed class AccountDialog
         });
     }
 
-    // --- Save ------------------------------------------------------------------
-
     private string? Missing()
     {
         if (name.Text.Trim().Length == 0)
@@ -364,8 +356,6 @@ internal sealed class AccountDialog
         return null;
     }
 
-    // --- Values ----------------------------------------------------------------
-
     private AccountRecord ToRecord()
     {
         // The same trimmed address is the user name on both servers.
@@ -379,8 +369,6 @@ internal sealed class AccountDialog
             new ServerRecord(smtpHost.Text.Trim(), Port(smtpPort, 465), address, Scheme(smtpSecurity), authentication),
             null);
     }
-
-    // --- Status ------------------------------------------------------------------
 
     private static int Port(NumberBox box, int fallback) => double.IsNaN(box.Value) || box.Value <= 0 ? fallback : (int)box.Value;
 
@@ -447,8 +435,6 @@ internal sealed class AccountDialog
     // saying what kind of failure this was.
     private static string Detail(string message) => message.Trim().Length > 0 ? $"\n\n{message.Trim()}" : string.Empty;
 }
-
-// --- Envelope matching ---------------------------------------------------------
 
 // Reading the addresses people type: checking one, taking the mailbox out of
 // `Name <address>`, splitting a box into recipients and comparing two addresses
