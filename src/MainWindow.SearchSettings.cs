@@ -111,7 +111,7 @@ public sealed partial class MainWindow
         // so the state is reset directly here.
         SearchBox.Text = string.Empty;
         filter = string.Empty;
-        hits           = null;
+        hits = null;
         SearchProblem.IsOpen = false;
         DrawSearchChips();
         Say(string.Empty);

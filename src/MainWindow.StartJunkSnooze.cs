@@ -70,7 +70,7 @@ public sealed partial class MainWindow : Window
         // The loop runs over a copy, so composing can change while the compose windows close.
         foreach (var window in composing.ToList())
         {
-                window.Close();
+            window.Close();
         }
         composing.Clear();
         backgroundSync?.Stop();

@@ -82,8 +82,8 @@ public record OutboxItem(
         {
             // Both sides are Unix seconds, so this is whole seconds left regardless of time zone.
             // For example, NotBefore 1000 at now 997 gives 3, shown as "Sending in 3s".
-            var in_ = NotBefore - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            if (in_ > 0)
+            var left = NotBefore - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            if (left > 0)
             {
                 // Only an unfailed send can count as scheduled. It must also have been held more
                 // than 300s past QueuedAt: queued at 0 with NotBefore 600 is scheduled, while
@@ -99,7 +99,7 @@ public record OutboxItem(
                         ? $"Sending today at {at:HH:mm}"
                         : $"Sending {at:ddd d MMM} at {at:HH:mm}";
                 }
-                return Kind == "send" ? $"Sending in {in_}s" : $"Waiting {in_}s";
+                return Kind == "send" ? $"Sending in {left}s" : $"Waiting {left}s";
             }
             // Reached once the hold has passed. An Attempts of 0 means no try has been made yet.
             return Attempts == 0 ? "Waiting to go out" : $"Waiting · {Attempts} tries so far";
