@@ -23,7 +23,7 @@ using Microsoft.UI.Xaml.Media;
 namespace Nail.WinUI;
 
 /// <summary>
-/// The main Nail window, mirroring Nail/ContentView.swift.
+/// The main Nail window.
 /// </summary>
 public sealed partial class MainWindow : Window
 {
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window
         return string.Join(", ", parts);
     }
 
-    // MARK: - Finding (from FindControls.swift)
+    // MARK: - Finding
 
     // MARK: Building the search and its options
 
@@ -513,7 +513,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    // MARK: - Keys and rules (from ContentView.swift)
+    // MARK: - Keys and rules
 
     void ContactsShortcut(KeyboardAccelerator sender, KeyboardAcceleratorInvokedEventArgs args)
     {
