@@ -977,13 +977,13 @@ internal sealed class MessagePane
     private void ShowReceipt(BodyRecord body)
     {
         // "never" hides the bar even where a receipt was asked for.
-        if (body.ReceiptRequested is not { } asked || Owner.ReadReceipts == "never")
+        if (body.ReceiptRequested is not { } asked || Owner.ReadReceipts == MailCore.ReceiptsNever)
         {
             receiptNotice.Visibility = Visibility.Collapsed;
             return;
         }
 
-        if (Owner.ReadReceipts == "always")
+        if (Owner.ReadReceipts == MailCore.ReceiptsAlways)
         {
             receiptNotice.Visibility = Visibility.Collapsed;
             _ = SendAutomaticReceiptAsync(asked);

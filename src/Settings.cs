@@ -14,7 +14,7 @@ internal sealed class Settings
     internal string SyncInterval { get; private set; } = "fiveMinutes";
     internal uint MessageLimit { get; private set; } = 300;
     internal bool Threading { get; private set; } = true;
-    internal string ReadReceipts { get; private set; } = "ask";
+    internal string ReadReceipts { get; private set; } = MailCore.ReceiptsAsk;
 
     /// <summary>Which folder Nail/Snooze moves a message into.</summary>
     internal const string DefaultSnoozeFolder = "Nail/Snoozed";
@@ -67,9 +67,9 @@ internal sealed class Settings
 
     internal static readonly IReadOnlyList<(string Id, string Label)> ReadReceiptChoices =
     [
-        ("ask", "Ask me each time"),
-        ("always", "Always send one"),
-        ("never", "Never send one"),
+        (MailCore.ReceiptsAsk, "Ask me each time"),
+        (MailCore.ReceiptsAlways, "Always send one"),
+        (MailCore.ReceiptsNever, "Never send one"),
     ];
 
     internal static readonly IReadOnlyList<(string Id, string Label)> MessageLimits =
@@ -134,12 +134,12 @@ internal sealed class Settings
         if (settings.TryGetValue("threading", out string? threading))
             Threading = threading == "on";
         // Unknown values fall back to "ask" rather than being kept.
-        if (settings.TryGetValue("read_receipts", out string? receipts))
+        if (settings.TryGetValue(MailCore.ReadReceiptsKey, out string? receipts))
             ReadReceipts = receipts switch
             {
-                "always" => "always",
-                "never" => "never",
-                _ => "ask",
+                MailCore.ReceiptsAlways => MailCore.ReceiptsAlways,
+                MailCore.ReceiptsNever => MailCore.ReceiptsNever,
+                _ => MailCore.ReceiptsAsk,
             };
     }
 
@@ -162,7 +162,7 @@ internal sealed class Settings
         if (Threading != threading)
             changed.Add(("threading", threading ? "on" : "off"));
         if (ReadReceipts != readReceipts)
-            changed.Add(("read_receipts", readReceipts));
+            changed.Add((MailCore.ReadReceiptsKey, readReceipts));
 
         // In effect in the running instance from the moment OK is pressed.
         Theme = theme;
