@@ -285,9 +285,9 @@ internal sealed class InvitationCard
     private void ShowAnswerControls()
     {
         buttons.Children.Clear();
-        buttons.Children.Add(Answer("Accept", "accepted", "ACCEPTED"));
-        buttons.Children.Add(Answer("Maybe", "tentative", "TENTATIVE"));
-        buttons.Children.Add(Answer("Decline", "declined", "DECLINED"));
+        buttons.Children.Add(Answer("Accept", MailCore.Accepted, "ACCEPTED"));
+        buttons.Children.Add(Answer("Maybe", MailCore.Tentative, "TENTATIVE"));
+        buttons.Children.Add(Answer("Decline", MailCore.Declined, "DECLINED"));
 
         var more = new HyperlinkButton { Content = "Add a note, or answer without telling anybody" };
         more.Click += (_, _) =>
@@ -375,8 +375,8 @@ internal sealed class InvitationCard
             {
                 YourPartstat = response switch
                 {
-                    "accepted" => "ACCEPTED",
-                    "declined" => "DECLINED",
+                    MailCore.Accepted => "ACCEPTED",
+                    MailCore.Declined => "DECLINED",
                     _ => "TENTATIVE",
                 },
             };
