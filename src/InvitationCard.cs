@@ -445,10 +445,9 @@ internal sealed class InvitationCard
             byte[] data = Convert.FromBase64String(file.DataBase64);
 
             string name = MeetingWords.Safe(invitation.Summary);
-            string dir = Path.GetTempPath();
             // The uid is on the off-chance that two invitations share a title, so a
             // second one does not clobber the first while it is still open in Windows.
-            string path = Path.Combine(dir, $"nail-{name}-{invitation.Uid.GetHashCode():x8}.ics");
+            string path = Path.Combine(Path.GetTempPath(), $"nail-{name}-{invitation.Uid.GetHashCode():x8}.ics");
             // This overwrites any file already at that path, as happens when the same invitation
             // is handed off twice in one run.
             await File.WriteAllBytesAsync(path, data);
