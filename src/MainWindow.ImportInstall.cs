@@ -125,7 +125,7 @@ namespace Nail.WinUI
                 ViewMode = Windows.Storage.Pickers.PickerViewMode.List
             };
             InitializeWithWindow.Initialize(picker, Handle);
-            picker.FileTypeFilter.Add(".nailprofile");
+            picker.FileTypeFilter.Add(ProfileFile.Extension);
             picker.FileTypeFilter.Add("*");
 
             var file = await picker.PickSingleFileAsync();

@@ -97,7 +97,7 @@ public sealed partial class MainWindow
             return;
         var picker = new FileSavePicker { SuggestedStartLocation = PickerLocationId.DocumentsLibrary };
         InitializeWithWindow.Initialize(picker, Handle);
-        picker.FileTypeChoices.Add("Nail profile", [".nailprofile"]);
+        picker.FileTypeChoices.Add(ProfileFile.Kind, [ProfileFile.Extension]);
         picker.SuggestedFileName = ProfileFile.SuggestedName();
         var file = await picker.PickSaveFileAsync();
         if (file is null)
