@@ -382,8 +382,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         // The newest unseen message in the report supplies the notice text.
-        var rows = report.Messages.Where(message => !message.Seen).OrderByDescending(message => message.Timestamp);
-        var latest = rows.FirstOrDefault();
+        var latest = report.Messages.Where(message => !message.Seen).OrderByDescending(message => message.Timestamp).FirstOrDefault();
         // The sender falls back from display name to sender address, then to the account's own
         // address. Because ?: binds looser than ??, a null latest lands on the account address.
         var who = latest is not null && latest.Sender.Trim().Length > 0 ? latest.Sender : latest?.SenderEmail ?? entry.Email;

@@ -235,8 +235,7 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(name);
         panel.Children.Add(new TextBlock { Text = "Your server decides which labels it will keep. One it refuses is refused before anything is written, so a label that appears here will still be here after the next sync.", TextWrapping = TextWrapping.Wrap, Opacity = 0.75 });
 
-        var dialog = Dialog("New label", panel, "Add");
-        if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary) return;
+        if (await ShowDialogAsync(Dialog("New label", panel, "Add")) != ContentDialogResult.Primary) return;
 
         string word = name.Text.Trim();
         // Trimmed first, so only inner spaces are replaced. "Paid invoices" becomes
@@ -481,8 +480,7 @@ public sealed partial class MainWindow : Window
             TextWrapping = TextWrapping.Wrap, Opacity = 0.75,
         });
 
-        var dialog = Dialog("Rename " + mailbox.Name, panel, "Rename");
-        if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary) return;
+        if (await ShowDialogAsync(Dialog("Rename " + mailbox.Name, panel, "Rename")) != ContentDialogResult.Primary) return;
 
         string typed = name.Text.Trim();
         // The comparison is case-sensitive, so changing only letter case still renames.
