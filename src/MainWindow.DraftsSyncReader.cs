@@ -314,9 +314,9 @@ public sealed partial class MainWindow : Window
         {
             foreach (var entry in accounts)
             {
-                var folders = await Task.Run(() => SafeFolders(entry.Id));
+                var boxes = await Task.Run(() => SafeFolders(entry.Id));
                 // Accounts without an inbox role are skipped.
-                var inbox = folders.FirstOrDefault(item => item.Role == "Inbox");
+                var inbox = boxes.FirstOrDefault(item => item.Role == "Inbox");
                 if (inbox is null)
                 {
                     continue;
@@ -828,7 +828,7 @@ public sealed partial class MainWindow : Window
         {
             // Rows without an account id belong to the open mailbox. If none is open, the row has
             // no home.
-            return (account, folder) is ({ } a, { } f) ? (a, f) : null;
+            return (account, folder) is ({ } openAccount, { } openFolder) ? (openAccount, openFolder) : null;
         }
         var owner = accounts.FirstOrDefault(entry => entry.Id == row.AccountId);
         if (owner is null)
