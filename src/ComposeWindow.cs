@@ -60,7 +60,7 @@ internal sealed class ComposeWindow : Window
     private DraftCheckReport weighed;
     private string savedAt = string.Empty;
     private bool signable = true;
-    private string protocol = "openpgp";
+    private string protocol = Security.OpenPgp;
     private bool showingExtras, settingStyle, harvesting;
 
     private readonly TextBox source, plain;
