@@ -342,9 +342,9 @@ internal sealed class ComposeWindow : Window
 
         var priority = new AppBarButton { Label = "Priority", Icon = Chrome.Glyph("!") };
         var priorityMenu = new MenuFlyout();
-        foreach (var (value, text) in new[] { ("high", "High"), ("normal", "Normal"), ("low", "Low") })
+        foreach (var (value, text) in new[] { (DraftRecord.HighPriority, "High"), (DraftRecord.NormalPriority, "Normal"), (DraftRecord.LowPriority, "Low") })
         {
-            var item = new RadioMenuFlyoutItem { Text = text, GroupName = "compose-priority", Tag = value, IsChecked = value == "normal" };
+            var item = new RadioMenuFlyoutItem { Text = text, GroupName = "compose-priority", Tag = value, IsChecked = value == DraftRecord.NormalPriority };
             item.Click += (_, _) => Touched();
             priorities.Add(item);
             priorityMenu.Items.Add(item);
@@ -1412,7 +1412,7 @@ internal sealed class ComposeWindow : Window
             Html = string.IsNullOrWhiteSpace(html) ? null : html,
             Attachments = new List<OutgoingAttachment>(attachments),
             IdentityId = identity?.Id,
-            Priority = (priorities.FirstOrDefault(item => item.IsChecked)?.Tag as string) ?? "normal",
+            Priority = (priorities.FirstOrDefault(item => item.IsChecked)?.Tag as string) ?? DraftRecord.NormalPriority,
             RequestReceipt = receipt.IsChecked == true,
             Security = Wanted()
         };
