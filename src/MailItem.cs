@@ -45,9 +45,9 @@ public record MailItem(
     /// list on each read.
     /// </summary>
     public IReadOnlyList<string> Labels
-        => Keywords?.FindAll(word => word is not "$Junk" and not "$NotJunk") ?? [];
+        => Keywords?.FindAll(word => word is not MailCore.JunkKeyword and not MailCore.NotJunkKeyword) ?? [];
 
-    public bool IsJunk => Keywords is not null && Keywords.Contains("$Junk");
+    public bool IsJunk => Keywords is not null && Keywords.Contains(MailCore.JunkKeyword);
 
     public string Display => Moment(Timestamp).LocalDateTime.ToString("g");
 

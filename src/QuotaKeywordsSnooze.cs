@@ -60,7 +60,7 @@ internal record KeywordReport(List<string> Permanent, List<string> InUse, bool A
     [JsonPropertyName("accepts_new")] public bool AcceptsNew { get; init; } = AcceptsNew;
 
     // The keywords worth showing as labels – the junk markers are not.
-    public List<string> Labels => InUse.FindAll(word => word != "$Junk" && word != "$NotJunk");
+    public List<string> Labels => InUse.FindAll(word => word != MailCore.JunkKeyword && word != MailCore.NotJunkKeyword);
 }
 
 // One message the user has asked to be reminded of later.
