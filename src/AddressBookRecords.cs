@@ -63,7 +63,7 @@ public record CardDavCollection(
     /// <summary>
     /// When the key is absent, the collection reads as using "password".
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("auth")] public string Auth { get; init; } = "password";
+    [System.Text.Json.Serialization.JsonPropertyName("auth")] public string Auth { get; init; } = MailCore.PasswordAuth;
     [System.Text.Json.Serialization.JsonPropertyName("display_name")] public string DisplayName { get; init; } = string.Empty;
     [System.Text.Json.Serialization.JsonPropertyName("read_only")] public bool ReadOnly { get; init; }
     [System.Text.Json.Serialization.JsonPropertyName("sync_token")] public string SyncToken { get; init; }

@@ -52,7 +52,7 @@ internal record OAuthState(
     /// <summary>
     /// Exact, case-sensitive match; a null or any other value is treated as a password sign-in.
     /// </summary>
-    internal bool IsOAuth2 => Auth == "oauth2";
+    internal bool IsOAuth2 => Auth == MailCore.OAuth2Auth;
 
     internal string Describe()
     {

@@ -33,7 +33,7 @@ internal record ProfileManifestAccount(
     /// Only the exact, case-sensitive "oauth2" counts as OAuth2; any other value, including null,
     /// reads as a password sign-in.
     /// </summary>
-    internal string SignsIn => Auth == "oauth2" ? "signs in with OAuth2" : "signs in with a password";
+    internal string SignsIn => Auth == MailCore.OAuth2Auth ? "signs in with OAuth2" : "signs in with a password";
 }
 
 internal record ProfileManifest(

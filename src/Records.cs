@@ -8,7 +8,7 @@ internal record ServerRecord(
     [property: JsonPropertyName("port")] int Port,
     [property: JsonPropertyName("username")] string Username,
     [property: JsonPropertyName("security")] string Security,
-    [property: JsonPropertyName("auth")] string Auth = "password");
+    [property: JsonPropertyName("auth")] string Auth = MailCore.PasswordAuth);
 
 /// <summary>One account with its incoming and outgoing servers.</summary>
 internal record AccountRecord(
