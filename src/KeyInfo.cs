@@ -48,7 +48,7 @@ public record KeyInfo(
 
     /// OpenPGP or S/MIME, in words.
     public string ProtocolLabel =>
-        Protocol == "smime" ? "S/MIME" : "OpenPGP";
+        Protocol == Security.Smime ? "S/MIME" : "OpenPGP";
 
     /// Where the key came from, in words rather than the core's word for it.
     public string Origin => Source switch
@@ -95,5 +95,5 @@ public record KeyInfo(
 
     /// Only a key with a secret half can be unlocked, and only then if it
     /// needs doing.
-    public bool CanUnlock => HasSecret && !Unlocked && Protocol != "smime";
+    public bool CanUnlock => HasSecret && !Unlocked && Protocol != Security.Smime;
 }

@@ -78,7 +78,7 @@ internal record DraftSecurity(
     /// <summary>
     /// Both choices off; the protocol still needs a value, so it defaults to "openpgp".
     /// </summary>
-    internal static DraftSecurity Neither => new(false, false, "openpgp");
+    internal static DraftSecurity Neither => new(false, false, Security.OpenPgp);
 
     /// <summary>
     /// Derived, so it is left out of the JSON.

@@ -170,7 +170,7 @@ internal static class MailCore
     /// The emails are copied into a new List, so later changes to the caller's list do not alter
     /// the request. A null list throws ArgumentNullException from the List constructor.
     /// </summary>
-    internal static RecipientKeys KeyForRecipients(IReadOnlyList<string> emails, string protocol = "openpgp") =>
+    internal static RecipientKeys KeyForRecipients(IReadOnlyList<string> emails, string protocol = Security.OpenPgp) =>
         Required<RecipientKeys>(new Ask("key_for_recipients")
         {
             Emails = new List<string>(emails),
