@@ -31,7 +31,7 @@ internal record SieveStatus(
     [JsonPropertyName("reason")] public string? Reason { get; init; }
 
     /// The script running is one Nail pushed.
-    public bool RunningOurs => ActiveScript == "nail-rules";
+    public bool RunningOurs => ActiveScript == Rules.RulesScript;
 
     /// Said as a sentence rather than as the list the booleans work out to.
     public string Describe()
@@ -107,10 +107,10 @@ public record VacationRecord(
     /// Only the exact, case-sensitive "sieve" counts as the server answering. "local", an empty
     /// string or any other value leaves Nail sending the replies.
     /// </summary>
-    [JsonPropertyName("backend")] public string Backend { get; init; } = "local";
+    [JsonPropertyName("backend")] public string Backend { get; init; } = Rules.LocalBackend;
 
     /// Whether the answer goes out from the server rather than from Nail.
-    public bool AnsweredByServer => Backend == "sieve";
+    public bool AnsweredByServer => Backend == Rules.SieveBackend;
 
     /// Who does it now, said plainly.
     public string BackendNote => AnsweredByServer

@@ -28,12 +28,12 @@ public record RuleRecord(
     /// </summary>
     [JsonPropertyName("enabled")]    public bool Enabled                          { get; init; } = true;
     [JsonPropertyName("stop")]       public bool Stop                             { get; init; }
-    [JsonPropertyName("match")]      public string Match                          { get; init; } = "all";
+    [JsonPropertyName("match")]      public string Match                          { get; init; } = Rules.MatchAll;
     /// <summary>
     /// Both triggers are set by default. An explicit empty list in JSON replaces them, and When
     /// then reports that the rule never runs.
     /// </summary>
-    [JsonPropertyName("applies_to")] public List<string> AppliesTo                { get; init; } = new() { "incoming", "manual" };
+    [JsonPropertyName("applies_to")] public List<string> AppliesTo                { get; init; } = new() { Rules.Incoming, Rules.Manual };
     [JsonPropertyName("conditions")] public List<ConditionRecord> Conditions      { get; init; } = new();
     [JsonPropertyName("actions")]    public List<ActionRecord> Actions            { get; init; } = new();
 
@@ -46,7 +46,7 @@ public record RuleRecord(
     /// <summary>
     /// List.Contains compares ordinally, so "Incoming" would not count.
     /// </summary>
-    [JsonIgnore] public bool RunsOnIncoming => AppliesTo.Contains("incoming");
+    [JsonIgnore] public bool RunsOnIncoming => AppliesTo.Contains(Rules.Incoming);
     /// <summary>
     /// Decided by the count, not the contents: a single entry reads as new mail only if it is
     /// exactly "incoming", and any other single value reads as on request.
