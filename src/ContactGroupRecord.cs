@@ -20,7 +20,7 @@ public record ContactGroupRecord(string Name)
   public List<string> Members { get; init; } = [];
 
   [JsonPropertyName("source")]
-  public string Source { get; init; } = "local";
+  public string Source { get; init; } = Book.Local;
 
   // ---- server identity, for the same round-trip reason ContactRecord carries theirs
 

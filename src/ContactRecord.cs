@@ -52,7 +52,7 @@ public record ContactRecord
 
   /// <summary>Where this record came from, such as `local` or `carddav`.</summary>
   [JsonPropertyName("source")]
-  public string Source { get; init; } = "local";
+  public string Source { get; init; } = Book.Local;
 
   // ---- server identity + card fields the UI doesn't show — but which must round-trip
 
@@ -160,7 +160,7 @@ public record ContactRecord
   /// default, counts as not from the server.
   /// </summary>
   [JsonIgnore]
-  public bool FromServer => Source == "carddav";
+  public bool FromServer => Source == Book.Carddav;
 
   /// <summary>Initials for the avatar, from the display name.</summary>
   [JsonIgnore]
