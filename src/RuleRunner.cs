@@ -60,7 +60,7 @@ internal record NotExpressible(
     [property: JsonPropertyName("rule_id")] string RuleId,
     [property: JsonPropertyName("why")] string Why);
 
-/// What one sweep of a folder produced.
+/// The Sieve script made from the rules, and the rules it could not express.
 internal record GeneratedSieve(
     [property: JsonPropertyName("script")] string Script,
     [property: JsonPropertyName("not_expressible")] List<NotExpressible> NotExpressible)
