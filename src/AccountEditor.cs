@@ -360,7 +360,7 @@ internal sealed class AccountDialog
     {
         // The same trimmed address is the user name on both servers.
         string address = email.Text.Trim();
-        string authentication = UsesOAuth ? "oauth2" : "password";
+        string authentication = UsesOAuth ? MailCore.OAuth2Auth : MailCore.PasswordAuth;
         return new AccountRecord(
             Guid.NewGuid().ToString(),
             name.Text.Trim(),

@@ -179,8 +179,8 @@ sealed class CardDavDialog
             // When an account is reused, the typed password is not passed to the server; when it
             // is not, no account Id is passed.
             found = await Task.Run(() => accountId.Length > 0
-                ? MailCore.CarddavAdd(url, name, "oauth2", null, accountId, null)
-                : MailCore.CarddavAdd(url, name, "password", secret, null, null));
+                ? MailCore.CarddavAdd(url, name, Book.OAuth2Auth, null, accountId, null)
+                : MailCore.CarddavAdd(url, name, Book.PasswordAuth, secret, null, null));
         }
         catch (Exception ex)
         {
