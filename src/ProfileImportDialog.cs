@@ -39,10 +39,10 @@ sealed class ProfileImportDialog
 	/// <summary>The import's report, or null when the dialog was cancelled.</summary>
 	internal async Task<ProfileImportReport> ShowAsync(XamlRoot xamlRoot)
 	{
-		mode.Items.Add(new RadioButton { Content = "Merge: keep them, and add or update what the file carries", Tag = "merge" });
-		mode.Items.Add(new RadioButton { Content = "Replace: this PC ends up with only what the file carries", Tag = "replace" });
+		mode.Items.Add(new RadioButton { Content = "Merge: keep them, and add or update what the file carries", Tag = MailCore.MergeImport });
+		mode.Items.Add(new RadioButton { Content = "Replace: this PC ends up with only what the file carries", Tag = MailCore.ReplaceImport });
 		mode.SelectedIndex = 0;
-		mode.SelectionChanged += (_, _) => removing.IsOpen = Mode() == "replace" && !string.IsNullOrEmpty(removing.Message);
+		mode.SelectionChanged += (_, _) => removing.IsOpen = Mode() == MailCore.ReplaceImport && !string.IsNullOrEmpty(removing.Message);
 
 		var dialog = new ContentDialog
 		{
@@ -133,7 +133,7 @@ sealed class ProfileImportDialog
 		manifest.Visibility = Visibility.Visible;
 	}
 
-	private string Mode() => (mode.SelectedItem as RadioButton)?.Tag as string ?? "merge";
+	private string Mode() => (mode.SelectedItem as RadioButton)?.Tag as string ?? MailCore.MergeImport;
 
 	private static TextBlock Caption(string text) => new() { Text = text, TextWrapping = TextWrapping.Wrap, Opacity = 0.8 };
 
