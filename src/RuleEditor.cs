@@ -22,8 +22,7 @@ internal sealed class RuleEditor(RuleRecord? existing, IReadOnlyList<FolderRecor
         IsClosable = false,
         IsOpen = false,
         Title = "This rule will skip encrypted mail",
-        Message = "This rule asks about something inside a message's encryption, so it will not be run "
-                + "against mail that arrives encrypted. A sync does not decrypt anything.",
+        Message = Rules.EncryptedWarning,
     };
     private readonly TextBox name = new() { Header = "Name" };
     private readonly ComboBox match = new() { Header = "Match" };
@@ -39,19 +38,19 @@ internal sealed class RuleEditor(RuleRecord? existing, IReadOnlyList<FolderRecor
     internal async Task<RuleRecord?> ShowAsync(XamlRoot root)
     {
         name.Text = Existing?.Name ?? string.Empty;
-        foreach (var (key, caption) in new[] { ("all", "all of these"), ("any", "any of these") })
+        foreach (var (key, caption) in new[] { (Rules.MatchAll, "all of these"), (Rules.MatchAny, "any of these") })
         {
             var item = new ComboBoxItem { Content = caption, Tag = key };
             match.Items.Add(item);
-            if (key == (Existing?.Match ?? "all")) match.SelectedItem = item;
+            if (key == (Existing?.Match ?? Rules.MatchAll)) match.SelectedItem = item;
         }
         // This covers a saved Match that is neither "all" nor "any", so the box always has a
         // selection.
         if (match.SelectedItem is null) match.SelectedItem = match.Items[0];
         // A new rule runs both on arrival and on demand. An existing rule keeps exactly its saved
         // triggers.
-        incoming.IsChecked = Existing?.AppliesTo.Contains("incoming") ?? true;
-        manual.IsChecked = Existing?.AppliesTo.Contains("manual") ?? true;
+        incoming.IsChecked = Existing?.AppliesTo.Contains(Rules.Incoming) ?? true;
+        manual.IsChecked = Existing?.AppliesTo.Contains(Rules.Manual) ?? true;
         stop.IsChecked = Existing?.Stop ?? false;
 
         foreach (var condition in Existing?.Conditions ?? new List<ConditionRecord>()) AddCondition(condition);
@@ -119,11 +118,11 @@ internal sealed class RuleEditor(RuleRecord? existing, IReadOnlyList<FolderRecor
         Id = Existing?.Id ?? string.Empty,
         Enabled = Existing?.Enabled ?? true,
         Stop = stop.IsChecked == true,
-        Match = match.SelectedItem is ComboBoxItem it ? it.Tag as string ?? "all" : "all",
+        Match = match.SelectedItem is ComboBoxItem it ? it.Tag as string ?? Rules.MatchAll : Rules.MatchAll,
         AppliesTo = new[]
         {
-            (incoming.IsChecked == true, "incoming"),
-            (manual.IsChecked == true, "manual"),
+            (incoming.IsChecked == true, Rules.Incoming),
+            (manual.IsChecked == true, Rules.Manual),
         }.Where(entry => entry.Item1).Select(entry => entry.Item2).ToList(),
         Conditions = conditionRows.Select(row => row.Build()).ToList(),
         Actions = actionRows.Select(row => row.Build()).ToList(),
