@@ -69,7 +69,7 @@ internal sealed class KeyManagerDialog
         var body = new StackPanel { Spacing = 10, MinWidth = 560 };
         body.Children.Add(new TextBlock
         {
-            Text = "The subject line, and who this is to and from, travel in the clear even on an encrypted message. Only the body and its attachments are encrypted.",
+            Text = Security.SubjectTravelsInTheClear,
             TextWrapping = TextWrapping.Wrap,
             Opacity = 0.7,
             Style = Application.Current.Resources["CaptionTextBlockStyle"] as Style,
@@ -192,7 +192,7 @@ internal sealed class KeyManagerDialog
             unlock.Click += (_, _) => sheet.Then(() => UnlockAsync(key));
             row.Children.Add(unlock);
         }
-        else if (key.Unlocked && key.HasSecret && key.Protocol != "smime")
+        else if (key.Unlocked && key.HasSecret && key.Protocol != Security.Smime)
         {
             var lockIt = new Button { Content = "Lock" };
             lockIt.Click += (_, _) => _ = LockAsync(key);
@@ -203,7 +203,7 @@ internal sealed class KeyManagerDialog
         exportPublic.Click += (_, _) => _ = ExportAsync(key, secret: false);
         row.Children.Add(exportPublic);
 
-        if (key.HasSecret && key.Protocol != "smime")
+        if (key.HasSecret && key.Protocol != Security.Smime)
         {
             var exportSecret = new Button { Content = "Export secret key…" };
             exportSecret.Click += (_, _) => sheet.Then(() => ExportAsync(key, secret: true));
@@ -516,7 +516,7 @@ internal sealed class KeyManagerDialog
         {
             // For an S/MIME key this writes only the public half, matching the row, which never
             // offers secret export for S/MIME.
-            await ExportAsync(key, key.Protocol != "smime");
+            await ExportAsync(key, key.Protocol != Security.Smime);
             return;
         }
 
