@@ -508,11 +508,11 @@ internal sealed class KeyManagerDialog
             DefaultButton = ContentDialogButton.Close,
         };
 
-        ContentDialogResult r = await ask.ShowAsync();
+        ContentDialogResult result = await ask.ShowAsync();
 
         // Offer the way out before committing to the one that cannot be
         // reversed.
-        if (key.HasSecret && r == ContentDialogResult.Primary)
+        if (key.HasSecret && result == ContentDialogResult.Primary)
         {
             // For an S/MIME key this writes only the public half, matching the row, which never
             // offers secret export for S/MIME.
@@ -522,7 +522,7 @@ internal sealed class KeyManagerDialog
 
         // The delete button is Secondary for one's own key and Primary otherwise. Anything else,
         // including Cancel, stops here.
-        if (r != (key.HasSecret ? ContentDialogResult.Secondary : ContentDialogResult.Primary))
+        if (result != (key.HasSecret ? ContentDialogResult.Secondary : ContentDialogResult.Primary))
             return;
 
         try
@@ -570,8 +570,7 @@ internal sealed class KeyManagerDialog
             DefaultButton = ContentDialogButton.Primary,
         };
 
-        ContentDialogResult r = await dialog.ShowAsync();
-        if (r != ContentDialogResult.Primary) return null;
+        if (await dialog.ShowAsync() != ContentDialogResult.Primary) return null;
 
         string? value = (which.SelectedItem as ComboBoxItem)?.Tag as string ?? string.Empty;
         return value.Length == 0 ? null : value;
