@@ -258,11 +258,11 @@ internal static class Schedule
         // AddDays keeps now's offset, so every offer here stays in the offset of now.
         var morning = new DateTimeOffset(now.Year, now.Month, now.Day, 8, 0, 0, now.Offset).AddDays(1);
         offers.Add(("Tomorrow morning", morning));
-        var toMonday = morning;
-        while (toMonday.DayOfWeek != DayOfWeek.Monday) toMonday = toMonday.AddDays(1);
+        var monday = morning;
+        while (monday.DayOfWeek != DayOfWeek.Monday) monday = monday.AddDays(1);
         // Leaves out Monday when tomorrow already is Monday. On Friday, tomorrow is Saturday and
         // Monday is two days later, so both are offered.
-        if (toMonday.Date != morning.Date) offers.Add(("Monday morning", toMonday));
+        if (monday.Date != morning.Date) offers.Add(("Monday morning", monday));
         return offers;
     }
 
