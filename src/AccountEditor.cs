@@ -190,7 +190,7 @@ internal sealed class AccountDialog
             // Value is NaN when the box has been cleared.
             if (port.Value == implicitTls || port.Value == startTls || double.IsNaN(port.Value))
             {
-                // The fallback when the stored text has no domain to guess from.
+                // A port the person typed is kept; a standard one follows the security choice.
                 port.Value = expected;
             }
         };
