@@ -155,7 +155,7 @@ public static partial class Engine
         return new JsonObject { ["folder"] = folder, ["evaluated"] = messages.Count, ["matched"] = matched, ["filed_away"] = filed, ["messages"] = outcomes };
     }
 
-    /// <summary>Whether one condition of a rule holds for the message (the fields and operators of Rules.2.cs).</summary>
+    /// <summary>Whether one condition of a rule holds for the message (the fields and operators of Rules.Wording.cs).</summary>
     static bool Holds(Store store, JsonObject condition, JsonObject message, Lazy<MimeMessage> mime)
     {
         var field = (string?)condition["field"];
