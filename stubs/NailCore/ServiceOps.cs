@@ -159,12 +159,12 @@ public static partial class Engine
 
     static byte[] ProfileKey(string passphrase, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(passphrase, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
-    /// <summary>The profile the request's data holds, opened with its passphrase: a wrong passphrase
-    /// (or a changed file) is auth, anything that is not a profile invalid.</summary>
     /// <summary>A profile's account is one held here when the id or the address is the same, as the
     /// window's import dialog and report match them (a new PC gives the same account a new id).</summary>
     static bool SameAccount(JsonObject here, JsonObject account) => (string?)here["id"] == (string?)account["id"] || Same(here, (string?)account["email"]);
 
+    /// <summary>The profile the request's data holds, opened with its passphrase: a wrong passphrase
+    /// (or a changed file) is auth, anything that is not a profile invalid.</summary>
     static JsonObject OpenProfile(Call call)
     {
         byte[] raw;
